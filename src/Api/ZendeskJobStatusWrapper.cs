@@ -1,0 +1,7 @@
+namespace MelveVo.Plugin.Misc.Zendesk.Api
+{
+    public class ZendeskJobStatusWrapper
+    {
+        public ZendeskJobStatus JobStatus { get; set; }
+    }
+}

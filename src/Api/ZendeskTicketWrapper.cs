@@ -1,0 +1,7 @@
+namespace MelveVo.Plugin.Misc.Zendesk.Api
+{
+    public class ZendeskTicketWrapper
+    {
+        public ZendeskTicket Ticket { get; set; }
+    }
+}

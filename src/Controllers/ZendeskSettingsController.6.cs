@@ -1,0 +1,25 @@
+using MelveVo.Plugin.Misc.Zendesk.Api;
+using Nop.Web.Areas.Admin.Controllers;
+
+namespace MelveVo.Plugin.Misc.Zendesk.Controllers;
+
+public partial class ZendeskSettingsController : BaseAdminController
+{
+    public async Task TestConnectionAsync(int storeScope)
+    {
+        (ZendeskUser? user, string errors) = await _zendeskService.TestConnectionAsync(storeScope);
+
+        if (user is not null)
+        {
+            _notificationService.SuccessNotification(
+                string.Format(await _localizationService.GetResourceAsync(ZendeskSettingsDefaults.PluginLocalesPrefix + "Admin.Configuration.TestConnection.Connected"), user.Name, user.Email), true
+            );
+        }
+        else
+        {
+            _notificationService.ErrorNotification(
+                string.Format(await _localizationService.GetResourceAsync(ZendeskSettingsDefaults.PluginLocalesPrefix + "Admin.Configuration.TestConnection.Error"), errors), true
+            );
+        }
+    }
+}
