@@ -8,6 +8,9 @@ public static class ZendeskDefaults
 {
 	#region Constants
 
+	/// <summary>The prefix of the plugin's table names</summary>
+	public const string TablePrefix = "ZENDATRA_ZD_";
+
 	/// <summary>The scheduled task type (full name)</summary>
 	public const string TaskType = "MelveVo.Plugin.Misc.Zendesk.ZendeskTask";
 

@@ -8,7 +8,7 @@ public class BaseNameCompatibility : INameCompatibility
     public Dictionary<Type, string> TableNames => new()
     {
         {typeof(ZendeskCustomerLink), ZendeskDefaults.TablePrefix + ZendeskNames.CustomerLinkTable},
-        {typeof(ZendeskTicketLink), ZendeskDefaults.TablePrefix + ZendeskEntityNames.TicketLinkTable},
+        {typeof(ZendeskTicketLink), ZendeskDefaults.TablePrefix + ZendeskNames.TicketLinkTable},
         {typeof(ZendeskLog), ZendeskDefaults.TablePrefix + "Log"},
         {typeof(ZendeskState), ZendeskDefaults.TablePrefix + "State"},
     };
