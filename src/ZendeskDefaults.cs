@@ -110,6 +110,24 @@ public static class ZendeskDefaults
 	/// <summary>The state name of the settings snapshot</summary>
 	public const string StateSettingsCopied = "SettingsCopied";
 
+	/// <summary>The prefix of the plugin's setting keys</summary>
+	public const string SettingsPrefix = "zendesksettings.";
+
+	/// <summary>The Zendesk administrator role</summary>
+	public const string AdminRole = "admin";
+
+	/// <summary>The Zendesk agent role</summary>
+	public const string AgentRole = "agent";
+
+	/// <summary>The path of the Zendesk OAuth authorization page</summary>
+	public const string OAuthAuthorizePath = "/oauth/authorizations/new";
+
+	/// <summary>The OAuth grant that exchanges an authorization code</summary>
+	public const string AuthorizationCodeGrant = "authorization_code";
+
+	/// <summary>The OAuth grant that exchanges a refresh token</summary>
+	public const string RefreshTokenGrant = "refresh_token";
+
 	/// <summary>The maximum size of details saved in the log (characters)</summary>
 	public const int MaxLoggedDetailsLength = 100000;
 
@@ -228,7 +246,7 @@ public static class ZendeskDefaults
 	#region Paths
 
 	/// <summary>The folder of the app</summary>
-	public static string AppFolder => PluginLog.Folder + @"\MelveVo.Zendesk";
+	public static string AppFolder => PluginLog.Folder + "/MelveVo.Zendesk";
 
 	/// <summary>Generates a random base64url store key</summary>
 	public static string GenerateStoreKey()

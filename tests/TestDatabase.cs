@@ -15,6 +15,7 @@ public sealed class TestDatabase : IDisposable
         Settings = new DataSettings($"Data Source=test-{Guid.NewGuid():N};Mode=Memory;Cache=Shared");
         _keepAlive = new SqliteConnection(Settings.ConnectionString);
         _keepAlive.Open();
+        MigrationManager.ApplyUpMigrations(Settings, typeof(HostSchemaMigration).Assembly);
         MigrationManager.ApplyUpMigrations(Settings, typeof(SchemaMigration).Assembly);
     }
 

@@ -46,7 +46,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
         /// </summary>
         /// <param name="storeScope">Store scope to save settings and credentials</param>
         /// <returns>The asynchronous task whose result contains the current user and error message</returns>
-        Task<(ZendeskUser CurrentUser, string ErrorMessage)> TestConnectionAsync(int storeScope);
+        Task<(ZendeskUser user, string message)> TestConnectionAsync(int storeScope);
 
         /// <summary>
         /// Gets authorization URL
@@ -82,7 +82,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
         /// </summary>
         /// <param name="storeScope">Store scope</param>
         /// <returns>The asynchronous task whose result contains disconnect revoke result and error message</returns>
-        Task<(bool RevokeCompleted, string ErrorMessage)> DisconnectAsync(int storeScope);
+        Task<(bool success, string message)> DisconnectAsync(int storeScope);
 
         /// <summary>
         /// Clears OAuth tokens for a credentials store

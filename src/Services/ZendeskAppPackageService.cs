@@ -25,7 +25,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
 
         protected virtual string BuildManifest(string template, string storeHost, string storeAddress, ZendeskSettings settings)
         {
-            var manifest = JObject.Parse(template.Replace(VersionToken, ZendeskAppDefaults.Version));
+            var manifest = JObject.Parse(template.Replace(VersionToken, ZendeskDefaults.AppVersion));
             manifest["domain"] = new JArray(storeHost);
 
             foreach (var parameter in (manifest["parameters"] as JArray ?? new JArray()).OfType<JObject>())
@@ -96,7 +96,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
                     else if (entryName.StartsWith("assets/", StringComparison.OrdinalIgnoreCase) && entryName.EndsWith(".js", StringComparison.OrdinalIgnoreCase))
                     {
                         var text = await _fileProvider.ReadAllTextAsync(file, Encoding.UTF8);
-                        content = Encoding.UTF8.GetBytes(text.Replace(HostToken, storeAddress).Replace(VersionToken, ZendeskAppDefaults.Version));
+                        content = Encoding.UTF8.GetBytes(text.Replace(HostToken, storeAddress).Replace(VersionToken, ZendeskDefaults.AppVersion));
                     }
                     else
                     {
@@ -109,7 +109,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
                 }
             }
 
-            var fileName = $"melvevo-{storeHost.Replace(':', '-')}-{ZendeskAppDefaults.Version}.zip";
+            var fileName = $"melvevo-{storeHost.Replace(':', '-')}-{ZendeskDefaults.AppVersion}.zip";
             return (stream.ToArray(), fileName);
         }
     }

@@ -69,10 +69,10 @@ public class ZendeskConnectionService(ISettingService settingService, IStaticCac
     /// <param name="fromDatabase">Whether to bypass runtime caches</param>
     protected virtual async Task<(string accessToken, string refreshToken, DateTime? accessTokenExpiresOnUtc, DateTime? refreshTokenExpiresOnUtc)> GetTokensAsync(int storeId, bool fromDatabase = false)
     {
-        var accessToken = await stateService.GetAsync<string>(ZendeskDefaults.StateAccessToken, storeId, fromDatabase: fromDatabase);
-        var refreshToken = await stateService.GetAsync<string>(ZendeskDefaults.StateRefreshToken, storeId);
-        var accessTokenExpiresOnUtc = await stateService.GetAsync<DateTime?>(ZendeskDefaults.StateAccessTokenExpiresOnUtc, storeId);
-        var refreshTokenExpiresOnUtc = await stateService.GetAsync<DateTime?>(ZendeskDefaults.StateRefreshTokenExpiresOnUtc, storeId);
+        var accessToken = await stateService.GetAsync<string>(ZendeskDefaults.StateOAuthAccessToken, storeId, fromDatabase: fromDatabase);
+        var refreshToken = await stateService.GetAsync<string>(ZendeskDefaults.StateOAuthRefreshToken, storeId);
+        var accessTokenExpiresOnUtc = await stateService.GetAsync<DateTime?>(ZendeskDefaults.StateOAuthAccessTokenExpiresOnUtc, storeId);
+        var refreshTokenExpiresOnUtc = await stateService.GetAsync<DateTime?>(ZendeskDefaults.StateOAuthRefreshTokenExpiresOnUtc, storeId);
 
         return (accessToken, refreshToken, accessTokenExpiresOnUtc, refreshTokenExpiresOnUtc);
     }
@@ -88,7 +88,7 @@ public class ZendeskConnectionService(ISettingService settingService, IStaticCac
         var accessToken = tokens?.AccessToken ?? string.Empty;
         var refreshToken = tokens is null || !string.IsNullOrWhiteSpace(tokens.RefreshToken)
             ? tokens?.RefreshToken ?? string.Empty
-            : await stateService.GetAsync<string>(ZendeskDefaults.StateRefreshToken, credentialsStoreId);
+            : await stateService.GetAsync<string>(ZendeskDefaults.StateOAuthRefreshToken, credentialsStoreId);
         var accessTokenExpiresOnUtc = tokens?.ExpiresIn > 0
             ? utcNow.AddSeconds(tokens.ExpiresIn.Value)
             : (DateTime?)null;
@@ -96,12 +96,12 @@ public class ZendeskConnectionService(ISettingService settingService, IStaticCac
             ? tokens?.RefreshTokenExpiresIn > 0
                 ? utcNow.AddSeconds(tokens.RefreshTokenExpiresIn.Value)
                 : null
-            : await stateService.GetAsync<DateTime?>(ZendeskDefaults.StateRefreshTokenExpiresOnUtc, credentialsStoreId);
+            : await stateService.GetAsync<DateTime?>(ZendeskDefaults.StateOAuthRefreshTokenExpiresOnUtc, credentialsStoreId);
 
-        await stateService.SetAsync(ZendeskDefaults.StateAccessToken, credentialsStoreId, accessToken);
-        await stateService.SetAsync(ZendeskDefaults.StateRefreshToken, credentialsStoreId, refreshToken);
-        await stateService.SetAsync(ZendeskDefaults.StateAccessTokenExpiresOnUtc, credentialsStoreId, accessTokenExpiresOnUtc);
-        await stateService.SetAsync(ZendeskDefaults.StateRefreshTokenExpiresOnUtc, credentialsStoreId, refreshTokenExpiresOnUtc);
+        await stateService.SetAsync(ZendeskDefaults.StateOAuthAccessToken, credentialsStoreId, accessToken);
+        await stateService.SetAsync(ZendeskDefaults.StateOAuthRefreshToken, credentialsStoreId, refreshToken);
+        await stateService.SetAsync(ZendeskDefaults.StateOAuthAccessTokenExpiresOnUtc, credentialsStoreId, accessTokenExpiresOnUtc);
+        await stateService.SetAsync(ZendeskDefaults.StateOAuthRefreshTokenExpiresOnUtc, credentialsStoreId, refreshTokenExpiresOnUtc);
     }
 
     /// <summary>
@@ -144,7 +144,7 @@ public class ZendeskConnectionService(ISettingService settingService, IStaticCac
         if (settings.AuthMode != ZendeskAuthMode.OAuth)
             return !string.IsNullOrWhiteSpace(settings.AgentEmail) && !string.IsNullOrWhiteSpace(settings.ApiToken);
 
-        return !string.IsNullOrWhiteSpace(await stateService.GetAsync<string>(ZendeskDefaults.StateAccessToken, storeId));
+        return !string.IsNullOrWhiteSpace(await stateService.GetAsync<string>(ZendeskDefaults.StateOAuthAccessToken, storeId));
     }
 
     /// <summary>
@@ -465,7 +465,7 @@ public class ZendeskConnectionService(ISettingService settingService, IStaticCac
     /// </summary>
     public virtual async Task ClearCacheAsync()
     {
-        await staticCacheManager.RemoveByPrefixAsync(ZendeskDefaults.ApiCacheKeyPrefix);
+        await staticCacheManager.RemoveByPrefixAsync(Infrastructure.Cache.ZendeskCacheKeys.ZendeskPrefix);
     }
 
     #endregion

@@ -6,8 +6,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.WebUtilities;
 using Newtonsoft.Json;
 using Nop.Core.Domain.Customers;
-using Nop.Core.Domain.Security;
-using Nop.Services.Attributes;
 
 namespace MelveVo.Plugin.Misc.Zendesk.Services;
 

@@ -123,7 +123,7 @@ public class ZendeskStateService(
                 .Select(state => state.Name)
                 .ToListAsync();
 
-            if (names.Contains(ZendeskDefaults.CopySettingTimestamp))
+            if (names.Contains(ZendeskDefaults.StateSettingsCopied))
                 return;
 
             var now = DateTime.UtcNow;
@@ -152,7 +152,7 @@ public class ZendeskStateService(
             await TryInsertAsync(new ZendeskState
             {
                 StoreId = storeId,
-                Name = ZendeskDefaults.CopySettingTimestamp,
+                Name = ZendeskDefaults.StateSettingsCopied,
                 Value = ToStateValue(now),
                 UpdatedOnUtc = now
             });
@@ -172,7 +172,7 @@ public class ZendeskStateService(
         return await staticCacheManager.GetAsync(cacheKey, async () =>
         {
             var values = await LoadStoreValuesAsync(storeId);
-            if (values.ContainsKey(ZendeskDefaults.CopySettingTimestamp))
+            if (values.ContainsKey(ZendeskDefaults.StateSettingsCopied))
                 return values;
 
             await CopySettingsAsync(storeId);
