@@ -22,7 +22,7 @@ public partial class ZendeskService : IZendeskService
         ZendeskConnection connection,
         CancellationToken cancellationToken)
     {
-        var existingLink = await _zendeskCustomerLinkService.GetByCustomerIdAsync(customer.Id);
+        var existingLink = await _customerLinkService.GetByCustomerIdAsync(customer.Id);
         if (existingLink?.ZendeskUserId > 0)
             return (existingLink.ZendeskUserId, null);
 
@@ -39,7 +39,7 @@ public partial class ZendeskService : IZendeskService
         if (cachedUserId.HasValue)
             return (cachedUserId.Value, null);
 
-        var searchResponse = await _zendeskClient.SearchUsersByEmailAsync(connection, normalizedEmail, 15);
+        var searchResponse = await _zendeskHttpClient.SearchUsersByEmailAsync(connection, normalizedEmail, 15);
 
         if (!searchResponse.IsSuccess)
             return (0, searchResponse.Error);

@@ -15,7 +15,7 @@ public partial class ZendeskService : IZendeskService
 {
     public async Task<(IList<ZendeskTicket> Tickets, string Error)> GetOrderTicketsAsync(Order order)
     {
-        var ticketLinks = await _zendeskTicketLinkService.GetByOrderIdAsync(order.Id);
+        var ticketLinks = await _ticketLinkService.GetByOrderIdAsync(order.Id);
 
         var tickets = new List<ZendeskTicket>();
         string searchError = null;
@@ -29,7 +29,7 @@ public partial class ZendeskService : IZendeskService
         {
             var cacheKey = PrepareLiveCacheKey(ZendeskCacheKeys.OrderTicketsCacheKey, liveConnection.AccountKey, order.Id);
 
-            var cachedTickets = await _cacheManager.GetAsync(cacheKey, default(List<ZendeskTicket>));
+            var cachedTickets = await _staticCacheManager.GetAsync(cacheKey, default(List<ZendeskTicket>));
             if (cachedTickets is not null)
             {
                 tickets.AddRange(cachedTickets);
@@ -50,7 +50,7 @@ public partial class ZendeskService : IZendeskService
                         .Where(ticket => ticket is not null)
                         .ToList() ?? new List<ZendeskTicket>();
 
-                    await _cacheManager.SetAsync(cacheKey, foundTickets);
+                    await _staticCacheManager.SetAsync(cacheKey, foundTickets);
                     tickets.AddRange(foundTickets);
                 }
                 else

@@ -29,17 +29,17 @@ public partial class ZendeskService : IZendeskService
         try
         {
             //get local customer link (and store ID)
-            customerLink = await _customerLinkRepository.GetByCustomerIdAsync(customerId);
+            customerLink = await _customerLinkService.GetByCustomerIdAsync(customerId);
             settings = await _settingService.LoadSettingAsync<ZendeskSettings>(customerLink?.StoreId ?? 0);
 
             //remove requester details from all local tickets
-            foreach (var ticket in await _ticketLinkRepository.GetByCustomerIdAsync(customerId, int.MaxValue))
+            foreach (var ticket in await _ticketLinkService.GetByCustomerIdAsync(customerId, int.MaxValue))
             {
                 ticket.RequesterEmail = null;
                 ticket.RequesterName = null;
                 ticket.Body = null;
 
-                await _ticketLinkRepository.UpdateAsync(ticket);
+                await _ticketLinkService.UpdateAsync(ticket);
             }
 
             //also remove the Zendesk user itself (if configured)
@@ -62,7 +62,7 @@ public partial class ZendeskService : IZendeskService
                 var zendeskUserId = customerLink.ZendeskUserId;
                 if (zendeskUserId <= 0 && !string.IsNullOrWhiteSpace(customerLink.ExternalId))
                 {
-                    var lookupResponse = await _userService.SearchUsersByExternalIdAsync(connection, customerLink.ExternalId);
+                    var lookupResponse = await _zendeskHttpClient.SearchUsersByExternalIdAsync(connection, customerLink.ExternalId);
                     zendeskUserId = lookupResponse.Data?.Users?.FirstOrDefault()?.Id ?? 0;
                 }
 
@@ -71,7 +71,7 @@ public partial class ZendeskService : IZendeskService
                     return;
 
                 //first, delete the Zendesk user (required before it can be permanently deleted)
-                var deleteResponse = await _userService.DeleteUserAsync(connection, zendeskUserId);
+                var deleteResponse = await _zendeskHttpClient.DeleteUserAsync(connection, zendeskUserId);
                 if (!deleteResponse.IsSuccess && !deleteResponse.IsNotFound)
                 {
                     //log the failure and stop
@@ -82,7 +82,7 @@ public partial class ZendeskService : IZendeskService
                 }
 
                 //then, permanently delete the user
-                var purgeResponse = await _userService.PermanentlyDeleteUserAsync(connection, zendeskUserId);
+                var purgeResponse = await _zendeskHttpClient.PermanentlyDeleteUserAsync(connection, zendeskUserId);
                 await _logService.LogAsync(settings, customerLink.StoreId, ZendeskLogType.Error, purgeResponse.IsSuccess ? ZendeskLogLevel.Debug : ZendeskLogLevel.Warning,
                     purgeResponse.IsSuccess ? $"Permanently deleted Zendesk user ID {zendeskUserId} for customer ID {customerId}" : $"Permanently deleting Zendesk user ID {zendeskUserId} for customer ID {customerId} failed: {purgeResponse.Error}",
                     $"{deleteResponse.FormatDetails()}{Environment.NewLine}{Environment.NewLine}{purgeResponse.FormatDetails()}", customerId);
@@ -101,7 +101,7 @@ public partial class ZendeskService : IZendeskService
                 //delete the local link
                 try
                 {
-                    await _customerLinkRepository.DeleteAsync(customerLink);
+                    await _customerLinkService.DeleteAsync(customerLink);
                 }
                 catch (Exception ex)
                 {

@@ -9,17 +9,17 @@ public partial class ZendeskService : IZendeskService
     {
         try
         {
-            var resp = await _http.GetUserIdentitiesAsync(connection, link.ZendeskUserId);
+            var resp = await _zendeskHttpClient.GetUserIdentitiesAsync(connection, link.ZendeskUserId);
             var existing = resp.Data?.Identities?.FirstOrDefault(i => string.Equals(i.Value ?? "", email ?? "", StringComparison.OrdinalIgnoreCase));
             if (existing?.Id is null or <= 0)
             {
-                await _log.LogAsync(settings, link.StoreId, ZendeskLogType.Email, ZendeskLogLevel.Error, $"Identity add skipped: email=[{email}] task=[identity skip] zendeskUserId=[{link.ZendeskUserId}]", resp.FormatDetails(), customerId: link.CustomerId);
+                await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.Email, ZendeskLogLevel.Error, $"Identity add skipped: email=[{email}] task=[identity skip] zendeskUserId=[{link.ZendeskUserId}]", resp.FormatDetails(), customerId: link.CustomerId);
                 return;
             }
             if (existing.Primary != true)
             {
-                var primary = await _http.MakeIdentityPrimaryAsync(connection, link.ZendeskUserId, existing.Id.Value);
-                await _log.LogAsync(settings, link.StoreId, ZendeskLogType.Email, primary.IsSuccess ? ZendeskLogLevel.Info : ZendeskLogLevel.Error, primary.IsSuccess ? $"Identity primary updated: email=[{email}] task=[identity primary] zendeskUserId=[{link.ZendeskUserId}]" : $"Identity primary update failed: email=[{email}] task=[identity primary] zendeskUserId=[{link.ZendeskUserId}] error=[{primary.Error}]", primary.FormatDetails(), customerId: link.CustomerId);
+                var primary = await _zendeskHttpClient.MakeIdentityPrimaryAsync(connection, link.ZendeskUserId, existing.Id.Value);
+                await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.Email, primary.IsSuccess ? ZendeskLogLevel.Info : ZendeskLogLevel.Error, primary.IsSuccess ? $"Identity primary updated: email=[{email}] task=[identity primary] zendeskUserId=[{link.ZendeskUserId}]" : $"Identity primary update failed: email=[{email}] task=[identity primary] zendeskUserId=[{link.ZendeskUserId}] error=[{primary.Error}]", primary.FormatDetails(), customerId: link.CustomerId);
             }
         }
         catch (Exception ex)

@@ -45,15 +45,15 @@ public partial class ZendeskService : IZendeskService
             },
             Status = isSolved ? "open" : null
         };
-        var response = await _zendeskApiClient.UpdateTicketAsync(connection, ticketId, updateRequest);
+        var response = await _zendeskHttpClient.UpdateTicketAsync(connection, ticketId, updateRequest);
 
-        await _memoryCacheService.RemoveAsync(ZendeskCacheKeys.TicketCacheKey, connection.AccountKey, ticketId);
-        await _memoryCacheService.RemoveAsync(ZendeskCacheKeys.CommentsCacheKey, connection.AccountKey, ticketId);
-        await _memoryCacheService.RemoveAsync(ZendeskCacheKeys.RequestedTicketsCacheKey, connection.AccountKey, authorId);
+        await _staticCacheManager.RemoveAsync(ZendeskCacheKeys.TicketCacheKey, connection.AccountKey, ticketId);
+        await _staticCacheManager.RemoveAsync(ZendeskCacheKeys.CommentsCacheKey, connection.AccountKey, ticketId);
+        await _staticCacheManager.RemoveAsync(ZendeskCacheKeys.RequestedTicketsCacheKey, connection.AccountKey, authorId);
 
         if (!response.IsSuccess)
         {
-            await _zendeskLogService.LogAsync(settings, storeId, ZendeskLogType.CustomerTicketReply, ZendeskLogLevel.Warning,
+            await _logService.LogAsync(settings, storeId, ZendeskLogType.CustomerTicketReply, ZendeskLogLevel.Warning,
                 $"Failed to post customer response (Customer: {customer.Email}, TicketId: {ticketId}). Details: {response.Error}",
                 response.FormatDetails(), customer.Id, ticketId: ticketId);
 
@@ -61,14 +61,14 @@ public partial class ZendeskService : IZendeskService
             return (isClosedError ? null : response.Error, isClosedError);
         }
 
-        var ticketLink = await _ticketLinkRepository.GetByZendeskTicketIdAsync(ticketId);
+        var ticketLink = await _ticketLinkService.GetByZendeskTicketIdAsync(ticketId);
         if (ticketLink != null && response.Data?.Ticket?.Status != null)
         {
             ticketLink.TicketStatus = response.Data.Ticket.Status;
-            await _ticketLinkRepository.UpdateAsync(ticketLink);
+            await _ticketLinkService.UpdateAsync(ticketLink);
         }
 
-        await _zendeskLogService.LogAsync(settings, storeId, ZendeskLogType.CustomerTicketReply, ZendeskLogLevel.Debug,
+        await _logService.LogAsync(settings, storeId, ZendeskLogType.CustomerTicketReply, ZendeskLogLevel.Debug,
             $"{customer.Email} replied to the ticket #{ticketId}",
             response.FormatDetails(), customer.Id, ticketId: ticketId);
 

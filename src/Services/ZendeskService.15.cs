@@ -59,7 +59,7 @@ public partial class ZendeskService : IZendeskService
 
         if (link.Attempts > 0 && !string.IsNullOrEmpty(link.ExternalId))
         {
-            var search = await _apiClient.GetTicketsByExternalIdAsync(connection, link.ExternalId, timeoutSeconds);
+            var search = await _zendeskHttpClient.GetTicketsByExternalIdAsync(connection, link.ExternalId, timeoutSeconds);
 
             if (search.IsConnectionProblem)
             {
@@ -88,13 +88,13 @@ public partial class ZendeskService : IZendeskService
             link.IdempotencyKey = Guid.NewGuid().ToString("N");
         }
 
-        var result = await _apiClient.CreateTicketAsync(connection, ticketDraft, link.IdempotencyKey, timeoutSeconds);
+        var result = await _zendeskHttpClient.CreateTicketAsync(connection, ticketDraft, link.IdempotencyKey, timeoutSeconds);
 
         if (!result.IsSuccess && result.StatusCode == 400 && (result.Body?.Contains("has already been taken", StringComparison.InvariantCultureIgnoreCase) ?? false))
         {
             link.IdempotencyKey = Guid.NewGuid().ToString("N");
             await _ticketLinkService.UpdateAsync(link);
-            result = await _apiClient.CreateTicketAsync(connection, ticketDraft, link.IdempotencyKey, timeoutSeconds);
+            result = await _zendeskHttpClient.CreateTicketAsync(connection, ticketDraft, link.IdempotencyKey, timeoutSeconds);
         }
 
         if (result.IsSuccess && result.Data?.Ticket is { } createdTicket && createdTicket.Id > 0)

@@ -38,7 +38,7 @@ public partial class ZendeskService : IZendeskService
         if (!string.IsNullOrEmpty(error))
             return (null, error);
 
-        var connection = await _clientFactory.CreateConnectionAsync(settings, storeId);
+        var connection = await _connectionService.CreateConnectionAsync(settings, storeId);
 
         var accountLock = GetAccountLock(connection.AccountKey);
         if (!await accountLock.WaitAsync(ZendeskDefaults.ManualRunWait))
@@ -46,7 +46,7 @@ public partial class ZendeskService : IZendeskService
 
         try
         {
-            var link = await _linkService.GetOrCreateAsync(
+            var link = await _customerLinkService.GetOrCreateAsync(
                 customer,
                 ZendeskSyncStatus.Pending,
                 ZendeskSyncSource.Admin,

@@ -123,7 +123,7 @@ public partial class ZendeskService : IZendeskService
         link.LastError = reason;
         link.JobId = null;
         link.NextAttemptOnUtc = null;
-        await _zendeskCustomerLinkService.UpdateAsync(link);
+        await _customerLinkService.UpdateAsync(link);
 
         return SendOutcome.Skip(reason);
     }
@@ -140,7 +140,7 @@ public partial class ZendeskService : IZendeskService
         {
             link.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
             link.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
-            await _zendeskCustomerLinkService.UpdateAsync(link);
+            await _customerLinkService.UpdateAsync(link);
 
             return SendOutcome.Fail(error, true);
         }
@@ -160,9 +160,9 @@ public partial class ZendeskService : IZendeskService
         link.Status = abandoned ? ZendeskSyncStatus.Abandoned : ZendeskSyncStatus.Failed;
         link.NextAttemptOnUtc = nextRetryAtUtc;
         link.LastError = CommonHelper.EnsureMaximumLength(message, 4000);
-        await _zendeskCustomerLinkService.UpdateAsync(link);
+        await _customerLinkService.UpdateAsync(link);
 
-        await _zendeskLogService.LogAsync(settings, link.StoreId, ZendeskLogType.Sync, ZendeskLogLevel.Error,
+        await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.Sync, ZendeskLogLevel.Error,
             $"Synchronization of customer {link.Email} failed (attempt {link.Attempts})" +
             (abandoned ? ", abandoned" : string.Empty) + $": {message}",
             details, link.CustomerId);
@@ -211,7 +211,7 @@ public partial class ZendeskService : IZendeskService
         link.NextAttemptOnUtc = null;
         link.JobId = null;
         link.SyncedOnUtc = DateTime.UtcNow;
-        await _zendeskCustomerLinkService.UpdateAsync(link);
+        await _customerLinkService.UpdateAsync(link);
 
         if (previousUserId > 0 && previousUserId == userId && !string.IsNullOrEmpty(previousEmail) &&
             !string.Equals(previousEmail, user.Email, StringComparison.InvariantCultureIgnoreCase))
@@ -219,7 +219,7 @@ public partial class ZendeskService : IZendeskService
             await MakeEmailPrimaryAsync(connection, settings, link, user.Email);
         }
 
-        await _zendeskLogService.LogAsync(settings, link.StoreId, ZendeskLogType.Sync, ZendeskLogLevel.Information,
+        await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.Sync, ZendeskLogLevel.Information,
             $"Customer {user.Email} has been synchronized (Zendesk user ID {userId}, " +
             (response.StatusCode == 201 ? "created new user" : "updated existing user") + ")",
             response.FormatDetails(), link.CustomerId);

@@ -18,15 +18,15 @@ public partial class ZendeskService : IZendeskService
         // when the job-status call itself fails; per-user failures never stop the run.
         ZendeskConnection connection = group.Connection;
 
-        IList<string> jobIds = await p.GetOpenJobIdsAsync(storeIds);
+        IList<string> jobIds = await _customerLinkService.GetOpenJobIdsAsync(storeIds);
         foreach (var jobId in jobIds)
         {
-            IList<ZendeskCustomerLink> links = await p.GetByJobIdAsync(jobId);
+            IList<ZendeskCustomerLink> links = await _customerLinkService.GetByJobIdAsync(jobId);
             if (!links.Any())
                 continue;
 
             var settings = group.GetSettings(links.First().StoreId);
-            var response = await t.GetJobStatusAsync(connection, jobId);
+            var response = await _zendeskHttpClient.GetJobStatusAsync(connection, jobId);
 
             if (!response.IsSuccess)
             {
@@ -43,9 +43,9 @@ public partial class ZendeskService : IZendeskService
                         link.NextAttemptOnUtc = null;
                     }
 
-                    await p.UpdateAsync(links);
+                    await _customerLinkService.UpdateAsync(links);
 
-                    await q.LogAsync(settings, links.First().StoreId, ZendeskLogType.CustomerSync, ZendeskLogLevel.Warning,
+                    await _logService.LogAsync(settings, links.First().StoreId, ZendeskLogType.CustomerSync, ZendeskLogLevel.Warning,
                         $"Zendesk job {jobId} was not found (expired or purged); {links.Count} customer(s) will be re-synced next cycle.",
                         response.FormatDetails());
                 }
@@ -68,7 +68,7 @@ public partial class ZendeskService : IZendeskService
                         link.NextAttemptOnUtc = null;
                     }
 
-                    await p.UpdateAsync(links);
+                    await _customerLinkService.UpdateAsync(links);
                 }
 
                 continue;
@@ -110,7 +110,7 @@ public partial class ZendeskService : IZendeskService
                     link.Status = link.LastSource == ZendeskSyncSource.Task
                         ? ZendeskSyncStatus.ProfileSynced
                         : ZendeskSyncStatus.Synced;
-                    await p.UpdateAsync(link);
+                    await _customerLinkService.UpdateAsync(link);
 
                     continue;
                 }
@@ -127,7 +127,7 @@ public partial class ZendeskService : IZendeskService
                     result?.Error, response.FormatDetails(), false, null, result == null);
             }
 
-            await q.LogAsync(settings, links.First().StoreId, ZendeskLogType.CustomerSync, failed > 0 ? ZendeskLogLevel.Warning : ZendeskLogLevel.Information,
+            await _logService.LogAsync(settings, links.First().StoreId, ZendeskLogType.CustomerSync, failed > 0 ? ZendeskLogLevel.Warning : ZendeskLogLevel.Information,
                 $"Zendesk job {jobId} completed: {synced} synced, {failed} failed.",
                 response.FormatDetails());
         }

@@ -29,14 +29,14 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
         /// <returns>Прерывающая ошибка, если запуск необходимо остановить</returns>
         protected virtual async Task<string> SyncDueCustomersAsync(AccountGroup group, int[] storeIds, ZendeskRunResult runResult)
         {
-            var due = await p.GetDueAsync(storeIds, DateTime.UtcNow, 1000);
+            var due = await _customerLinkService.GetDueAsync(storeIds, DateTime.UtcNow, 1000);
 
             if (!due.Any())
                 return null;
 
             var connection = group.Connection;
-            var customers = (await d.GetCustomersByIdsAsync(due.Select(def => def.CustomerId).Distinct().ToArray())).ToDictionary(customer => customer.Id);
-            var stores = (await n.GetAllStoresAsync()).ToDictionary(store => store.Id);
+            var customers = (await _customerService.GetCustomersByIdsAsync(due.Select(def => def.CustomerId).Distinct().ToArray())).ToDictionary(customer => customer.Id);
+            var stores = (await _storeService.GetAllStoresAsync()).ToDictionary(store => store.Id);
             var defaultStore = stores.Values.FirstOrDefault();
             var single = new List<ZendeskCustomerLink>();
             var bulk = new List<(ZendeskCustomerLink Link, ZendeskUser User)>();
@@ -109,7 +109,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
 
             foreach (var chunk in bulk.Chunk(100))
             {
-                var response = await t.CreateOrUpdateManyUsersAsync(connection, chunk.Select(item => item.User).ToList());
+                var response = await _zendeskHttpClient.CreateOrUpdateManyUsersAsync(connection, chunk.Select(item => item.User).ToList());
                 var jobId = response.Data?.JobStatus?.Id;
 
                 if (response.IsSuccess && !string.IsNullOrEmpty(jobId))
@@ -131,12 +131,12 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
                         updatedLinks.Add(link);
                     }
 
-                    await p.UpdateAsync(updatedLinks);
+                    await _customerLinkService.UpdateAsync(updatedLinks);
 
                     runResult.Processed += chunk.Length;
                     runResult.JobsSubmitted++;
 
-                    await q.LogAsync(group.GetSettings(chunk[0].Link.StoreId), chunk[0].Link.StoreId, ZendeskLogType.Job, ZendeskLogLevel.Detail,
+                    await _logService.LogAsync(group.GetSettings(chunk[0].Link.StoreId), chunk[0].Link.StoreId, ZendeskLogType.Job, ZendeskLogLevel.Detail,
                         $"Задание Zendesk создано: {jobId}, покупателей: {chunk.Length}", response.FormatDetails());
 
                     continue;
@@ -152,7 +152,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
 
                 if (response.IsValidationError)
                 {
-                    await q.LogAsync(group.GetSettings(chunk[0].Link.StoreId), chunk[0].Link.StoreId, ZendeskLogType.Job, ZendeskLogLevel.Error,
+                    await _logService.LogAsync(group.GetSettings(chunk[0].Link.StoreId), chunk[0].Link.StoreId, ZendeskLogType.Job, ZendeskLogLevel.Error,
                         $"Создание задания Zendesk отклонено ({response.Error}); покупатели {chunk.Length} повторно разобраны по отдельности", response.FormatDetails());
 
                     foreach (var (link, _) in chunk)
@@ -199,7 +199,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
                 if (link.LastSource != source)
                 {
                     link.LastSource = source;
-                    await p.UpdateAsync(link);
+                    await _customerLinkService.UpdateAsync(link);
                 }
 
                 return;
@@ -215,7 +215,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
             link.LastSource = source;
             link.NextAttemptOnUtc = null;
 
-            await p.UpdateAsync(link);
+            await _customerLinkService.UpdateAsync(link);
         }
 
         /// <summary>
@@ -230,22 +230,22 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
 
             try
             {
-                var settings = await l.LoadSettingAsync<ZendeskSettings>(await GetCustomerStoreIdAsync(customer));
+                var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(await GetCustomerStoreIdAsync(customer));
 
                 if (!settings.Enabled || !settings.SyncCustomers)
                     return;
 
-                if (!await d.IsRegisteredAsync(customer))
+                if (!await _customerService.IsRegisteredAsync(customer))
                     return;
 
-                var link = await p.GetByCustomerIdAsync(customer.Id);
+                var link = await _customerLinkService.GetByCustomerIdAsync(customer.Id);
                 if (link == null)
                 {
                     //Покупателя в Zendesk ещё нет - пропускаем его, если синхронизируются только покупатели с заказами, а заказов нет
                     if (settings.SyncOnlyCustomersWithOrders && (await GetOrderStatisticsAsync(customer.Id)).Count == 0)
                         return;
 
-                    await p.GetOrCreateAsync(customer, ZendeskSyncStatus.Pending, source, settings.ExternalIdPrefix);
+                    await _customerLinkService.GetOrCreateAsync(customer, ZendeskSyncStatus.Pending, source, settings.ExternalIdPrefix);
 
                     return;
                 }
@@ -269,11 +269,11 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
 
             try
             {
-                var customer = await d.GetCustomerByIdAsync(order.CustomerId);
+                var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
                 if (customer == null)
                     return;
 
-                var settings = await l.LoadSettingAsync<ZendeskSettings>(await GetCustomerStoreIdAsync(customer));
+                var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(await GetCustomerStoreIdAsync(customer));
 
                 if (settings.SendOrderStatistics || settings.SyncOnlyCustomersWithOrders)
                     await QueueCustomerAsync(customer, ZendeskSyncSource.Event);
@@ -296,7 +296,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
             try
             {
                 //Не удаляем сущность из Zendesk, но пропускаем покупателя
-                var link = await p.GetByCustomerIdAsync(customer.Id);
+                var link = await _customerLinkService.GetByCustomerIdAsync(customer.Id);
                 if (link != null && link.Status != ZendeskSyncStatus.Skipped)
                     await SkipCustomerAsync(link, "Удален в nopCommerce");
             }
@@ -324,14 +324,14 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
 
             var queued = 0;
 
-            foreach (var customer in await d.GetCustomersByIdsAsync(ids))
+            foreach (var customer in await _customerService.GetCustomersByIdsAsync(ids))
             {
-                var settings = await l.LoadSettingAsync<ZendeskSettings>(await GetCustomerStoreIdAsync(customer));
+                var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(await GetCustomerStoreIdAsync(customer));
 
                 if (!settings.Enabled || !string.IsNullOrEmpty(await GetCustomerSkipReasonAsync(customer, settings)))
                     continue;
 
-                var link = await p.GetOrCreateAsync(customer, ZendeskSyncStatus.Pending, source, settings.ExternalIdPrefix);
+                var link = await _customerLinkService.GetOrCreateAsync(customer, ZendeskSyncStatus.Pending, source, settings.ExternalIdPrefix);
 
                 //Связь сбрасывается на повтор со сбросом счетчика попыток
                 await RequeueLinkAsync(link, source, true);

@@ -17,12 +17,12 @@ public partial class ZendeskService : IZendeskService
 
     public virtual async Task<int> QueueAllCustomersAsync()
     {
-        var stores = await n.GetAllStoresAsync();
+        var stores = await _storeService.GetAllStoresAsync();
         var firstStoreId = stores.FirstOrDefault()?.Id ?? 0;
 
         var settingsByStore = new Dictionary<int, ZendeskSettings>();
         foreach (var store in stores)
-            settingsByStore[store.Id] = await l.LoadSettingAsync<ZendeskSettings>(store.Id);
+            settingsByStore[store.Id] = await _settingService.LoadSettingAsync<ZendeskSettings>(store.Id);
 
         var enabled = settingsByStore
             .Where(pair => pair.Value.Enabled && pair.Value.SyncCustomers)
@@ -30,21 +30,21 @@ public partial class ZendeskService : IZendeskService
         if (!enabled.Any())
             return 0;
 
-        var registeredRole = await d.GetCustomerRoleBySystemNameAsync(
+        var registeredRole = await _customerService.GetCustomerRoleBySystemNameAsync(
             Nop.Core.Domain.Customers.NopCustomerDefaults.RegisteredRoleName);
         if (registeredRole is null)
             return 0;
 
         var initialDates = enabled.Select(pair => pair.Value.InitialSyncFromDateUtc).ToList();
         var createdFromUtc = initialDates.Any(date => !date.HasValue) ? null : initialDates.Min();
-        var settings = await l.LoadSettingAsync<ZendeskSettings>();
+        var settings = await _settingService.LoadSettingAsync<ZendeskSettings>();
         var prefix = settings.ExternalIdPrefix;
         var queued = 0;
         var pageIndex = 0;
 
         while (true)
         {
-            var customers = await d.GetAllCustomersAsync(createdFromUtc: createdFromUtc,
+            var customers = await _customerService.GetAllCustomersAsync(createdFromUtc: createdFromUtc,
                 customerRoleIds: [registeredRole.Id], pageIndex: pageIndex, pageSize: 500);
             var page = customers
                 .Where(customer =>
@@ -63,7 +63,7 @@ public partial class ZendeskService : IZendeskService
                             || customer.CreatedOnUtc >= storeSettings.InitialSyncFromDateUtc.Value);
                 })
                 .ToList();
-            queued += await p.InsertMissingAsync(page, prefix,
+            queued += await _customerLinkService.InsertMissingAsync(page, prefix,
                 ZendeskSyncSource.InitialSync);
 
             if (!customers.HasNextPage)
@@ -77,7 +77,7 @@ public partial class ZendeskService : IZendeskService
 
     public virtual Task<int> RetryFailedCustomersAsync(int? storeId)
     {
-        return p.RetryFailedAsync(storeId);
+        return _customerLinkService.RetryFailedAsync(storeId);
     }
 
     public virtual async Task<(int OrdersCount, decimal TotalSpent, DateTime? LastOrderOnUtc)>
@@ -108,7 +108,7 @@ public partial class ZendeskService : IZendeskService
 
     protected virtual CacheKey PrepareLiveCacheKey(CacheKey cacheKey, params object[] parameters)
     {
-        var preparedCacheKey = m.PrepareKeyForDefaultCache(cacheKey, parameters);
+        var preparedCacheKey = _staticCacheManager.PrepareKeyForDefaultCache(cacheKey, parameters);
         preparedCacheKey.CacheTime = 1;
         return preparedCacheKey;
     }
@@ -121,7 +121,7 @@ public partial class ZendeskService : IZendeskService
             // A broken connection should not consume the ticket's retry budget; only postpone it.
             link.NextAttemptOnUtc = GetPostponeUntilUtc(retryAtUtc);
             link.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
-            await r.UpdateAsync(link);
+            await _ticketLinkService.UpdateAsync(link);
             return SendOutcome.Fail(error, true);
         }
 
@@ -130,9 +130,9 @@ public partial class ZendeskService : IZendeskService
         link.Status = abandoned ? ZendeskTicketLinkStatus.Abandoned : ZendeskTicketLinkStatus.Failed;
         link.NextAttemptOnUtc = nextAttemptOnUtc;
         link.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
-        await r.UpdateAsync(link);
+        await _ticketLinkService.UpdateAsync(link);
 
-        await q.LogAsync(settings, link.StoreId, ZendeskLogType.TicketCreate, ZendeskLogLevel.Error,
+        await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.TicketCreate, ZendeskLogLevel.Error,
             $"{ZendeskPlugin.LogTicketFailed}{link.Subject}{ZendeskPlugin.ResourceLineSeparator}{link.RequesterEmail}{ZendeskPlugin.ResourceLineSeparator}{link.Attempts}{(abandoned ? ZendeskPlugin.ResourceAbandonedSuffix : string.Empty)}{ZendeskPlugin.ResourceErrorDetailSeparator}{error}",
             details, link.CustomerId, link.OrderId, 0);
 
@@ -150,9 +150,9 @@ public partial class ZendeskService : IZendeskService
         link.Attempts = 0;
         link.LastError = null;
         link.NextAttemptOnUtc = null;
-        await r.UpdateAsync(link);
+        await _ticketLinkService.UpdateAsync(link);
 
-        await q.LogAsync(settings, link.StoreId, ZendeskLogType.TicketCreate, ZendeskLogLevel.Information,
+        await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.TicketCreate, ZendeskLogLevel.Information,
             $"{ZendeskPlugin.LogTicketCreated}{link.ZendeskTicketId}{ZendeskPlugin.LogAttributeSeparator}{link.Subject}{ZendeskPlugin.LogAttributeSeparator}{link.RequesterEmail}{ZendeskPlugin.LogAttributeSeparator}{link.Source}{ZendeskPlugin.LogTicketCreatedSuffix}{(foundAfterTimeout ? ZendeskPlugin.ResourceFoundAfterTimeoutSuffix : string.Empty)}",
             details, link.CustomerId, link.OrderId, link.ZendeskTicketId);
 
@@ -160,11 +160,11 @@ public partial class ZendeskService : IZendeskService
             await AddOrderNoteAsync(link.OrderId, $"{ZendeskPlugin.OrderNoteTicketCreated}{link.ZendeskTicketId}{ZendeskPlugin.OrderNoteSourceSeparator}{link.Source}{ZendeskPlugin.OrderNoteSuffix}");
 
         if (link.ZendeskUserId > 0)
-            await m.RemoveAsync(ZendeskCacheKeys.RequestedTicketsCacheKey,
+            await _staticCacheManager.RemoveAsync(ZendeskCacheKeys.RequestedTicketsCacheKey,
                 connection.AccountKey, link.ZendeskUserId);
 
         if (link.OrderId > 0)
-            await m.RemoveAsync(ZendeskCacheKeys.OrderTicketsCacheKey,
+            await _staticCacheManager.RemoveAsync(ZendeskCacheKeys.OrderTicketsCacheKey,
                 connection.AccountKey, link.OrderId);
 
         return SendOutcome.Success();
@@ -180,17 +180,17 @@ public partial class ZendeskService : IZendeskService
         ZendeskCustomerLink customerLink = null;
         if (link.CustomerId > 0)
         {
-            customer = await d.GetCustomerByIdAsync(link.CustomerId);
-            customerLink = await p.GetByCustomerIdAsync(link.CustomerId);
+            customer = await _customerService.GetCustomerByIdAsync(link.CustomerId);
+            customerLink = await _customerLinkService.GetByCustomerIdAsync(link.CustomerId);
             if (customerLink?.ZendeskUserId > 0)
             {
                 link.ZendeskUserId = customerLink.ZendeskUserId;
-                await r.UpdateAsync(link);
+                await _ticketLinkService.UpdateAsync(link);
                 return (link.ZendeskUserId, null);
             }
         }
 
-        if (customer is null || customer.Deleted || !await d.IsRegisteredAsync(customer, true))
+        if (customer is null || customer.Deleted || !await _customerService.IsRegisteredAsync(customer, true))
             return await EnsureGuestRequesterAsync(link, settings, connection, timeoutSeconds);
 
         var user = new ZendeskUser
@@ -205,7 +205,7 @@ public partial class ZendeskService : IZendeskService
                 customer.Id)
         };
 
-        var userResponse = await t.CreateOrUpdateUserAsync(connection, user, timeoutSeconds);
+        var userResponse = await _zendeskHttpClient.CreateOrUpdateUserAsync(connection, user, timeoutSeconds);
         var userId = userResponse.Data?.User?.Id ?? 0;
         if (!userResponse.IsSuccess || userId <= 0)
         {
@@ -216,16 +216,16 @@ public partial class ZendeskService : IZendeskService
         }
 
         link.ZendeskUserId = userId;
-        await r.UpdateAsync(link);
+        await _ticketLinkService.UpdateAsync(link);
 
-        customerLink ??= await p.GetOrCreateAsync(customer,
+        customerLink ??= await _customerLinkService.GetOrCreateAsync(customer,
             settings.SyncCustomers ? ZendeskSyncStatus.Queued : ZendeskSyncStatus.Disabled,
             ZendeskSyncSource.Event, settings.ExternalIdPrefix);
         if (customerLink.ZendeskUserId <= 0)
         {
             customerLink.ZendeskUserId = userId;
             customerLink.Email = user.Email;
-            await p.UpdateAsync(customerLink);
+            await _customerLinkService.UpdateAsync(customerLink);
         }
 
         return (userId, null);
@@ -252,7 +252,7 @@ public partial class ZendeskService : IZendeskService
 
         if (userId <= 0)
         {
-            var createResponse = await t.CreateUserAsync(connection, new ZendeskUser
+            var createResponse = await _zendeskHttpClient.CreateUserAsync(connection, new ZendeskUser
             {
                 Name = string.IsNullOrWhiteSpace(link.RequesterName) ? email.Split('@')[0] : link.RequesterName.Trim(),
                 Email = email,
@@ -273,7 +273,7 @@ public partial class ZendeskService : IZendeskService
         }
 
         link.ZendeskUserId = userId;
-        await r.UpdateAsync(link);
+        await _ticketLinkService.UpdateAsync(link);
 
         return (userId, null);
     }

@@ -63,8 +63,8 @@ public partial class ZendeskService : IZendeskService
         var store = await _storeService.GetStoreByIdAsync(returnRequest.StoreId);
         var order = await _orderService.GetOrderByIdAsync(returnRequest.OrderId)
             ?? await _orderService.GetOrderByIdAsync((await _orderService.GetOrderItemByIdAsync(returnRequest.OrderItemId))?.OrderId ?? 0);
-        var customer = await d.GetCustomerByIdAsync(returnRequest.CustomerId);
-        var subject = ZendeskConstants.NEW_RETURN_REQUEST_FROM_NOTHING + ((await d.GetCustomerFullNameAsync(customer)) ?? string.Empty);
+        var customer = await _customerService.GetCustomerByIdAsync(returnRequest.CustomerId);
+        var subject = ZendeskConstants.NEW_RETURN_REQUEST_FROM_NOTHING + ((await _customerService.GetCustomerFullNameAsync(customer)) ?? string.Empty);
         var body = string.Join("\n", new[]
         {
             subject,
@@ -77,54 +77,6 @@ public partial class ZendeskService : IZendeskService
             ZendeskConstants.CUSTOMER_COMMENTS_c + (string.IsNullOrWhiteSpace(returnRequest.CustomerComments) ? ZendeskConstants.NONE_NOTHING : returnRequest.CustomerComments)
         });
         return (subject, body, order);
-    }
-
-    protected virtual async Task<SendOutcome> SendTicketAsync(
-        ZendeskTicketLink link,
-        ZendeskSettings settings,
-        ZendeskConnection connection,
-        int timeoutSeconds)
-    {
-        var lookupEmail = link.RequesterEmail;
-        ZendeskResponse<ZendeskUsersWrapper> search = null;
-        if (!string.IsNullOrWhiteSpace(lookupEmail) && lookupEmail.Contains("@"))
-        {
-            search = await t.SearchUserByEmailAsync(connection, lookupEmail, timeoutSeconds);
-            if (!search.IsSuccess && !search.IsNotFound)
-                return RetryOrFail(link, settings, search.Error, null, true);
-        }
-
-        var requester = search?.Data?.Users?.FirstOrDefault();
-        if (requester is null)
-        {
-            var create = new ZendeskUserWrapper
-            {
-                User = new ZendeskUser
-                {
-                    Name = string.IsNullOrWhiteSpace(link.RequesterName) ? lookupEmail : link.RequesterName.Trim(),
-                    Email = lookupEmail
-                }
-            };
-            var createResult = await t.CreateOrUpdateUserAsync(connection, create, timeoutSeconds);
-            if (!createResult.IsSuccess)
-                return RetryOrFail(link, settings, createResult.Error, null, true);
-            requester = createResult.Data?.User;
-        }
-        if (requester is null || requester.Id <= 0)
-            return RetryOrFail(link, settings, ZendeskConstants.ZENDESK_DID_NOT_RETURN_A_USER_ID_ERR, null, true);
-
-        var ticket = BuildTicket(link, settings, requester.Id, await LoadLinkedOrderAsync(link));
-
-        var created = await t.CreateTicketAsync(connection, ticket, timeoutSeconds);
-        if (!created.IsSuccess)
-            return RetryOrFail(link, settings, created.Error, null, true);
-        if (created.Data?.Ticket is null)
-            return RetryOrFail(link, settings, ZendeskConstants.ZENDESK_DID_NOT_RETURN_A_TICKET_ERR, null, true);
-
-        link.ZendeskTicketId = created.Data.Ticket.Id;
-        link.Status = ZendeskTicketLinkStatus.Created;
-        await r.UpdateAsync(link);
-        return SendOutcome.Success(created.Data.Ticket.Id);
     }
 
     private async Task<Order> LoadLinkedOrderAsync(ZendeskTicketLink link)
@@ -142,7 +94,7 @@ public partial class ZendeskService : IZendeskService
         if (string.IsNullOrWhiteSpace(customer.Email) || !customer.Email.Contains("@"))
             return (0, ZendeskConstants.CURRENT_CUSTOMER_HAS_NO_EMAIL_ADDRESS_ERR);
 
-        var search = await t.SearchUserByEmailAsync(connection, customer.Email);
+        var search = await _zendeskHttpClient.SearchUserByEmailAsync(connection, customer.Email);
         if (!search.IsSuccess)
             return (0, search.Error);
 
@@ -150,18 +102,18 @@ public partial class ZendeskService : IZendeskService
         if (existingUser?.Id > 0)
             return (existingUser.Id, null);
 
-        var defaultAddress = await d.GetCustomerAddressAsync(customer.Id, customer.BillingAddressId ?? 0);
-        defaultAddress ??= await d.GetAddressesByCustomerIdAsync(customer.Id).ContinueWith(task => task.Result.FirstOrDefault());
+        var defaultAddress = await _customerService.GetCustomerAddressAsync(customer.Id, customer.BillingAddressId ?? 0);
+        defaultAddress ??= await _customerService.GetAddressesByCustomerIdAsync(customer.Id).ContinueWith(task => task.Result.FirstOrDefault());
         var user = new ZendeskUserWrapper
         {
             User = new ZendeskUser
             {
-                Name = await d.GetCustomerFullNameAsync(customer),
+                Name = await _customerService.GetCustomerFullNameAsync(customer),
                 Email = customer.Email,
                 Phone = defaultAddress?.PhoneNumber,
             }
         };
-        var created = await t.CreateOrUpdateUserAsync(connection, user);
+        var created = await _zendeskHttpClient.CreateOrUpdateUserAsync(connection, user);
         if (!created.IsSuccess)
             return (0, created.Error);
         return created.Data?.User?.Id > 0
@@ -171,7 +123,7 @@ public partial class ZendeskService : IZendeskService
 
     protected virtual async Task<(ZendeskSettings Settings, ZendeskConnection Connection, string Error)> GetLiveConnectionAsync(int storeId)
     {
-        var settings = await l.LoadSettingAsync<ZendeskSettings>(storeId);
+        var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(storeId);
         if (!await IsEnabledAndConfiguredAsync(settings, storeId))
             return (settings, null, ZendeskConstants.ZENDESK_IS_NOT_ENABLED_OR_ITS_AUTH_INFO_IS_INCOMPLETE_ERR);
 
@@ -179,22 +131,22 @@ public partial class ZendeskService : IZendeskService
         if (!string.IsNullOrEmpty(licenseError))
             return (settings, null, licenseError);
 
-        return (settings, await o.CreateConnectionAsync(settings, storeId), null);
+        return (settings, await _connectionService.CreateConnectionAsync(settings, storeId), null);
     }
 
     protected virtual async Task<(IList<ZendeskTicket> Tickets, string Error)> GetRequestedTicketsAsync(ZendeskConnection connection, long userId, int take)
     {
         var cacheKey = PrepareLiveCacheKey(ZendeskCacheKeys.RequestedTicketsCacheKey, connection.AccountKey, userId);
-        var cached = await m.GetAsync<List<ZendeskTicket>>(cacheKey);
+        var cached = await _staticCacheManager.GetAsync<List<ZendeskTicket>>(cacheKey);
         if (cached != null)
             return (cached.Take(take).ToList(), null);
 
-        var result = await t.GetRequestedTicketsAsync(connection, userId, 100, 15);
+        var result = await _zendeskHttpClient.GetRequestedTicketsAsync(connection, userId, 100, 15);
         if (!result.IsSuccess)
             return ([], result.Error);
 
         var tickets = result.Data?.Tickets ?? [];
-        await m.SetAsync(cacheKey, tickets);
+        await _staticCacheManager.SetAsync(cacheKey, tickets);
         return (tickets.Take(take).ToList(), null);
     }
 
@@ -202,14 +154,14 @@ public partial class ZendeskService : IZendeskService
     {
         ArgumentNullException.ThrowIfNull(link);
 
-        var settings = await l.LoadSettingAsync<ZendeskSettings>(link.StoreId);
+        var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(link.StoreId);
         link.Status = ZendeskTicketLinkStatus.Pending;
         link.RequesterEmail = CommonHelper.EnsureMaximumLength(link.RequesterEmail?.Trim(), 255);
         link.RequesterName = CommonHelper.EnsureMaximumLength(link.RequesterName?.Trim(), 400);
         link.Subject = CommonHelper.EnsureMaximumLength(link.Subject?.Trim(), 500);
         link.Body = CommonHelper.EnsureMaximumLength(link.Body, 20000);
 
-        await r.InsertAsync(link, settings.ExternalIdPrefix);
+        await _ticketLinkService.InsertAsync(link, settings.ExternalIdPrefix);
         return link;
     }
 
@@ -218,11 +170,11 @@ public partial class ZendeskService : IZendeskService
         if (returnRequest is null)
             return null;
 
-        var settings = await l.LoadSettingAsync<ZendeskSettings>(returnRequest.StoreId);
+        var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(returnRequest.StoreId);
         if (!settings.CreateTicketsForReturnRequests || !await IsEnabledAndConfiguredAsync(settings, returnRequest.StoreId))
             return null;
 
-        var customer = await d.GetCustomerByIdAsync(returnRequest.CustomerId);
+        var customer = await _customerService.GetCustomerByIdAsync(returnRequest.CustomerId);
         if (string.IsNullOrWhiteSpace(customer?.Email))
             return null;
 
@@ -234,7 +186,7 @@ public partial class ZendeskService : IZendeskService
             OrderId = order?.Id ?? 0,
             ReturnRequestId = returnRequest.Id,
             RequesterEmail = customer.Email,
-            RequesterName = await d.GetCustomerFullNameAsync(customer),
+            RequesterName = await _customerService.GetCustomerFullNameAsync(customer),
             Subject = subject,
             Body = body,
             IsPublic = true,
@@ -266,7 +218,7 @@ public partial class ZendeskService : IZendeskService
 
     public virtual async Task<string> RetryTicketAsync(int linkId)
     {
-        var link = await r.GetByIdAsync(linkId);
+        var link = await _ticketLinkService.GetByIdAsync(linkId);
         if (link is null)
             return ZendeskConstants.TICKET_WAITING_LINK_WAS_NOT_FOUND_ERR;
         if (link.Status == ZendeskTicketLinkStatus.Created)
@@ -275,7 +227,7 @@ public partial class ZendeskService : IZendeskService
             link.Attempts = Math.Min(link.Attempts, 1);
         link.Status = ZendeskTicketLinkStatus.Pending;
         link.NextAttemptOnUtc = null;
-        await r.UpdateAsync(link);
+        await _ticketLinkService.UpdateAsync(link);
         return null;
     }
 
@@ -305,120 +257,32 @@ public partial class ZendeskService : IZendeskService
             return (null, new List<ZendeskComment>(), new List<ZendeskUser>(), 0, userError);
 
         var ticketKey = PrepareLiveCacheKey(ZendeskCacheKeys.TicketCacheKey, connection.AccountKey, ticketId);
-        var ticket = await m.GetAsync<ZendeskTicket>(ticketKey);
+        var ticket = await _staticCacheManager.GetAsync<ZendeskTicket>(ticketKey);
         if (ticket is null)
         {
-            var result = await t.GetTicketAsync(connection, ticketId, 15);
+            var result = await _zendeskHttpClient.GetTicketAsync(connection, ticketId, 15);
             if (!result.IsSuccess)
                 return (null, new List<ZendeskComment>(), new List<ZendeskUser>(), userId, result.IsNotFound ? null : result.Error);
             ticket = result.Data?.Ticket;
             if (ticket != null)
-                await m.SetAsync(ticketKey, ticket);
+                await _staticCacheManager.SetAsync(ticketKey, ticket);
         }
 
         if (ticket == null || ticket.RequesterId != userId)
             return (null, new List<ZendeskComment>(), new List<ZendeskUser>(), userId, null);
 
         var commentsKey = PrepareLiveCacheKey(ZendeskCacheKeys.CommentsCacheKey, connection.AccountKey, ticketId);
-        var comments = await m.GetAsync<ZendeskCommentsWrapper>(commentsKey);
+        var comments = await _staticCacheManager.GetAsync<ZendeskCommentsWrapper>(commentsKey);
         if (comments is null)
         {
-            var commentsResult = await t.GetTicketCommentsAsync(connection, ticketId, 15);
+            var commentsResult = await _zendeskHttpClient.GetTicketCommentsAsync(connection, ticketId, 15);
             if (!commentsResult.IsSuccess)
                 return (ticket, new List<ZendeskComment>(), new List<ZendeskUser>(), userId, commentsResult.Error);
             comments = commentsResult.Data ?? new ZendeskCommentsWrapper();
-            await m.SetAsync(commentsKey, comments);
+            await _staticCacheManager.SetAsync(commentsKey, comments);
         }
 
         var publicComments = (comments.Comments ?? new List<ZendeskComment>()).Where(comment => comment.Public == true).ToList();
         return (ticket, publicComments, comments.Users ?? new List<ZendeskUser>(), userId, null);
-    }
-
-    public virtual async Task<(string Error, bool IsGuestReply)> ReplyAsync(Customer customer, long ticketId, string text)
-    {
-        text = text?.Trim();
-        if (string.IsNullOrWhiteSpace(text))
-            return (ZendeskConstants.PLEASE_ENTER_A_MESSAGE_TO_SEND_WARN, customer == null);
-
-        var storeId = customer == null ? (await _storeContext.GetCurrentStoreAsync()).Id : await GetCustomerStoreIdAsync(customer);
-        var (_, connection, error) = await GetLiveConnectionAsync(storeId);
-        if (connection is null)
-            return (error, customer == null);
-
-        long userId;
-        if (customer is null)
-        {
-            if (connection.AllowGuestUsers)
-                userId = connection.ConnectedUserId;
-            else
-                return (ZendeskConstants.ZENDESK_GUEST_REPLY_IS_NOT_ENABLED_INFO, true);
-        }
-        else
-        {
-            var (resolvedUserId, userError) = await GetCustomerUserIdAsync(customer, connection);
-            if (resolvedUserId <= 0)
-                return (userError, false);
-            userId = resolvedUserId;
-
-            var ticketKey = PrepareLiveCacheKey(ZendeskCacheKeys.TicketCacheKey, connection.AccountKey, ticketId);
-            var ticket = await m.GetAsync<ZendeskTicket>(ticketKey);
-            if (ticket is null)
-            {
-                var ticketResult = await t.GetTicketAsync(connection, ticketId, 15);
-                if (!ticketResult.IsSuccess && !ticketResult.IsNotFound)
-                    return (ticketResult.Error, false);
-                ticket = ticketResult.Data?.Ticket;
-                if (ticket != null)
-                    await m.SetAsync(ticketKey, ticket);
-            }
-
-            if (ticket == null || ticket.RequesterId != userId)
-                return (ZendeskConstants.ZENDESK_DID_NOT_RETURN_A_TICKET_ERR, false);
-        }
-
-        var comment = new ZendeskTicketWrapper
-        {
-            Ticket = new ZendeskTicket
-            {
-                Comment = new ZendeskComment
-                {
-                    Body = text,
-                    Public = true,
-                    HtmlBody = CreateTextHtml(text),
-                    AuthorId = userId
-                },
-                SubmitterId = userId
-            }
-        };
-        var result = await t.ReplyToTicketAsync(connection, ticketId, comment);
-        return (result.IsSuccess ? null : result.Error, customer == null);
-    }
-
-    public virtual async Task<(IList<ZendeskTicket> ticket, string Error)> GetOrderTicketsAsync(Order order)
-    {
-        var linkedTickets = new List<ZendeskTicket>();
-        try
-        {
-            var links = await r.GetByOrderIdAsync(order.StoreId, order.CustomerId, order.Id);
-            foreach (var link in links.OrderByDescending(link => link.CreatedOnUtc))
-            {
-                if (link.ZendeskTicketId <= 0)
-                    continue;
-                var (_, _, _, _, ticketError) = await GetCustomerTicketAsync(await d.GetCustomerByIdAsync(order.CustomerId), link.ZendeskTicketId);
-                if (ticketError == null)
-                    linkedTickets.Add(new ZendeskTicket { Id = link.ZendeskTicketId, Subject = link.Subject, Status = link.Status ==  ZendeskTicketLinkStatus.Created ? ZendeskConstants.OPEN_a : link.Status.ToString() });
-            }
-        }
-        catch (Exception ex)
-        {
-            await LogErrorQuietAsync(ex, order.StoreId, await d.GetCustomerByIdAsync(order.CustomerId));
-        }
-
-        if (linkedTickets.Count > 0)
-            return (linkedTickets, null);
-
-        var customer = await d.GetCustomerByIdAsync(order.CustomerId);
-        var (tickets, error) = await GetCustomerTicketsAsync(customer, ZendeskConstants._200_NINTH);
-        return (tickets.Where(ticket => string.Equals(GetZendeskOrderNumberTagValue(ticket), order.CustomOrderNumber, StringComparison.OrdinalIgnoreCase)).ToList(), error);
     }
 }

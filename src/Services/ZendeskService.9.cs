@@ -22,7 +22,7 @@ public partial class ZendeskService : IZendeskService
     {
         // Get current settings for the selected store scope.
         var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(storeScope);
-        if (!await _zendeskConnectionService.HasCredentialsAsync(settings, storeScope))
+        if (!await _connectionService.HasCredentialsAsync(settings, storeScope))
             return (0, await _localizationService.GetResourceAsync("Plugins.MelveVo.Zendesk.Fields.Error.CredentialsMissing"));
 
         // Verify plugin license before making fields API calls.
@@ -30,14 +30,14 @@ public partial class ZendeskService : IZendeskService
         if (!string.IsNullOrEmpty(licenseError))
             return (0, licenseError);
 
-        var connection = await _zendeskConnectionService.CreateConnectionAsync(settings, storeScope);
+        var connection = await _connectionService.CreateConnectionAsync(settings, storeScope);
         var fieldLog = new StringBuilder();
 
         // Create the user fields used for customer context in tickets.
-        var userFieldsResponse = await _zendeskClient.GetUserFieldsAsync(connection);
+        var userFieldsResponse = await _zendeskHttpClient.GetUserFieldsAsync(connection);
         if (!userFieldsResponse.IsSuccess)
         {
-            await _zendeskLogService.LogAsync(settings, storeScope, ZendeskLogType.Fields, ZendeskLogLevel.Error, $"{await _localizationService.GetResourceAsync("Plugins.MelveVo.Zendesk.Log.Fields.UserFieldsListFailed")} {userFieldsResponse.Error}", userFieldsResponse.FormatDetails());
+            await _logService.LogAsync(settings, storeScope, ZendeskLogType.Fields, ZendeskLogLevel.Error, $"{await _localizationService.GetResourceAsync("Plugins.MelveVo.Zendesk.Log.Fields.UserFieldsListFailed")} {userFieldsResponse.Error}", userFieldsResponse.FormatDetails());
             return (0, userFieldsResponse.Error);
         }
 
@@ -48,7 +48,7 @@ public partial class ZendeskService : IZendeskService
 
         foreach (var (key, type, title) in UserFieldDefinitions.Where(definition => !existingKeys.Contains(definition.Item1)))
         {
-            var createUserFieldResponse = await _zendeskClient.CreateUserFieldAsync(connection, new ZendeskUserField
+            var createUserFieldResponse = await _zendeskHttpClient.CreateUserFieldAsync(connection, new ZendeskUserField
             {
                 Key = key,
                 Type = type,
@@ -59,7 +59,7 @@ public partial class ZendeskService : IZendeskService
 
             if (!createUserFieldResponse.IsSuccess)
             {
-                await _zendeskLogService.LogAsync(settings, storeScope, ZendeskLogType.Fields, ZendeskLogLevel.Error, $"{await _localizationService.GetResourceAsync("Plugins.MelveVo.Zendesk.Log.Fields.UserFieldCreateFailed")} '{key}': {createUserFieldResponse.Error}", fieldLog.ToString());
+                await _logService.LogAsync(settings, storeScope, ZendeskLogType.Fields, ZendeskLogLevel.Error, $"{await _localizationService.GetResourceAsync("Plugins.MelveVo.Zendesk.Log.Fields.UserFieldCreateFailed")} '{key}': {createUserFieldResponse.Error}", fieldLog.ToString());
                 return (0, createUserFieldResponse.Error);
             }
         }
@@ -70,11 +70,11 @@ public partial class ZendeskService : IZendeskService
         for (var i = 0; i < MaxListPages && !string.IsNullOrEmpty(path) && orderNumberField == null; i++)
         {
             var listResponse = i == 0
-                ? await _zendeskClient.GetTicketFieldsAsync(connection)
-                : await _zendeskClient.SendAsync<ZendeskTicketFieldsWrapper>(connection, HttpMethod.Get, path);
+                ? await _zendeskHttpClient.GetTicketFieldsAsync(connection)
+                : await _zendeskHttpClient.SendAsync<ZendeskTicketFieldsWrapper>(connection, HttpMethod.Get, path);
             if (!listResponse.IsSuccess)
             {
-                await _zendeskLogService.LogAsync(settings, storeScope, ZendeskLogType.Fields, ZendeskLogLevel.Error, $"{await _localizationService.GetResourceAsync("Plugins.MelveVo.Zendesk.Log.Fields.TicketFieldsListFailed")} {listResponse.Error}", listResponse.FormatDetails());
+                await _logService.LogAsync(settings, storeScope, ZendeskLogType.Fields, ZendeskLogLevel.Error, $"{await _localizationService.GetResourceAsync("Plugins.MelveVo.Zendesk.Log.Fields.TicketFieldsListFailed")} {listResponse.Error}", listResponse.FormatDetails());
                 return (0, listResponse.Error);
             }
 
@@ -88,7 +88,7 @@ public partial class ZendeskService : IZendeskService
 
         if (orderNumberField == null)
         {
-            var createFieldResponse = await _zendeskClient.CreateTicketFieldAsync(connection, new ZendeskTicketField
+            var createFieldResponse = await _zendeskHttpClient.CreateTicketFieldAsync(connection, new ZendeskTicketField
             {
                 Type = "text",
                 Title = ZendeskConstants.DefaultOrderNumberFieldTitle,
@@ -103,7 +103,7 @@ public partial class ZendeskService : IZendeskService
                 var message = createFieldResponse.IsSuccess
                     ? await _localizationService.GetResourceAsync("Plugins.MelveVo.Zendesk.Fields.Error.InvalidCreateResponse")
                     : createFieldResponse.Error;
-                await _zendeskLogService.LogAsync(settings, storeScope, ZendeskLogType.Fields, ZendeskLogLevel.Error, $"{await _localizationService.GetResourceAsync("Plugins.MelveVo.Zendesk.Log.Fields.OrderNumberFieldCreateFailed")} {message}", fieldLog.ToString());
+                await _logService.LogAsync(settings, storeScope, ZendeskLogType.Fields, ZendeskLogLevel.Error, $"{await _localizationService.GetResourceAsync("Plugins.MelveVo.Zendesk.Log.Fields.OrderNumberFieldCreateFailed")} {message}", fieldLog.ToString());
                 return (0, message);
             }
 
@@ -116,7 +116,7 @@ public partial class ZendeskService : IZendeskService
         await _settingService.SaveSettingAsync(settings, settings => settings.FieldsCreatedOnUtc, connection.CredentialsStoreId, clearCache: false);
         await _settingService.ClearCacheAsync();
 
-        await _zendeskLogService.LogAsync(settings, storeScope, ZendeskLogType.Fields, ZendeskLogLevel.Information, $"Zendesk fields handled. Created user fields {string.Join(", ", UserFieldDefinitions.Select(definition => definition.Item1))}, order number ticket field '{ZendeskConstants.DefaultOrderNumberFieldTitle}' id {settings.OrderNumberTicketFieldId}.", fieldLog.Length > 0 ? fieldLog.ToString() : null);
+        await _logService.LogAsync(settings, storeScope, ZendeskLogType.Fields, ZendeskLogLevel.Information, $"Zendesk fields handled. Created user fields {string.Join(", ", UserFieldDefinitions.Select(definition => definition.Item1))}, order number ticket field '{ZendeskConstants.DefaultOrderNumberFieldTitle}' id {settings.OrderNumberTicketFieldId}.", fieldLog.Length > 0 ? fieldLog.ToString() : null);
         return (settings.OrderNumberTicketFieldId, null);
     }
 }

@@ -16,12 +16,26 @@ namespace Nop.Web.Framework.Infrastructure.Extensions
         public static IServiceCollection AddNopHost(this IServiceCollection services, DataSettings dataSettings, string rootPath)
         {
             services.AddHttpContextAccessor();
+            services.AddLogging();
             services.AddSingleton(dataSettings);
             services.AddSingleton<INopFileProvider>(new NopFileProvider(rootPath));
             services.AddSingleton<IStaticCacheManager, MemoryCacheManager>();
             services.AddScoped(typeof(IRepository<>), typeof(EntityRepository<>));
             services.AddScoped<IWebHelper, WebHelper>();
             services.AddScoped<ISettingService, SettingService>();
+            services.AddScoped<Services.Customers.ICustomerService, Services.Customers.CustomerService>();
+            services.AddScoped<Services.Common.IAddressService, Services.Common.AddressService>();
+            services.AddScoped<Services.Orders.IOrderService, Services.Orders.OrderService>();
+            services.AddScoped<Services.Orders.IReturnRequestService, Services.Orders.ReturnRequestService>();
+            services.AddScoped<Services.Shipping.IShipmentService, Services.Shipping.ShipmentService>();
+            services.AddScoped<Services.Catalog.IProductService, Services.Catalog.ProductService>();
+            services.AddScoped<Services.Catalog.IPriceFormatter, Services.Catalog.PriceFormatter>();
+            services.AddScoped<Services.Directory.ICurrencyService, Services.Directory.CurrencyService>();
+            services.AddScoped<Services.Stores.IStoreService, Services.Stores.StoreService>();
+            services.AddScoped<Services.Localization.ILanguageService, Services.Localization.LanguageService>();
+            services.AddScoped<Services.Localization.ILocalizationService, Services.Localization.LocalizationService>();
+            services.AddScoped<Services.Logging.ILogger, Services.Logging.DefaultLogger>();
+            services.AddScoped<Services.Helpers.IDateTimeHelper, Services.Helpers.DateTimeHelper>();
             return services;
         }
     }
