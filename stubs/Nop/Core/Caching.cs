@@ -21,6 +21,9 @@ namespace Nop.Core.Caching
     {
         public static async Task<T> GetAsync<T>(this IStaticCacheManager cacheManager, CacheKey key, T defaultValue) =>
             await cacheManager.GetAsync<T>(key) is { } value ? value : defaultValue;
+
+        public static Task<T> GetAsync<T>(this IStaticCacheManager cacheManager, CacheKey key, Func<T> acquire) =>
+            cacheManager.GetAsync(key, () => Task.FromResult(acquire()));
     }
 
     public class MemoryCacheManager : IStaticCacheManager

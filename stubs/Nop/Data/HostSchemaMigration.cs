@@ -27,6 +27,7 @@ namespace Nop.Data.Migrations
             Create.TableFor<Core.Domain.Shipping.Shipment>();
             Create.TableFor<Core.Domain.Shipping.ShipmentItem>();
             Create.TableFor<Core.Domain.Directory.Currency>();
+            Create.TableFor<Core.Domain.ScheduleTasks.ScheduleTask>();
         }
 
         public override void Down()

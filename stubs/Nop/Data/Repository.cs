@@ -7,7 +7,9 @@ using LinqToDB.DataProvider.SQLite;
 using LinqToDB.Mapping;
 using LinqToDB.Metadata;
 using Nop.Core;
+using Nop.Core.Events;
 using Nop.Data.Mapping;
+using Nop.Services.Events;
 
 namespace Nop.Data
 {
@@ -78,8 +80,17 @@ namespace Nop.Data
     public class EntityRepository<TEntity> : IRepository<TEntity> where TEntity : BaseEntity
     {
         private readonly DataSettings _dataSettings;
+        private readonly IEventPublisher _eventPublisher;
 
-        public EntityRepository(DataSettings dataSettings) => _dataSettings = dataSettings;
+        /// <summary>With an event publisher, single-entity changes publish the Entity*Event of the entity</summary>
+        public EntityRepository(DataSettings dataSettings, IEventPublisher eventPublisher = null)
+        {
+            _dataSettings = dataSettings;
+            _eventPublisher = eventPublisher;
+        }
+
+        private Task PublishAsync<TEvent>(bool publishEvent, TEvent @event) =>
+            publishEvent && _eventPublisher != null ? _eventPublisher.PublishAsync(@event) : Task.CompletedTask;
 
         private DataConnection Connect() => new(_dataSettings.Options);
 
@@ -100,6 +111,7 @@ namespace Nop.Data
             ArgumentNullException.ThrowIfNull(entity);
             await using var db = Connect();
             entity.Id = await db.InsertWithInt32IdentityAsync(entity);
+            await PublishAsync(publishEvent, new EntityInsertedEvent<TEntity>(entity));
         }
 
         public async Task InsertAsync(IList<TEntity> entities, bool publishEvent = true)
@@ -113,6 +125,7 @@ namespace Nop.Data
             ArgumentNullException.ThrowIfNull(entity);
             await using var db = Connect();
             await db.UpdateAsync(entity);
+            await PublishAsync(publishEvent, new EntityUpdatedEvent<TEntity>(entity));
         }
 
         public async Task UpdateAsync(IList<TEntity> entities, bool publishEvent = true)
@@ -126,6 +139,7 @@ namespace Nop.Data
             ArgumentNullException.ThrowIfNull(entity);
             await using var db = Connect();
             await db.DeleteAsync(entity);
+            await PublishAsync(publishEvent, new EntityDeletedEvent<TEntity>(entity));
         }
 
         public async Task DeleteAsync(IList<TEntity> entities, bool publishEvent = true)

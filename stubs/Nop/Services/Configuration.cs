@@ -46,6 +46,9 @@ namespace Nop.Services.Configuration
     {
         private readonly IRepository<Setting> _settingRepository;
 
+        static SettingService() =>
+            TypeDescriptor.AddAttributes(typeof(List<string>), new TypeConverterAttribute(typeof(StringListConverter)));
+
         public SettingService(IRepository<Setting> settingRepository) => _settingRepository = settingRepository;
 
         private static string GetKey<T>(string propertyName) => (typeof(T).Name + "." + propertyName).ToLowerInvariant();
@@ -140,5 +143,17 @@ namespace Nop.Services.Configuration
         }
 
         public Task ClearCacheAsync() => Task.CompletedTask;
+    }
+
+    /// <summary>Stores a list of strings (e.g. the active widgets) as one comma-separated value</summary>
+    internal sealed class StringListConverter : TypeConverter
+    {
+        public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType) => sourceType == typeof(string);
+
+        public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value) =>
+            ((string)value).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+
+        public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType) =>
+            destinationType == typeof(string) && value is List<string> list ? string.Join(",", list) : base.ConvertTo(context, culture, value, destinationType);
     }
 }

@@ -36,8 +36,28 @@ namespace Nop.Web.Framework.Infrastructure.Extensions
             services.AddScoped<Services.Localization.ILocalizationService, Services.Localization.LocalizationService>();
             services.AddScoped<Services.Logging.ILogger, Services.Logging.DefaultLogger>();
             services.AddScoped<Services.Helpers.IDateTimeHelper, Services.Helpers.DateTimeHelper>();
+            services.AddScoped<IWorkContext, WebWorkContext>();
+            services.AddScoped<IStoreContext, WebStoreContext>();
+            services.AddScoped<Services.Common.IGenericAttributeService, Services.Common.GenericAttributeService>();
+            services.AddScoped<Services.Security.IPermissionService, Services.Security.PermissionService>();
+            services.AddScoped<Services.Messages.INotificationService, Services.Messages.NotificationService>();
+            services.AddScoped<Services.Html.IHtmlFormatter, Services.Html.HtmlFormatter>();
+            services.AddScoped<Services.Events.IEventPublisher, Services.Events.EventPublisher>();
+            services.AddScoped<Services.ScheduleTasks.IScheduleTaskService, Services.ScheduleTasks.ScheduleTaskService>();
+            services.AddScoped<Services.ScheduleTasks.ScheduleTaskRunner>();
+            services.AddScoped<Services.Plugins.IPluginService, Services.Plugins.PluginService>();
+            services.AddScoped<Services.Payments.IPaymentPluginManager, Services.Payments.PaymentPluginManager>();
+            services.AddSingleton<Themes.IThemeContext, Themes.ThemeContext>();
+            services.AddNopSettings<Core.Domain.Cms.WidgetSettings>();
+            services.AddNopSettings<Core.Domain.Directory.CurrencySettings>();
             return services;
         }
+
+        /// <summary>Registers a settings class, loaded for the current store once per scope</summary>
+        public static IServiceCollection AddNopSettings<T>(this IServiceCollection services) where T : class, Core.Configuration.ISettings, new() =>
+            services.AddScoped(provider => provider.GetRequiredService<ISettingService>()
+                .LoadSettingAsync<T>(provider.GetRequiredService<IStoreContext>().GetCurrentStoreAsync().GetAwaiter().GetResult().Id)
+                .GetAwaiter().GetResult());
     }
 
     public static class HttpClientBuilderExtensions

@@ -54,7 +54,10 @@ namespace Nop.Core.Domain.Customers
     {
         public Customer Customer { get; } = customer;
     }
+}
 
+namespace Nop.Core.Domain.Gdpr
+{
     /// <summary>A customer was deleted for good (GDPR)</summary>
     public class CustomerPermanentlyDeleted(int customerId, string email)
     {
