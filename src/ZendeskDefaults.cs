@@ -86,6 +86,9 @@ public static class ZendeskDefaults
 	/// <summary>The tag prefix for stores</summary>
 	public const string StoreTagPrefix = "nop-store-";
 
+	/// <summary>The tag prefix for the source of a ticket</summary>
+	public const string SourceTagPrefix = "nop-source-";
+
 	/// <summary>The tag prefix for a single role</summary>
 	public const string RoleTagPrefix = "nop-role-";
 
@@ -252,6 +255,17 @@ public static class ZendeskDefaults
 	public static string GenerateStoreKey()
 	{
 		return WebEncoders.Base64UrlEncode(RandomNumberGenerator.GetBytes(StoreKeyBytes));
+	}
+
+	#endregion
+
+	#region Messages
+
+	/// <summary>Messages written to the integration log</summary>
+	public static class Messages
+	{
+		/// <summary>Zendesk answered an import request without a job</summary>
+		public const string GettingJobError = "Zendesk did not return an import job for the customers.";
 	}
 
 	#endregion

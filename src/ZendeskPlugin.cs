@@ -16,7 +16,7 @@ using Nop.Web.Framework.Infrastructure;
 
 namespace MelveVo.Plugin.Misc.Zendesk
 {
-    public class ZendeskPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
+    public partial class ZendeskPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     {
         private readonly ISettingService _settingService;
         private readonly IScheduleTaskService _scheduleTaskService;

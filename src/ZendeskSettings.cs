@@ -301,5 +301,10 @@ public class ZendeskSettings : ISettings
     /// </summary>
     public int Version { get; set; }
 
+    /// <summary>
+    /// Gets or sets the language (culture) of the texts the plugin writes into Zendesk; empty for the plugin's default texts
+    /// </summary>
+    public string Language { get; set; }
+
     #endregion
 }

@@ -4,8 +4,13 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Infrastructure;
+using Nop.Data;
+using Nop.Services.Events;
 using Nop.Services.Configuration;
 using Nop.Web.Framework.Infrastructure.Extensions;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MelveVo.Plugin.Misc.Zendesk.Tests;
 
@@ -44,14 +49,24 @@ public sealed class PluginHost : IDisposable
         services.AddScoped<IZendeskCustomerLinkService, ZendeskCustomerLinkService>();
         services.AddScoped<IZendeskTicketLinkService, ZendeskTicketLinkService>();
         services.AddScoped<IZendeskLogService, ZendeskLogService>();
+        services.AddScoped<IZendeskService, ZendeskService>();
+        services.AddScoped<TestDataPlugin>();
+        services.AddConsumers(typeof(ZendeskPlugin).Assembly);
         services.AddScoped(_ => new ZENDATRALogger(true));
         _provider = services.BuildServiceProvider();
+        EngineContext.Create(_provider);
         _scope = _provider.CreateScope();
+        HostSeeder.SeedAsync(_scope.ServiceProvider, "http://localhost:5080/").GetAwaiter().GetResult();
     }
+
+    public IServiceProvider Services => _scope.ServiceProvider;
 
     public TestDatabase Db { get; } = new();
 
     public IConfiguration Configuration { get; }
+
+    /// <summary>Keeps the users of each test apart in the shared Zendesk stand-in</summary>
+    public string ExternalIdPrefix { get; } = $"nop-{Guid.NewGuid():N}-"[..13];
 
     public T Get<T>() => _scope.ServiceProvider.GetRequiredService<T>();
 
@@ -61,7 +76,7 @@ public sealed class PluginHost : IDisposable
         var settings = new ZendeskSettings
         {
             Enabled = true, Subdomain = "demo", AgentEmail = "admin@demo.example", ApiToken = "demo-token",
-            OAuthClientId = "demo-client", OAuthClientSecret = "demo-secret", RateLimitPerMinute = 6000, ExternalIdPrefix = "nop-"
+            OAuthClientId = "demo-client", OAuthClientSecret = "demo-secret", RateLimitPerMinute = 6000, ExternalIdPrefix = ExternalIdPrefix
         };
         change?.Invoke(settings);
         await Get<ISettingService>().SaveSettingAsync(settings);

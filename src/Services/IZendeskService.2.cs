@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
     /// <summary>
     /// Represents a service for Zendesk
     /// </summary>
-    public interface IZendeskService
+    public partial interface IZendeskService
     {
         /// <summary>
         /// Checks whether Zendesk is enabled and ready for API calls for the store
@@ -55,7 +55,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
         /// </summary>
         /// <param name="storeScope">Store scope</param>
         /// <returns>A task that represents the asynchronous operation</returns>
-        Task<(long UserFieldId, string UserFieldKey)> EnsureFieldsAsync(int storeScope);
+        Task<(long, string?)> EnsureFieldsAsync(int storeScope);
 
         /// <summary>
         /// Queues a Zendesk user sync
@@ -93,7 +93,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
         /// <param name="customerIds">Customer identifiers</param>
         /// <param name="source">Sync source</param>
         /// <returns>A task that represents the asynchronous operation</returns>
-        Task<(int TotalCustomers, int QueuedCustomers)> QueueCustomersAsync(IList<int> customerIds,
+        Task<(int queued, int skipped)> QueueCustomersAsync(IList<int> customerIds,
             ZendeskSyncSource source);
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
         /// </summary>
         /// <param name="customerId">Customer identifier</param>
         /// <returns>A task that represents the asynchronous operation</returns>
-        Task<(ZendeskCustomerLink Link, string ErrorMessage)> SyncCustomerNowAsync(int customerId);
+        Task<(ZendeskCustomerLink Link, string Error)> SyncCustomerNowAsync(int customerId);
 
         /// <summary>
         /// Retries Zendesk synchronization for all customers with failed status
@@ -121,7 +121,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
         /// </summary>
         /// <param name="customerId">Customer identifier</param>
         /// <returns>A task that represents the asynchronous operation</returns>
-        Task<(int TotalOrders, decimal TotalSpend, System.DateTime? LastOrderDate)> GetCustomerOrderStatisticsAsync(
+        Task<(int OrdersCount, decimal TotalSpent, System.DateTime? LastOrderOnUtc)> GetCustomerOrderStatisticsAsync(
             int customerId);
 
         /// <summary>
@@ -143,7 +143,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
         /// </summary>
         /// <param name="link">Ticket link</param>
         /// <returns>A task that represents the asynchronous operation</returns>
-        Task<(ZendeskTicketLink Link, string ErrorMessage)> CreateTicketNowAsync(ZendeskTicketLink link);
+        Task<(ZendeskTicketLink Link, string Error)> CreateTicketNowAsync(ZendeskTicketLink link);
 
         /// <summary>
         /// Retries Zendesk ticket creation
@@ -151,18 +151,9 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
         /// <param name="linkId">Ticket link identifier</param>
         /// <returns>A task that represents the asynchronous operation</returns>
         Task<string> RetryTicketAsync(int linkId);
-        Task<(IList<ZendeskTicket> Tickets, string ErrorMessage)> GetCustomerTicketsAsync(Customer customer, int take);
-        Task<(ZendeskTicket Ticket, IList<ZendeskComment> Comments, IList<ZendeskUser> Users, long ticketId, string ErrorMessage)> GetCustomerTicketAsync(Customer customer, long ticketId);
-        Task<(string ErrorMessage, bool TicketInactive)> ReplyAsync(Customer customer, long ticketId, string text);
-        Task<(IList<ZendeskTicket> Tickets, string ErrorMessage)> GetOrderTicketsAsync(Order order);
-
-        /// <summary>
-        /// Gets customer tickets for admin display
-        /// </summary>
-        /// <param name="customer">Customer</param>
-        /// <param name="take">Tickets to take</param>
-        /// <returns>A task that represents the asynchronous operation</returns>
-        Task<(long UserId, IList<ZendeskTicket> Tickets, string ErrorMessage)> GetCustomerTicketsForAdminAsync(
-            Customer customer, int take);
+        Task<(IList<ZendeskTicket> ticket, string Error)> GetCustomerTicketsAsync(Customer customer, int take);
+        Task<(ZendeskTicket ticket, IList<ZendeskComment> comments, IList<ZendeskUser> users, long userId, string Error)> GetCustomerTicketAsync(Customer customer, long ticketId);
+        Task<(string Error, bool IsClosedError)> ReplyAsync(Customer customer, long ticketId, string text);
+        Task<(IList<ZendeskTicket> Tickets, string Error)> GetOrderTicketsAsync(Order order);
     }
 }

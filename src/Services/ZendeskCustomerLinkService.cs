@@ -10,6 +10,11 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services;
 /// </summary>
 public class ZendeskCustomerLinkService : IZendeskCustomerLinkService
 {
+    /// <summary>
+    /// The format of date values sent in Zendesk user fields
+    /// </summary>
+    public const string UserFieldDateFormat = "yyyy-MM-dd";
+
     private readonly IRepository<ZendeskCustomerLink> _linkRepository;
 
     public ZendeskCustomerLinkService(IRepository<ZendeskCustomerLink> linkRepository)

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using MelveVo.Plugin.Misc.Zendesk.Api;
 using MelveVo.Plugin.Misc.Zendesk.Domain;
 using MelveVo.Plugin.Misc.Zendesk.Infrastructure.Cache;
-using MelveVo.Plugin.Misc.Zendesk.Infrastructure.Webhooks;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using Nop.Core;

@@ -21,7 +21,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services;
 /// </summary>
 public partial class ZendeskService : IZendeskService
 {
-    public async Task CustomerGdprDeleteAsync(int customerId)
+    public async Task HandleCustomerPermanentlyDeletedAsync(int customerId, string email)
     {
         var customerLink = default(ZendeskCustomerLink);
         var settings = default(ZendeskSettings);
@@ -49,7 +49,7 @@ public partial class ZendeskService : IZendeskService
                 var licenseError = await CheckLicenseAsync();
                 if (!string.IsNullOrEmpty(licenseError))
                 {
-                    await _logService.LogAsync(settings, customerLink.StoreId, ZendeskLogType.Error, ZendeskLogLevel.Warning,
+                    await _logService.LogAsync(settings, customerLink.StoreId, ZendeskLogType.Gdpr, ZendeskLogLevel.Warning,
                         $"Unable to permanently delete Zendesk user for customer ID {customerId}: {licenseError}", null, customerId);
 
                     return;
@@ -75,7 +75,7 @@ public partial class ZendeskService : IZendeskService
                 if (!deleteResponse.IsSuccess && !deleteResponse.IsNotFound)
                 {
                     //log the failure and stop
-                    await _logService.LogAsync(settings, customerLink.StoreId, ZendeskLogType.Error, ZendeskLogLevel.Warning,
+                    await _logService.LogAsync(settings, customerLink.StoreId, ZendeskLogType.Gdpr, ZendeskLogLevel.Warning,
                         $"Deleting Zendesk user ID {zendeskUserId} for customer ID {customerId} failed: {deleteResponse.Error}", deleteResponse.FormatDetails(), customerId);
 
                     return;
@@ -83,7 +83,7 @@ public partial class ZendeskService : IZendeskService
 
                 //then, permanently delete the user
                 var purgeResponse = await _zendeskHttpClient.PermanentlyDeleteUserAsync(connection, zendeskUserId);
-                await _logService.LogAsync(settings, customerLink.StoreId, ZendeskLogType.Error, purgeResponse.IsSuccess ? ZendeskLogLevel.Debug : ZendeskLogLevel.Warning,
+                await _logService.LogAsync(settings, customerLink.StoreId, ZendeskLogType.Gdpr, purgeResponse.IsSuccess ? ZendeskLogLevel.Success : ZendeskLogLevel.Warning,
                     purgeResponse.IsSuccess ? $"Permanently deleted Zendesk user ID {zendeskUserId} for customer ID {customerId}" : $"Permanently deleting Zendesk user ID {zendeskUserId} for customer ID {customerId} failed: {purgeResponse.Error}",
                     $"{deleteResponse.FormatDetails()}{Environment.NewLine}{Environment.NewLine}{purgeResponse.FormatDetails()}", customerId);
             }
@@ -91,7 +91,7 @@ public partial class ZendeskService : IZendeskService
         catch (Exception ex)
         {
             //log exception details
-            await _logService.LogAsync(settings, customerLink?.StoreId ?? 0, ZendeskLogType.Error, ZendeskLogLevel.Warning,
+            await _logService.LogAsync(settings, customerLink?.StoreId ?? 0, ZendeskLogType.Gdpr, ZendeskLogLevel.Warning,
                 $"Error deleting user for customer ID {customerId}: {ex.Message}", ex.ToString(), customerId);
         }
         finally

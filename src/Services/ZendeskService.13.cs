@@ -13,13 +13,13 @@ public partial class ZendeskService : IZendeskService
             var existing = resp.Data?.Identities?.FirstOrDefault(i => string.Equals(i.Value ?? "", email ?? "", StringComparison.OrdinalIgnoreCase));
             if (existing?.Id is null or <= 0)
             {
-                await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.Email, ZendeskLogLevel.Error, $"Identity add skipped: email=[{email}] task=[identity skip] zendeskUserId=[{link.ZendeskUserId}]", resp.FormatDetails(), customerId: link.CustomerId);
+                await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.CustomerSync, ZendeskLogLevel.Error, $"Identity add skipped: email=[{email}] task=[identity skip] zendeskUserId=[{link.ZendeskUserId}]", resp.FormatDetails(), customerId: link.CustomerId);
                 return;
             }
             if (existing.Primary != true)
             {
                 var primary = await _zendeskHttpClient.MakeIdentityPrimaryAsync(connection, link.ZendeskUserId, existing.Id.Value);
-                await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.Email, primary.IsSuccess ? ZendeskLogLevel.Info : ZendeskLogLevel.Error, primary.IsSuccess ? $"Identity primary updated: email=[{email}] task=[identity primary] zendeskUserId=[{link.ZendeskUserId}]" : $"Identity primary update failed: email=[{email}] task=[identity primary] zendeskUserId=[{link.ZendeskUserId}] error=[{primary.Error}]", primary.FormatDetails(), customerId: link.CustomerId);
+                await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.CustomerSync, primary.IsSuccess ? ZendeskLogLevel.Success : ZendeskLogLevel.Error, primary.IsSuccess ? $"Identity primary updated: email=[{email}] task=[identity primary] zendeskUserId=[{link.ZendeskUserId}]" : $"Identity primary update failed: email=[{email}] task=[identity primary] zendeskUserId=[{link.ZendeskUserId}] error=[{primary.Error}]", primary.FormatDetails(), customerId: link.CustomerId);
             }
         }
         catch (Exception ex)

@@ -15,7 +15,7 @@ public partial class ZendeskService : IZendeskService
     /// <param name="ticketId">Zendesk ticket ID</param>
     /// <param name="text">Comment text</param>
     /// <returns>Tuple with error message and a flag whether the ticket is closed</returns>
-    public async Task<(string Error, bool IsClosedError)> PostCustomerResponseAsync(Customer customer, long ticketId, string text)
+    public async Task<(string Error, bool IsClosedError)> ReplyAsync(Customer customer, long ticketId, string text)
     {
         if (string.IsNullOrWhiteSpace(text))
             return ("Comment cannot be empty.", false);
@@ -53,7 +53,7 @@ public partial class ZendeskService : IZendeskService
 
         if (!response.IsSuccess)
         {
-            await _logService.LogAsync(settings, storeId, ZendeskLogType.CustomerTicketReply, ZendeskLogLevel.Warning,
+            await _logService.LogAsync(settings, storeId, ZendeskLogType.Ticket, ZendeskLogLevel.Warning,
                 $"Failed to post customer response (Customer: {customer.Email}, TicketId: {ticketId}). Details: {response.Error}",
                 response.FormatDetails(), customer.Id, ticketId: ticketId);
 
@@ -68,7 +68,7 @@ public partial class ZendeskService : IZendeskService
             await _ticketLinkService.UpdateAsync(ticketLink);
         }
 
-        await _logService.LogAsync(settings, storeId, ZendeskLogType.CustomerTicketReply, ZendeskLogLevel.Debug,
+        await _logService.LogAsync(settings, storeId, ZendeskLogType.Ticket, ZendeskLogLevel.Success,
             $"{customer.Email} replied to the ticket #{ticketId}",
             response.FormatDetails(), customer.Id, ticketId: ticketId);
 

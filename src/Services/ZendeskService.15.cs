@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using MelveVo.Plugin.Misc.Zendesk.Api;
 using MelveVo.Plugin.Misc.Zendesk.Domain;
-using MelveVo.Plugin.Misc.Zendesk.Domain.Enums;
 using Nop.Core;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Localization;
@@ -24,7 +23,7 @@ public partial class ZendeskService : IZendeskService
     /// <summary>
     ///     Builds the initial ticket, handles conflicts and records the outcome.
     /// </summary>
-    public async Task<SendOutcome> SendTicketAsync(ZendeskTicketLink link, ZendeskSettings settings, ZendeskConnection connection, int timeoutSeconds)
+    protected virtual async Task<SendOutcome> SendTicketAsync(ZendeskTicketLink link, ZendeskSettings settings, ZendeskConnection connection, int timeoutSeconds)
     {
         if (link.Status == ZendeskTicketLinkStatus.Created && link.ZendeskTicketId > 0)
         {

@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services;
 
 public partial class ZendeskService : IZendeskService
 {
-    public async Task<(ZendeskCustomerLink Link, string Error)> CreateSingleCustomerIntegrationAsync(int customerId)
+    public async Task<(ZendeskCustomerLink Link, string Error)> SyncCustomerNowAsync(int customerId)
     {
         var customer = await _customerService.GetCustomerByIdAsync(customerId);
         if (customer == null)

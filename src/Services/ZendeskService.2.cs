@@ -96,7 +96,7 @@ public partial class ZendeskService : IZendeskService
             {
                 ["nopcommerce_id"] = customer.Id,
                 ["nopcommerce_url"] = $"{storeUrl}Admin/Customer/Edit/{customer.Id}",
-                [ZendeskCustomerLinkService.UserFieldCreatedOnUtcKey] =
+                [ZendeskDefaults.FieldRegisteredOn] =
                     customer.CreatedOnUtc.ToString(ZendeskCustomerLinkService.UserFieldDateFormat, CultureInfo.InvariantCulture),
                 ["nopcommerce_store"] = store?.Name
             };
@@ -132,7 +132,7 @@ public partial class ZendeskService : IZendeskService
     /// Marks the customer link as failed or deferred
     /// </summary>
     protected virtual async Task<SendOutcome> FailCustomerAsync(ZendeskCustomerLink link, ZendeskSettings settings,
-        string error, string errorCode, string details, bool isConnectionProblem, DateTime? retryAtUtc, bool retryable)
+        string error, string errorCode = null, string details = null, bool isConnectionProblem = false, DateTime? retryAtUtc = null, bool retryable = true)
     {
         link.JobId = null;
 
@@ -162,7 +162,7 @@ public partial class ZendeskService : IZendeskService
         link.LastError = CommonHelper.EnsureMaximumLength(message, 4000);
         await _customerLinkService.UpdateAsync(link);
 
-        await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.Sync, ZendeskLogLevel.Error,
+        await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.CustomerSync, ZendeskLogLevel.Error,
             $"Synchronization of customer {link.Email} failed (attempt {link.Attempts})" +
             (abandoned ? ", abandoned" : string.Empty) + $": {message}",
             details, link.CustomerId);
@@ -174,7 +174,7 @@ public partial class ZendeskService : IZendeskService
     /// Synchronizes a single nopCommerce customer with the Zendesk user
     /// </summary>
     protected virtual async Task<SendOutcome> SyncCustomerSingleAsync(ZendeskCustomerLink link, Customer customer, ZendeskSettings settings,
-        ZendeskConnection connection, Store store, int timeoutSeconds)
+        ZendeskConnection connection, Store store, int timeoutSeconds = 0)
     {
         var skipReason = await GetCustomerSkipReasonAsync(customer, settings);
         if (!string.IsNullOrEmpty(skipReason))
@@ -216,10 +216,10 @@ public partial class ZendeskService : IZendeskService
         if (previousUserId > 0 && previousUserId == userId && !string.IsNullOrEmpty(previousEmail) &&
             !string.Equals(previousEmail, user.Email, StringComparison.InvariantCultureIgnoreCase))
         {
-            await MakeEmailPrimaryAsync(connection, settings, link, user.Email);
+            await SyncIdentityEmailAsync(settings, connection, link, user.Email);
         }
 
-        await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.Sync, ZendeskLogLevel.Information,
+        await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.CustomerSync, ZendeskLogLevel.Success,
             $"Customer {user.Email} has been synchronized (Zendesk user ID {userId}, " +
             (response.StatusCode == 201 ? "created new user" : "updated existing user") + ")",
             response.FormatDetails(), link.CustomerId);

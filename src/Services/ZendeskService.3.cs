@@ -108,7 +108,7 @@ public partial class ZendeskService : IZendeskService
                     link.NextAttemptOnUtc = null;
                     link.SyncedOnUtc = DateTime.UtcNow;
                     link.Status = link.LastSource == ZendeskSyncSource.Task
-                        ? ZendeskSyncStatus.ProfileSynced
+                        ? ZendeskSyncStatus.Synced
                         : ZendeskSyncStatus.Synced;
                     await _customerLinkService.UpdateAsync(link);
 
@@ -127,7 +127,7 @@ public partial class ZendeskService : IZendeskService
                     result?.Error, response.FormatDetails(), false, null, result == null);
             }
 
-            await _logService.LogAsync(settings, links.First().StoreId, ZendeskLogType.CustomerSync, failed > 0 ? ZendeskLogLevel.Warning : ZendeskLogLevel.Information,
+            await _logService.LogAsync(settings, links.First().StoreId, ZendeskLogType.CustomerSync, failed > 0 ? ZendeskLogLevel.Warning : ZendeskLogLevel.Success,
                 $"Zendesk job {jobId} completed: {synced} synced, {failed} failed.",
                 response.FormatDetails());
         }

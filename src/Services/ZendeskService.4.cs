@@ -95,7 +95,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
                 }
                 catch (Exception exception)
                 {
-                    outcome = await FailCustomerAsync(link, settings, exception.Message, exceptionDetails: exception.ToString());
+                    outcome = await FailCustomerAsync(link, settings, exception.Message, details: exception.ToString());
                 }
 
                 CountOutcome(runResult, outcome);
@@ -136,7 +136,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
                     runResult.Processed += chunk.Length;
                     runResult.JobsSubmitted++;
 
-                    await _logService.LogAsync(group.GetSettings(chunk[0].Link.StoreId), chunk[0].Link.StoreId, ZendeskLogType.Job, ZendeskLogLevel.Detail,
+                    await _logService.LogAsync(group.GetSettings(chunk[0].Link.StoreId), chunk[0].Link.StoreId, ZendeskLogType.CustomerSync, ZendeskLogLevel.Success,
                         $"Задание Zendesk создано: {jobId}, покупателей: {chunk.Length}", response.FormatDetails());
 
                     continue;
@@ -145,14 +145,14 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
                 if (response.IsConnectionProblem)
                 {
                     foreach (var (link, _) in chunk)
-                        await FailCustomerAsync(link, group.GetSettings(link.StoreId), response.Error, response.ErrorCode, customerHasChanged: true, retryAtUtc: response.RetryAtUtc);
+                        await FailCustomerAsync(link, group.GetSettings(link.StoreId), response.Error, response.ErrorCode, isConnectionProblem: true, retryAtUtc: response.RetryAtUtc);
 
                     return response.Error;
                 }
 
                 if (response.IsValidationError)
                 {
-                    await _logService.LogAsync(group.GetSettings(chunk[0].Link.StoreId), chunk[0].Link.StoreId, ZendeskLogType.Job, ZendeskLogLevel.Error,
+                    await _logService.LogAsync(group.GetSettings(chunk[0].Link.StoreId), chunk[0].Link.StoreId, ZendeskLogType.CustomerSync, ZendeskLogLevel.Error,
                         $"Создание задания Zendesk отклонено ({response.Error}); покупатели {chunk.Length} повторно разобраны по отдельности", response.FormatDetails());
 
                     foreach (var (link, _) in chunk)

@@ -102,9 +102,9 @@ public partial class ZendeskService : IZendeskService
         return nextPage[connection.ApiUrl.Length..];
     }
 
-    public static string GetSourceTag(ZendeskTicketSource source) => ValueName + source.ToString().ToLowerInvariant();
+    public static string GetSourceTag(ZendeskTicketSource source) => ZendeskDefaults.SourceTagPrefix + source.ToString().ToLowerInvariant();
 
-    public static string GetOrderTag(string customOrderNumber) => NormalizeTag(OrderTagName + customOrderNumber);
+    public static string GetOrderTag(string customOrderNumber) => NormalizeTag(ZendeskDefaults.OrderTagPrefix + customOrderNumber);
 
     protected virtual CacheKey PrepareLiveCacheKey(CacheKey cacheKey, params object[] parameters)
     {
@@ -132,7 +132,7 @@ public partial class ZendeskService : IZendeskService
         link.LastError = CommonHelper.EnsureMaximumLength(error, 4000);
         await _ticketLinkService.UpdateAsync(link);
 
-        await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.TicketCreate, ZendeskLogLevel.Error,
+        await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.Ticket, ZendeskLogLevel.Error,
             $"{ZendeskPlugin.LogTicketFailed}{link.Subject}{ZendeskPlugin.ResourceLineSeparator}{link.RequesterEmail}{ZendeskPlugin.ResourceLineSeparator}{link.Attempts}{(abandoned ? ZendeskPlugin.ResourceAbandonedSuffix : string.Empty)}{ZendeskPlugin.ResourceErrorDetailSeparator}{error}",
             details, link.CustomerId, link.OrderId, 0);
 
@@ -152,7 +152,7 @@ public partial class ZendeskService : IZendeskService
         link.NextAttemptOnUtc = null;
         await _ticketLinkService.UpdateAsync(link);
 
-        await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.TicketCreate, ZendeskLogLevel.Information,
+        await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.Ticket, ZendeskLogLevel.Success,
             $"{ZendeskPlugin.LogTicketCreated}{link.ZendeskTicketId}{ZendeskPlugin.LogAttributeSeparator}{link.Subject}{ZendeskPlugin.LogAttributeSeparator}{link.RequesterEmail}{ZendeskPlugin.LogAttributeSeparator}{link.Source}{ZendeskPlugin.LogTicketCreatedSuffix}{(foundAfterTimeout ? ZendeskPlugin.ResourceFoundAfterTimeoutSuffix : string.Empty)}",
             details, link.CustomerId, link.OrderId, link.ZendeskTicketId);
 
@@ -219,7 +219,7 @@ public partial class ZendeskService : IZendeskService
         await _ticketLinkService.UpdateAsync(link);
 
         customerLink ??= await _customerLinkService.GetOrCreateAsync(customer,
-            settings.SyncCustomers ? ZendeskSyncStatus.Queued : ZendeskSyncStatus.Disabled,
+            settings.SyncCustomers ? ZendeskSyncStatus.Pending : ZendeskSyncStatus.Skipped,
             ZendeskSyncSource.Event, settings.ExternalIdPrefix);
         if (customerLink.ZendeskUserId <= 0)
         {
@@ -276,6 +276,12 @@ public partial class ZendeskService : IZendeskService
         await _ticketLinkService.UpdateAsync(link);
 
         return (userId, null);
+
+        async Task<(long UserId, ZendeskResponse<ZendeskUsersWrapper> Response)> FindZendeskUserIdAsync()
+        {
+            var response = await _zendeskHttpClient.SearchUsersByEmailAsync(connection, email, timeoutSeconds);
+            return (response.Data?.Users?.FirstOrDefault(user => string.Equals(user.Email, email, StringComparison.OrdinalIgnoreCase))?.Id ?? 0, response);
+        }
     }
 
     #endregion

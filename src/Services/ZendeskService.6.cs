@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using MelveVo.Plugin.Misc.Zendesk.Api;
-using MelveVo.Plugin.Misc.Zendesk.Clients;
 using MelveVo.Plugin.Misc.Zendesk.Constants;
 using MelveVo.Plugin.Misc.Zendesk.Domain;
 using MelveVo.Plugin.Misc.Zendesk.Infrastructure.Cache;
@@ -48,8 +47,8 @@ public partial class ZendeskService : IZendeskService
             SubmitterId = openerId,
             ExternalId = link.ExternalId,
             Tags = tags.Where(tag => !string.IsNullOrEmpty(tag)).Distinct().ToList(),
-            Priority = settings.DefaultTicketPriority == ZendeskTicketPriority.NoValue ? null : settings.DefaultTicketPriority.ToString().ToLowerInvariant(),
-            Type = settings.DefaultTicketType == ZendeskTicketType.NoValue ? null : settings.DefaultTicketType.ToString().ToLowerInvariant(),
+            Priority = settings.DefaultTicketPriority == ZendeskTicketPriority.None ? null : settings.DefaultTicketPriority.ToString().ToLowerInvariant(),
+            Type = settings.DefaultTicketType == ZendeskTicketType.None ? null : settings.DefaultTicketType.ToString().ToLowerInvariant(),
             GroupId = settings.DefaultGroupId > 0 ? settings.DefaultGroupId : null,
             BrandId = settings.BrandId > 0 ? settings.BrandId : null
         };
@@ -94,13 +93,13 @@ public partial class ZendeskService : IZendeskService
         if (string.IsNullOrWhiteSpace(customer.Email) || !customer.Email.Contains("@"))
             return (0, ZendeskConstants.CURRENT_CUSTOMER_HAS_NO_EMAIL_ADDRESS_ERR);
 
-        var search = await _zendeskHttpClient.SearchUserByEmailAsync(connection, customer.Email);
+        var search = await _zendeskHttpClient.SearchUsersByEmailAsync(connection, customer.Email);
         if (!search.IsSuccess)
             return (0, search.Error);
 
         var existingUser = search.Data?.Users?.FirstOrDefault();
         if (existingUser?.Id > 0)
-            return (existingUser.Id, null);
+            return (existingUser.Id.Value, null);
 
         var defaultAddress = await _customerService.GetCustomerAddressAsync(customer.Id, customer.BillingAddressId ?? 0);
         defaultAddress ??= await _customerService.GetAddressesByCustomerIdAsync(customer.Id).ContinueWith(task => task.Result.FirstOrDefault());
@@ -113,11 +112,11 @@ public partial class ZendeskService : IZendeskService
                 Phone = defaultAddress?.PhoneNumber,
             }
         };
-        var created = await _zendeskHttpClient.CreateOrUpdateUserAsync(connection, user);
+        var created = await _zendeskHttpClient.CreateOrUpdateUserAsync(connection, user.User);
         if (!created.IsSuccess)
             return (0, created.Error);
         return created.Data?.User?.Id > 0
-            ? (created.Data.User.Id, null)
+            ? (created.Data.User.Id.Value, null)
             : (0, ZendeskConstants.ZENDESK_DID_NOT_RETURN_A_USER_ID_ERR);
     }
 

@@ -2,6 +2,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using MelveVo.Plugin.Misc.Zendesk.Api;
+using MelveVo.Plugin.Misc.Zendesk.Constants;
 using MelveVo.Plugin.Misc.Zendesk.Domain;
 using Newtonsoft.Json;
 using Nop.Core;
@@ -18,7 +19,7 @@ public partial class ZendeskService : IZendeskService
     /// Ensures the Zendesk user fields and the order number ticket field exist.
     /// </summary>
     /// <returns>The order number ticket field id and null on success; otherwise 0 and an error message.</returns>
-    public async Task<(long, string?)> GetOrCreateOrderNumberFieldIdAsync(int storeScope)
+    public async Task<(long, string?)> EnsureFieldsAsync(int storeScope)
     {
         // Get current settings for the selected store scope.
         var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(storeScope);
@@ -116,7 +117,7 @@ public partial class ZendeskService : IZendeskService
         await _settingService.SaveSettingAsync(settings, settings => settings.FieldsCreatedOnUtc, connection.CredentialsStoreId, clearCache: false);
         await _settingService.ClearCacheAsync();
 
-        await _logService.LogAsync(settings, storeScope, ZendeskLogType.Fields, ZendeskLogLevel.Information, $"Zendesk fields handled. Created user fields {string.Join(", ", UserFieldDefinitions.Select(definition => definition.Item1))}, order number ticket field '{ZendeskConstants.DefaultOrderNumberFieldTitle}' id {settings.OrderNumberTicketFieldId}.", fieldLog.Length > 0 ? fieldLog.ToString() : null);
+        await _logService.LogAsync(settings, storeScope, ZendeskLogType.Fields, ZendeskLogLevel.Success, $"Zendesk fields handled. Created user fields {string.Join(", ", UserFieldDefinitions.Select(definition => definition.Item1))}, order number ticket field '{ZendeskConstants.DefaultOrderNumberFieldTitle}' id {settings.OrderNumberTicketFieldId}.", fieldLog.Length > 0 ? fieldLog.ToString() : null);
         return (settings.OrderNumberTicketFieldId, null);
     }
 }

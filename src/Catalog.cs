@@ -1,0 +1,10 @@
+namespace MelveVo.Plugin.Misc.Zendesk;
+
+/// <summary>
+/// Texts the scheduled task writes to the host's log
+/// </summary>
+public static class Catalog
+{
+    public const string ScheduleTaskErrorSyncingCustomers = "Zendesk: the scheduled synchronization failed.";
+    public const string ScheduleTaskErrorTrimmingLog = "Zendesk: trimming the integration log failed.";
+}

@@ -1,0 +1,16 @@
+namespace MelveVo.Plugin.Misc.Zendesk;
+
+/// <summary>
+/// The plugin's locale resources
+/// </summary>
+public static class InstallLocaleResources
+{
+    /// <summary>
+    /// The default resource texts
+    /// </summary>
+    public static Dictionary<string, string> Resources { get; } = new(StringComparer.InvariantCultureIgnoreCase)
+    {
+        ["Plugins.MelveVo.Zendesk.Error.UserValidation"] = "Zendesk did not accept the requester.",
+        ["Plugins.MelveVo.Zendesk.Error.GuestUserCreation"] = "Zendesk did not create the guest requester.",
+    };
+}
