@@ -86,6 +86,9 @@ public static class ZendeskDefaults
 	/// <summary>The tag prefix for stores</summary>
 	public const string StoreTagPrefix = "nop-store-";
 
+	/// <summary>The default tag of customers and tickets from the store</summary>
+	public const string NopTag = "nopcommerce";
+
 	/// <summary>The tag prefix for the source of a ticket</summary>
 	public const string SourceTagPrefix = "nop-source-";
 
@@ -166,6 +169,21 @@ public static class ZendeskDefaults
 
 	/// <summary>The localStorage key of the messaging user login</summary>
 	public const string MessagingLoginStorageKey = "zendatra_zd_login";
+
+	/// <summary>The resource key prefix of Zendesk ticket statuses</summary>
+	public const string StatusResourcePrefix = "Plugins.MelveVo.Zendesk.TicketStatus.";
+
+	/// <summary>The resource key of a request that waits to become a ticket</summary>
+	public const string StatusQueuedResourceKey = StatusResourcePrefix + "queued";
+
+	/// <summary>The Zendesk status of a closed ticket</summary>
+	public const string StatusClosed = "closed";
+
+	/// <summary>The resource key naming the customer as a comment's author</summary>
+	public const string CustomerYouResourceKey = "Plugins.MelveVo.Zendesk.Comment.You";
+
+	/// <summary>The resource key naming an agent as a comment's author</summary>
+	public const string CustomerAgentResourceKey = "Plugins.MelveVo.Zendesk.Comment.Agent";
 
 	/// <summary>The route name of the ticket list</summary>
 	public const string TicketsRouteName = "MelveVo.Zendesk.Tickets";

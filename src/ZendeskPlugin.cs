@@ -134,12 +134,12 @@ namespace MelveVo.Plugin.Misc.Zendesk
                 await _settingService.SaveSettingAsync(_widgetSettings);
             }
 
-            if (await _scheduleTaskService.GetTaskByTypeAsync(ZendeskProcessProcedure.TypeName) is null)
+            if (await _scheduleTaskService.GetTaskByTypeAsync(ZendeskDefaults.TaskType) is null)
                 await _scheduleTaskService.InsertTaskAsync(new ScheduleTask
                 {
-                    Name = ZendeskProcessProcedure.DefaultTaskName,
+                    Name = ZendeskDefaults.TaskName,
                     Seconds = 300,
-                    Type = ZendeskProcessProcedure.TypeName,
+                    Type = ZendeskDefaults.TaskType,
                     Enabled = true,
                     StopOnError = false
                 });
@@ -151,7 +151,7 @@ namespace MelveVo.Plugin.Misc.Zendesk
         {
             await InstallLocaleResources.UnInstallAsync();
 
-            var syncTask = await _scheduleTaskService.GetTaskByTypeAsync(ZendeskSyncCustosProcedure.DefaultTaskType);
+            var syncTask = await _scheduleTaskService.GetTaskByTypeAsync(ZendeskDefaults.TaskType);
             if (syncTask is not null)
                 await _scheduleTaskService.DeleteTaskAsync(syncTask);
 
@@ -165,7 +165,7 @@ namespace MelveVo.Plugin.Misc.Zendesk
 
             var oldTokenKeys = ZendeskDefaults.StateNamesFromSettings
                 .Select(name =>
-                    $"{ZendeskSettings.SETTING_PREFIX}.{name}")
+                    $"{ZendeskDefaults.SettingsPrefix}{name}")
                 .ToList();
 
             var settings = (await _settingService.GetAllSettingsAsync())
@@ -177,7 +177,7 @@ namespace MelveVo.Plugin.Misc.Zendesk
             if (settings.Any())
                 await _settingService.DeleteSettingsAsync(settings);
 
-            const string syncLinkPrefix = $"{nameof(ZendeskCustomerSyncLink)}.";
+            const string syncLinkPrefix = $"{nameof(ZendeskCustomerLink)}.";
             await _genericAttributeRepository.DeleteAsync(attribute =>
                 attribute.Key.StartsWith(syncLinkPrefix));
 

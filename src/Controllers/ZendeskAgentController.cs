@@ -139,7 +139,7 @@ public class ZendeskAgentController : BasePluginController
         {
             Ok = true,
             Store = store.Name,
-            Version = PluginVersion.Value
+            Version = ZendeskDefaults.AppVersion
         });
     }
 
@@ -223,7 +223,7 @@ public class ZendeskAgentController : BasePluginController
             }, 400);
         }
 
-        await _logService.LogAsync(settings, store.Id, ZendeskLogType.AgentApi, ZendeskLogLevel.Info,
+        await _logService.LogAsync(settings, store.Id, ZendeskLogType.AgentApi, ZendeskLogLevel.Success,
             $"{request.AgentName ?? "Agent"} added a note to order {id} via Agent API",
             note.Note, orderId: id, ticketId: request.TicketId ?? 0);
 

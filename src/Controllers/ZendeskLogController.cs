@@ -67,7 +67,7 @@ public class ZendeskLogController : BaseAdminController
 
     private static string GetViewPath(string viewName)
     {
-        return $"~/Plugins/{ZendeskDefaults.SystemName}/Views/{viewName}.cshtml";
+        return $"~/{PluginLog.Folder}/Views/{viewName}.cshtml";
     }
 
     private async Task PrepareLogSearchModelAsync(MelveVo.Plugin.Misc.Zendesk.Models.ZendeskLogSearchModel searchModel)

@@ -182,7 +182,7 @@ public class ZendeskPublicController : BasePublicController
         if (string.IsNullOrWhiteSpace(model?.Message))
         {
             _notificationService.ErrorNotification(await _localizationService.GetResourceAsync("Zendesk.EnterReplyError"));
-            return RedirectToRoute("ZendeskCustomerTicketDetails", new { id });
+            return RedirectToRoute(ZendeskDefaults.TicketDetailsRouteName, new { id });
         }
 
         var (error, wasQueued) = await _zendeskService.ReplyAsync(customer, id, model.Message);
@@ -200,7 +200,7 @@ public class ZendeskPublicController : BasePublicController
             _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Zendesk.ReplyAdded"));
         }
 
-        return RedirectToRoute("ZendeskCustomerTicketDetails", new { id });
+        return RedirectToRoute(ZendeskDefaults.TicketDetailsRouteName, new { id });
     }
 
     [HttpsRequirement(false)]
@@ -266,7 +266,7 @@ public class ZendeskPublicController : BasePublicController
             Subject = model.Subject,
             Body = model.Message,
             IsPublic = true,
-            Source = order != null ? ZendeskTicketSource.Order : ZendeskTicketSource.Account
+            Source = order != null ? ZendeskTicketSource.OrderPage : ZendeskTicketSource.CustomerAccount
         });
 
         if (link == null)
@@ -280,7 +280,7 @@ public class ZendeskPublicController : BasePublicController
         if (string.IsNullOrEmpty(error))
         {
             _notificationService.SuccessNotification(string.Format(await _localizationService.GetResourceAsync("Zendesk.NewTicketCreated"), link.ZendeskTicketId));
-            return RedirectToRoute("ZendeskCustomerTicketDetails", new { id = link.ZendeskTicketId });
+            return RedirectToRoute(ZendeskDefaults.TicketDetailsRouteName, new { id = link.ZendeskTicketId });
         }
 
         await GetPublicErrorAsync(settings, error, "ticket submit");
@@ -298,7 +298,7 @@ public class ZendeskPublicController : BasePublicController
         var customer = await _workContext.GetCurrentCustomerAsync();
         var licenseStatus = await _vsn.GetLicenseStatusAsync();
 
-        if (!settings.Enabled || !settings.WidgetEnabled || settings.WidgetType != WidgetType.jwt
+        if (!settings.Enabled || !settings.WidgetEnabled || settings.WidgetType != ZendeskWidgetType.Messaging
             || !_messagingTokenService.CanCreateToken(settings)
             || licenseStatus is LicenseStatus.Expired or LicenseStatus.TrialExpired
             || !await _customerService.IsRegisteredAsync(customer)

@@ -70,7 +70,7 @@ public class ZendeskTicketController : BaseAdminController
     #region Methods
 
     private static string ViewPath(string viewName)
-        => $"{ZendeskDefaults.PluginSystemName}/{ZendeskDefaults.AdminViewsPath}/{viewName}.cshtml";
+        => $"~/{PluginLog.Folder}/Views/{viewName}.cshtml";
 
     private async Task PrepareSearchModelAsync(ZendeskTicketSearchModel searchModel)
     {
@@ -110,8 +110,8 @@ public class ZendeskTicketController : BaseAdminController
     public async Task<IActionResult> TicketList(ZendeskTicketSearchModel searchModel)
     {
         var links = await _ticketLinkService.SearchAsync(storeId: searchModel.StoreId > 0 ? searchModel.StoreId : null,
-            status: searchModel.StatusId > 0 ? searchModel.StatusId : null,
-            source: searchModel.SourceId > 0 ? searchModel.SourceId : null,
+            statusId: searchModel.StatusId > 0 ? searchModel.StatusId : null,
+            sourceId: searchModel.SourceId > 0 ? searchModel.SourceId : null,
             orderId: searchModel.OrderId > 0 ? searchModel.OrderId : null,
             email: searchModel.Email,
             pageIndex: searchModel.Page - 1,

@@ -86,7 +86,7 @@ public class AdminMenuCreatedEventConsumer :
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.Zendesk.Menu.Credentials"),
-            Url = "Admin/ZENDATRAZendeskConnection/Configure",
+            Url = "Admin/ZendeskSettings/Configure",
             Visible = true,
             SystemName = "Zendesk.Settings.ZendeskConnection",
             IconClass = "far fa-dot-circle"
@@ -99,7 +99,7 @@ public class AdminMenuCreatedEventConsumer :
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.Zendesk.Menu.CustomerLinks"),
-            Url = "Admin/ZENDATRAZendeskCustomerLink/List",
+            Url = "Admin/ZendeskCustomerSync/List",
             Visible = true,
             SystemName = "Zendesk.Settings.CustomerLinks",
             IconClass = "far fa-dot-circle"
@@ -111,7 +111,7 @@ public class AdminMenuCreatedEventConsumer :
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.Zendesk.Menu.TicketLinks"),
-            Url = "Admin/ZENDATRAZendeskTicketLink/List",
+            Url = "Admin/ZendeskTicket/List",
             Visible = true,
             SystemName = "Zendesk.Settings.TicketLinks",
             IconClass = "far fa-dot-circle"
@@ -123,7 +123,7 @@ public class AdminMenuCreatedEventConsumer :
         pluginMenuItem.ChildNodes.Add(new AdminMenuItem
         {
             Title = await _localizationService.GetResourceAsync("Plugins.ZENDATRA.Zendesk.Menu.Logs"),
-            Url = "Admin/ZENDATRAZendeskLog/List",
+            Url = "Admin/ZendeskLog/List",
             Visible = true,
             SystemName = "Zendesk.Settings.Logs",
             IconClass = "far fa-dot-circle"

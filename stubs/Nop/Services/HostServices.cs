@@ -273,6 +273,7 @@ namespace Nop.Services.Localization
         Task<TPropType> GetLocalizedAsync<TEntity, TPropType>(TEntity entity, Expression<Func<TEntity, TPropType>> keySelector, int? languageId = null, bool returnDefaultValue = true, bool ensureTwoPublishedLanguages = true) where TEntity : BaseEntity;
         Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
         Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
+        Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null);
     }
 
     /// <summary>Resources of one language (the host's first); a missing key reads as the key itself</summary>
@@ -315,6 +316,12 @@ namespace Nop.Services.Localization
         {
             var prefix = resourceNamePrefix.Trim().ToLowerInvariant();
             await resourceRepository.DeleteAsync(r => r.ResourceName.StartsWith(prefix));
+        }
+
+        public async Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null)
+        {
+            var names = resourceNames.Select(name => name.Trim().ToLowerInvariant()).ToList();
+            await resourceRepository.DeleteAsync(r => names.Contains(r.ResourceName));
         }
     }
 }
