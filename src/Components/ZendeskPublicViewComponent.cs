@@ -83,11 +83,11 @@ namespace MelveVo.Plugin.Misc.Zendesk.Components
                 Locale = language?.LanguageCulture?.Trim().ToLowerInvariant(),
                 IsRegistered = await _customerService.IsRegisteredAsync(customer),
                 LoginEnabled = isMessaging && _messagingTokenService.CanCreateToken(settings),
-                TokenUrl = Url.RouteUrl("Plugin.Widget.Zendesk.Token"),
+                TokenUrl = Url.RouteUrl(ZendeskDefaults.MessagingTokenRouteName),
                 LoginStorageKey = "plugin:zendesk-widget-authenticated"
             };
 
-            var widgetViewPath = await ResolveViewPathHelper.GetThemesPathAsync("Zendesk_Widget");
+            var widgetViewPath = await ResolveViewPathHelper.GetViewPathAsync("Zendesk_Widget");
             return View(widgetViewPath, model);
         }
 
@@ -149,7 +149,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Components
 
                 if (isNavigation)
                 {
-                    var navigationViewPath = await ResolveViewPathHelper.GetThemesPathAsync("Zendesk_Navigation");
+                    var navigationViewPath = await ResolveViewPathHelper.GetViewPathAsync("Zendesk_Navigation");
                     return View(navigationViewPath);
                 }
 
@@ -162,10 +162,10 @@ namespace MelveVo.Plugin.Misc.Zendesk.Components
                 var model = new OrderHelpModel
                 {
                     OrderId = order.Id,
-                    NewTicketUrl = Url.RouteUrl("Plugin.Misc.Zendesk.NewTicket", new { orderId = order.Id })
+                    NewTicketUrl = Url.RouteUrl(ZendeskDefaults.NewTicketRouteName, new { orderId = order.Id })
                 };
 
-                var orderHelpViewPath = await ResolveViewPathHelper.GetThemesPathAsync("Zendesk_OrderHelp");
+                var orderHelpViewPath = await ResolveViewPathHelper.GetViewPathAsync("Zendesk_OrderHelp");
                 return View(orderHelpViewPath, model);
             }
             catch (Exception ex)
