@@ -13,4 +13,9 @@ public static class InstallLocaleResources
         ["Plugins.MelveVo.Zendesk.Error.UserValidation"] = "Zendesk did not accept the requester.",
         ["Plugins.MelveVo.Zendesk.Error.GuestUserCreation"] = "Zendesk did not create the guest requester.",
     };
+
+    /// <summary>
+    /// Restores the default resources (placeholder: the full installer replaces it)
+    /// </summary>
+    public static Task InstallAsync() => Task.CompletedTask;
 }

@@ -51,6 +51,7 @@ public sealed class PluginHost : IDisposable
         services.AddScoped<IZendeskLogService, ZendeskLogService>();
         services.AddScoped<IZendeskService, ZendeskService>();
         services.AddScoped<TestDataPlugin>();
+        services.AddScoped<ZendeskAppPackageService>();
         services.AddConsumers(typeof(ZendeskPlugin).Assembly);
         services.AddScoped(_ => new ZENDATRALogger(true));
         _provider = services.BuildServiceProvider();

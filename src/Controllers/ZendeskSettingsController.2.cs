@@ -26,16 +26,16 @@ public partial class ZendeskSettingsController : BaseAdminController
     {
         try
         {
-            var runResult = await zendeskService.RunAsync(manualTrigger: true);
+            var runResult = await _zendeskService.RunAsync(waitForRun: true);
 
             string message;
             if (runResult.IsBusy && runResult.Processed == 0)
             {
-                message = await localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.TaskPreviouslyLaunched");
+                message = await _localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.TaskPreviouslyLaunched");
             }
             else
             {
-                var prefix = await localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.TaskCompletedWithStats");
+                var prefix = await _localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.TaskCompletedWithStats");
                 message = string.Format(
                     prefix,
                     runResult.Processed,
@@ -48,7 +48,7 @@ public partial class ZendeskSettingsController : BaseAdminController
 
                 if (runResult.IsBusy)
                 {
-                    var busyMessage = await localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.TaskPreviouslyLaunched");
+                    var busyMessage = await _localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.TaskPreviouslyLaunched");
                     message += "<br /><br />" + busyMessage;
                 }
             }
@@ -70,8 +70,8 @@ public partial class ZendeskSettingsController : BaseAdminController
     {
         try
         {
-            var queued = await zendeskService.QueueAllCustomersAsync();
-            var message = await localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.QueueAllSuccess");
+            var queued = await _zendeskService.QueueAllCustomersAsync();
+            var message = await _localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.QueueAllSuccess");
             return Json(new { success = true, message = string.Format(message, queued) });
         }
         catch (Exception ex)
@@ -87,11 +87,11 @@ public partial class ZendeskSettingsController : BaseAdminController
         try
         {
             await InstallLocaleResources.InstallAsync();
-            notificationService.SuccessNotification(await localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.SuccessRestoreDefaultResources"));
+            _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.SuccessRestoreDefaultResources"));
         }
         catch (Exception ex)
         {
-            await notificationService.ErrorNotificationAsync(ex);
+            await _notificationService.ErrorNotificationAsync(ex);
         }
         return RedirectToAction("Configure");
     }
@@ -102,7 +102,7 @@ public partial class ZendeskSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public IActionResult ClearLogFile()
     {
-        zendatraLogger.ClearLogFile();
+        _logger.ClearLogFile();
         
         return RedirectToAction("Configure");
     }
@@ -110,9 +110,9 @@ public partial class ZendeskSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> GetLogFile()
     {
-        var fileContent = await zendatraLogger.ReadAllBytesAsync();
+        var fileContent = await _logger.ReadAllBytesAsync();
         if (fileContent != null)
-            return File(fileContent, "text/txt", nopFileProvider.GetFileName(zendatraLogger.GetLogFilePath()));
+            return File(fileContent, "text/txt", _fileProvider.GetFileName(_logger.GetLogFilePath()));
         
         return RedirectToAction("Configure");
     }
@@ -128,13 +128,13 @@ public partial class ZendeskSettingsController : BaseAdminController
             if (_dataPlugin.HasErrors())
             {
                 foreach (var error in _dataPlugin.GetErrors())
-                    notificationService.ErrorNotification(error);
+                    _notificationService.ErrorNotification(error);
             }
         }
         else
         {
             //success
-            notificationService.SuccessNotification("The trial period has been successfully expanded. Come back later, if you have enough time and you continue to like this plugin, continue to rent it.");
+            _notificationService.SuccessNotification("The trial period has been successfully expanded. Come back later, if you have enough time and you continue to like this plugin, continue to rent it.");
         }
 
         return RedirectToAction("Configure");
@@ -147,14 +147,11 @@ public partial class ZendeskSettingsController : BaseAdminController
     {
         var warnings = new List<string>();
 
-        if (settings.AuthMode == ZendeskAuthMode.SSO)
-            warnings.Add(await localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.Fields.AuthMode.SSOWarning"));
-
         if (isConnected && !settings.FieldsCreatedOnUtc.HasValue)
-            warnings.Add(await localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.CustomerFields.CreateFirst"));
+            warnings.Add(await _localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.CustomerFields.CreateFirst"));
 
         if (string.IsNullOrWhiteSpace(settings.AgentApiKey))
-            warnings.Add(await localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.Fields.AgentApiKey.Required"));
+            warnings.Add(await _localizationService.GetResourceAsync("Plugins.Misc.MelveVo.ZendeskTicket.Fields.AgentApiKey.Required"));
 
         return warnings;
     }
@@ -167,11 +164,41 @@ public partial class ZendeskSettingsController : BaseAdminController
         return url.EndsWith('/') ? url : url + "/";
     }
 
+    private Task<string> GetRedirectBaseUrlAsync(int storeScope) => GetCurrentStoreBaseUrlAsync(storeScope);
+
+    private async Task<IList<string>> GetSetupWarningsAsync(ZendeskSettings settings, bool isConnected)
+    {
+        async Task<string> textAsync(string name) =>
+            await _localizationService.GetResourceAsync(ZendeskSettingsDefaults.PluginLocalesPrefix + "Configure.Warning." + name);
+
+        var warnings = new List<string>();
+        if (string.IsNullOrWhiteSpace(settings.Subdomain))
+            warnings.Add(await textAsync("SubdomainMissing"));
+        else if (settings.AuthMode == ZendeskAuthMode.OAuth
+            ? string.IsNullOrWhiteSpace(settings.OAuthClientId) || string.IsNullOrWhiteSpace(settings.OAuthClientSecret)
+            : string.IsNullOrWhiteSpace(settings.AgentEmail) || string.IsNullOrWhiteSpace(settings.ApiToken))
+            warnings.Add(await textAsync("CredentialsMissing"));
+        else if (!isConnected)
+            warnings.Add(await textAsync("NotConnected"));
+
+        foreach (var warning in await ValidateForRequiredCustomerFieldsAsync(settings, isConnected))
+            warnings.Add(warning);
+
+        if (settings.WidgetEnabled && string.IsNullOrWhiteSpace(settings.WidgetKey))
+            warnings.Add(await textAsync("WidgetKeyMissing"));
+
+        var licenceMessage = await _dataPlugin.GetMessageAboutLicenceAsync();
+        if (!string.IsNullOrEmpty(licenceMessage))
+            warnings.Add(licenceMessage);
+
+        return warnings;
+    }
+
     private async Task GetTrialWarningMessageAsync()
     {
         var errorMessage = await _dataPlugin.GetMessageAboutLicenceAsync();
         if (!string.IsNullOrEmpty(errorMessage))
-            notificationService.ErrorNotification(errorMessage);
+            _notificationService.ErrorNotification(errorMessage);
     }
 
     #endregion

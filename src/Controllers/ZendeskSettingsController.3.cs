@@ -21,11 +21,12 @@ namespace MelveVo.Plugin.Misc.Zendesk.Controllers
 {
     public partial class ZendeskSettingsController : BaseAdminController
     {
+        [NonAction]
         public async Task<ConfigurationModel> Configure(int storeScope)
         {
             ZendeskSettings settings = await _settingService.LoadSettingAsync<ZendeskSettings>(storeScope);
             ZendeskSettings settingsGlobal = storeScope <= 0 ? settings : await _settingService.LoadSettingAsync<ZendeskSettings>(0);
-            bool isConnected = await _zendeskAuthManager.IsConnectedAsync(settings, storeScope);
+            bool isConnected = await _connectionService.IsConnectedAsync(settings, storeScope);
             string storeUrl = await GetRedirectBaseUrlAsync(storeScope);
             ConfigurationModel model = new()
             {
@@ -38,11 +39,11 @@ namespace MelveVo.Plugin.Misc.Zendesk.Controllers
                 OAuthClientId = settings.OAuthClientId,
                 HasOAuthClientSecret = !string.IsNullOrWhiteSpace(settings.OAuthClientSecret),
                 OAuthScope = settings.OAuthScope,
-                RedirectUrl = _zendeskAuthManager.GetRedirectUrl(),
+                RedirectUrl = _connectionService.GetRedirectUrl(),
                 RateLimitPerMinute = settings.RateLimitPerMinute,
-                HasCredentials = await _zendeskAuthManager.HasCredentialsAsync(settings, storeScope),
+                HasCredentials = await _connectionService.HasCredentialsAsync(settings, storeScope),
                 IsConnected = isConnected,
-                NeedsReauthorization = await _zendeskAuthManager.NeedsReauthorizationAsync(settings, storeScope),
+                NeedsReauthorization = await _connectionService.NeedsReauthorizationAsync(settings, storeScope),
                 ConnectedUserName = settings.ConnectedUserName,
                 ConnectedUserEmail = settings.ConnectedUserEmail,
                 ConnectedUserRole = settings.ConnectedUserRole,
@@ -58,7 +59,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Controllers
                 SyncCustomers = settings.SyncCustomers,
                 SyncOnlyCustomersWithOrders = settings.SyncOnlyCustomersWithOrders,
                 ExternalIdPrefix = settingsGlobal.ExternalIdPrefix,
-                ExternalIdPrefixLocked = await _customerRepository.AnyAsync(),
+                ExternalIdPrefixLocked = await _customerLinkService.AnyAsync(),
                 CustomerTags = settings.CustomerTags,
                 TagCustomerRoles = settings.TagCustomerRoles,
                 SendOrderStatistics = settings.SendOrderStatistics,
@@ -94,16 +95,16 @@ namespace MelveVo.Plugin.Misc.Zendesk.Controllers
                 AgentOrdersToShow = settings.AgentOrdersToShow,
                 AgentShowInternalOrderNotes = settings.AgentShowInternalOrderNotes,
                 AgentAllowOrderNotes = settings.AgentAllowOrderNotes,
-                PingUrl = storeUrl + "Api/ZendeskIntegration/Ping",
+                PingUrl = storeUrl + ZendeskDefaults.AgentPingPath,
                 StoreNotPublic = !storeUrl.StartsWith("https://", StringComparison.InvariantCultureIgnoreCase) ||
                                 Regex.IsMatch(storeUrl, @"^https?://(localhost|127\.0\.0\.1)(:\d+)?/", RegexOptions.IgnoreCase),
                 LogModeId = (int)settings.LogMode,
                 LogRetentionDays = settingsGlobal.LogRetentionDays,
                 showDebugInfo = settingsGlobal.showDebugInfo,
                 SerialNumber = settingsGlobal.SerialNumber,
-                LicenseStatus = await _zendeskVerifyService.GetLicenseStatusAsync(),
-                StoreUrl = await _zendeskVerifyService.GetStoreUrlAsync(),
-                TrialPeriodEnd = _zendeskVerifyService.GetTrialPeriodEnd(),
+                LicenseStatus = await _dataPlugin.GetLicenseStatusAsync(),
+                StoreUrl = await _dataPlugin.GetStoreUrlAsync(),
+                TrialPeriodEnd = _dataPlugin.GetTrialPeriodEnd(),
                 AvailableAuthModes = await PrepareEnumSelectListAsync(settings.AuthMode),
                 AvailableTicketPriorities = await PrepareEnumSelectListAsync(settings.DefaultTicketPriority),
                 AvailableTicketTypes = await PrepareEnumSelectListAsync(settings.DefaultTicketType),

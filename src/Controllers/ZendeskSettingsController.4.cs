@@ -1,30 +1,29 @@
 using System.Threading.Tasks;
-using MelveVo.Plugin.Misc.Zendesk.Factories;
 using MelveVo.Plugin.Misc.Zendesk.Models;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
+using Nop.Services.Security;
 using Nop.Web.Areas.Admin.Controllers;
+using Nop.Web.Framework.Mvc.Filters;
 
 namespace MelveVo.Plugin.Misc.Zendesk.Controllers;
 
-public partial class ZendeskSettingsController(
-    IZendeskModelFactory zendeskModelFactory,
-    ILocalizationService localizationService,
-    INotificationService notificationService,
-    ISettingService settingService) : BaseAdminController
+public partial class ZendeskSettingsController : BaseAdminController
 {
+    [HttpPost]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> List()
     {
-        ZendeskSettings zendeskSettings = await settingService.LoadSettingAsync<ZendeskSettings>();
+        ZendeskSettings zendeskSettings = await _settingService.LoadSettingAsync<ZendeskSettings>();
 
         zendeskSettings.AgentApiKey = ZendeskDefaults.GenerateStoreKey();
-        await settingService.SaveSettingAsync(zendeskSettings, model => model.AgentApiKey);
+        await _settingService.SaveSettingAsync(zendeskSettings, model => model.AgentApiKey);
 
-        await settingService.ClearCacheAsync();
+        await _settingService.ClearCacheAsync();
 
-        notificationService.SuccessNotification(await localizationService.GetResourceAsync("Admin.Common.DataSuccessfullyProcessed"), true);
+        _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Admin.Common.DataSuccessfullyProcessed"), true);
         return RedirectToConfigure();
     }
 }

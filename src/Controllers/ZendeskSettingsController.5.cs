@@ -65,7 +65,7 @@ public partial class ZendeskSettingsController : BaseAdminController
         settings.OAuthClientId = newOAuthClientId;
         if (oauthSecretChanged)
             settings.OAuthClientSecret = model.OAuthClientSecret.Trim();
-        settings.OAuthScope = string.IsNullOrWhiteSpace(model.OAuthScope) ? ZendeskDefaults.RequiredOAuthScopes : model.OAuthScope.Trim();
+        settings.OAuthScope = string.IsNullOrWhiteSpace(model.OAuthScope) ? ZendeskDefaults.DefaultOAuthScope : model.OAuthScope.Trim();
         settings.RateLimitPerMinute = Math.Clamp(model.RateLimitPerMinute, 10, 2500);
         settings.OrderNumberTicketFieldId = Math.Max(0L, model.OrderNumberTicketFieldId);
 
@@ -142,7 +142,7 @@ public partial class ZendeskSettingsController : BaseAdminController
 
         // ExternalIdPrefix has no override checkbox on the form; it is only written while
         // no data exists yet.
-        if (!await _syncService.AnyAsync() &&
+        if (!await _customerLinkService.AnyAsync() &&
             !string.IsNullOrWhiteSpace(model.ExternalIdPrefix))
         {
             settings.ExternalIdPrefix = model.ExternalIdPrefix.Trim();
@@ -182,9 +182,9 @@ public partial class ZendeskSettingsController : BaseAdminController
 
             // Stored OAuth tokens no longer match a changed binding.
             if (oauthBindingChanged || newAuthMode == ZendeskAuthMode.OAuth)
-                await _zendeskService.ClearTokensAsync(clearScope);
+                await _connectionService.ClearTokensAsync(clearScope);
 
-            await _zendeskService.ClearCacheAsync();
+            await _connectionService.ClearCacheAsync();
         }
 
         await _settingService.SaveSettingOverridablePerStoreAsync(settings, setting => setting.OrderNumberTicketFieldId, model.OrderNumberTicketFieldId_OverrideForStore, storeScope, clearCache: false);

@@ -1,13 +1,15 @@
 using MelveVo.Plugin.Misc.Zendesk.Api;
+using Microsoft.AspNetCore.Mvc;
 using Nop.Web.Areas.Admin.Controllers;
 
 namespace MelveVo.Plugin.Misc.Zendesk.Controllers;
 
 public partial class ZendeskSettingsController : BaseAdminController
 {
+    [NonAction]
     public async Task TestConnectionAsync(int storeScope)
     {
-        (ZendeskUser? user, string errors) = await _zendeskService.TestConnectionAsync(storeScope);
+        (ZendeskUser? user, string errors) = await _connectionService.TestConnectionAsync(storeScope);
 
         if (user is not null)
         {

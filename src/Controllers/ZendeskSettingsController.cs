@@ -31,7 +31,7 @@ using System.Threading.Tasks;
 namespace MelveVo.Plugin.Misc.Zendesk.Controllers;
 
 public partial class ZendeskSettingsController(
-        FNSLogger fnsLogger,
+        ZENDATRALogger zendatraLogger,
         IDateTimeHelper dateTimeHelper,
         IGenericAttributeService genericAttributeService,
         ILocalizationService localizationService,
@@ -50,7 +50,7 @@ public partial class ZendeskSettingsController(
         ZendeskAppPackageService appPackageService)
     : BaseAdminController
 {
-    private readonly FNSLogger _logger = fnsLogger;
+    private readonly ZENDATRALogger _logger = zendatraLogger;
     private readonly IDateTimeHelper _dateTimeHelper = dateTimeHelper;
     private readonly IGenericAttributeService _genericAttributeService = genericAttributeService;
     private readonly ILocalizationService _localizationService = localizationService;
@@ -65,7 +65,7 @@ public partial class ZendeskSettingsController(
     private readonly IZendeskConnectionService _connectionService = connectionService;
     private readonly IZendeskCustomerLinkService _customerLinkService = customerLinkService;
     private readonly IZendeskService _zendeskService = zendeskService;
-    private readonly TestDataPlugin _zendeskPlugin = zendeskPlugin;
+    private readonly TestDataPlugin _dataPlugin = zendeskPlugin;
     private readonly ZendeskAppPackageService _appPackageService = appPackageService;
 
     private static string RoutePath(string name) => $"/Admin/{nameof(ZendeskSettings)}/{name}";
@@ -75,11 +75,15 @@ public partial class ZendeskSettingsController(
         "ZendeskSettings",
         new { area = AreaNames.ADMIN });
 
+    private IActionResult RedirectToConfigure() => RedirectToSettings();
+
     private static async Task<IList<SelectListItem>> ToSelectListAsync<T>(T enumValue) where T : struct, Enum
     {
         var items = await enumValue.ToSelectListAsync();
         return items;
     }
+
+    private static Task<IList<SelectListItem>> PrepareEnumSelectListAsync<T>(T value) where T : struct, Enum => ToSelectListAsync(value);
 
     private static T ParseEnum<T>(int value, T fallback) where T : struct, Enum
     {
@@ -99,148 +103,18 @@ public partial class ZendeskSettingsController(
         return !Regex.IsMatch(s, @"^[a-z0-9]([a-z0-9-]*[a-z0-9])?$") ? null : s;
     }
 
-    private async Task<string> GetWidgetSnippetAsync(int storeScope)
-    {
-        var store = await _storeService.GetStoreByIdAsync(storeScope);
-        var storeUrl = store is not null && !string.IsNullOrEmpty(store.Url)
-            ? store.Url
-            : _webHelper.GetStoreLocation();
-        var appPath = _fileProvider.Combine(
-            _webHelper.GetStoreLocation(useSsl: false),
-            "Plugins/MelveVo.Plugin.Misc.Zendesk/static/customer-hub/widget.html");
-        return ZendeskWidgetSnippet.Build(storeUrl, appPath);
-    }
-
-    private async Task PrepareModelAsync(ConfigurationModel model, int storeScope)
-    {
-        var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(storeScope);
-        model.ZendeskEmail = settings.ZendeskEmail;
-        model.ZendeskApiKey = settings.ZendeskApiKey;
-        model.ZendeskSubdomain = settings.ZendeskSubdomain;
-        model.ZendeskOAuthClientId = settings.ZendeskOAuthClientId;
-        model.ZendeskOAuthClientSecret = settings.ZendeskOAuthClientSecret;
-        model.ZendeskOAuthSubdomain = settings.ZendeskOAuthSubdomain;
-        model.ConnectedUserName = settings.ConnectedUserName;
-        model.ConnectedUserEmail = settings.ConnectedUserEmail;
-        model.ConnectedAt = settings.ConnectedAt.HasValue
-            ? await _dateTimeHelper.ConvertToUserTimeAsync(settings.ConnectedAt.Value, DateTimeKind.Utc)
-            : (DateTime?)null;
-        model.KeepCustomerInSync = settings.KeepCustomerInSync;
-        model.AutoCreateOnCaptcha = settings.AutoCreateOnCaptcha;
-        model.AutoCreateOnRegistration = settings.AutoCreateOnRegistration;
-        model.AutoUpdateOnProfileChange = settings.AutoUpdateOnProfileChange;
-        model.EnableCustomerHub = settings.EnableCustomerHub;
-        model.CloseTicketOnResolve = settings.CloseTicketOnResolve;
-        model.AwaitingCustomerStatus = (int)settings.AwaitingCustomerStatus;
-        model.OpenStatus = (int)settings.OpenStatus;
-        model.ResolvedStatus = (int)settings.ResolvedStatus;
-        model.WidgetSnippet = await GetWidgetSnippetAsync(storeScope);
-        model.FieldsChecked = await _genericAttributeService
-            .GetAttributeAsync<bool>(
-                settings,
-                KeysGenericAttributesName.ZendeskFieldsChecked,
-                storeScope);
-        model.TicketFieldId = await _genericAttributeService
-            .GetAttributeAsync<string>(
-                settings,
-                KeysGenericAttributesName.TicketFieldId,
-                storeScope);
-
-        _ = await _genericAttributeService.SaveAttributeAsync(
-            settings,
-            KeysGenericAttributesName.ZendeskFieldsChecked,
-            true,
-            storeScope);
-
-        model.StatusOptions = await ToSelectListAsync(settings.OpenStatus);
-        model.AwaitingCustomerStatusOptions = await ToSelectListAsync(settings.AwaitingCustomerStatus);
-        model.OpenStatusOptions = await ToSelectListAsync(settings.OpenStatus);
-        model.ResolvedStatusOptions = await ToSelectListAsync(settings.ResolvedStatus);
-    }
-
-    private async Task<IList<string>> GetMissingFieldsAsync(ZendeskSettings settings, bool isConnected)
-    {
-        var missingFields = new List<string>();
-        if (!isConnected)
-            return missingFields;
-        var fieldsChecked = await _genericAttributeService.GetAttributeAsync<bool>(
-                settings,
-                KeysGenericAttributesName.ZendeskFieldsChecked
-            );
-        if (fieldsChecked)
-            return missingFields;
-        var ticketFieldId = await _genericAttributeService.GetAttributeAsync<string>(
-                settings,
-                KeysGenericAttributesName.TicketFieldId
-            );
-        if (settings.AutoCreateOnCaptcha && string.IsNullOrEmpty(ticketFieldId))
-            missingFields.Add(await _localizationService.GetResourceAsync("FNSMisc.Zendesk.Configure.TicketField.Subsection"));
-
-        _ = await _genericAttributeService.SaveAttributeAsync(
-            settings,
-            KeysGenericAttributesName.ZendeskFieldsChecked,
-            true
-        );
-        return missingFields;
-    }
-
-    private async Task<ConfigurationModel> PrepareConfigurationModelAsync(int storeScope)
-    {
-        var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(storeScope);
-        var isConnected = await _connectionService.HasCredentialsAsync(settings, storeScope);
-        var missingFields = await GetMissingFieldsAsync(settings, isConnected);
-
-        var model = new ConfigurationModel();
-        await PrepareModelAsync(model, storeScope);
-
-        if (missingFields.Any())
-            model.WarningMessage = await _localizationService.GetResourceAsync("FNSMisc.Zendesk.Configure.WarningMessage") + @"<br /><br />" +
-                                   string.Format(
-                                       await _localizationService.GetResourceAsync(
-                                           "FNSMisc.Zendesk.Configure.MissingField.{0}"),
-                                       string.Join(',', missingFields));
-
-        return model;
-    }
-
-    private async Task<bool> SaveSettingsAsync(ConfigurationModel model, int storeScope)
-    {
-        return await _connectionService.RefreshAndSaveAsync(model, storeScope);
-    }
-
     private async Task RefreshRegistrationAsync()
     {
-        await _zendeskPlugin.RefreshRegisterAsync();
-    }
-
-    private async Task KeepCustomerInSyncAsync(int storeScope)
-    {
-        var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(storeScope);
-        var customers = await _customerLinkService.GetAllCustomersAsync();
-        foreach (var customer in customers)
-        {
-            switch (settings.KeepCustomerInSync)
-            {
-                case KeepCustomerInSyncType.CreateIfNotExists:
-                    await _zendeskService.TryCreateAsync(customer);
-                    break;
-                case KeepCustomerInSyncType.UpdateIfChange:
-                    await _zendeskService.TryUpdateAsync(customer);
-                    break;
-                case KeepCustomerInSyncType.Nothing:
-                default:
-                    continue;
-            }
-        }
+        await _dataPlugin.RefreshRegisterAsync();
     }
 
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Configure()
     {
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-        var model = await PrepareConfigurationModelAsync(storeScope);
+        var model = await Configure(storeScope);
         await RefreshRegistrationAsync();
-        return View(RoutePath("Configure"), model);
+        return View($"~/{PluginLog.Folder}/Views/Configure.cshtml", model);
     }
 
     [HttpPost]
@@ -253,12 +127,9 @@ public partial class ZendeskSettingsController(
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
         var credentialsChanged = await SaveSettingsAsync(model, storeScope);
 
-        await _zendeskPlugin.RefreshRegisterAsync();
+        await _dataPlugin.RefreshRegisterAsync();
         _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("FNSMisc.Zendesk.Admin.Configuration.Saved"));
 
-        var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(storeScope);
-        if (credentialsChanged && await _connectionService.HasCredentialsAsync(settings, storeScope))
-            await KeepCustomerInSyncAsync(storeScope);
         return RedirectToSettings();
     }
 
@@ -268,7 +139,7 @@ public partial class ZendeskSettingsController(
     {
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
         _ = await SaveSettingsAsync(model, storeScope);
-        await KeepCustomerInSyncAsync(storeScope);
+        await TestConnectionAsync(storeScope);
         return RedirectToSettings();
     }
 
@@ -291,9 +162,9 @@ public partial class ZendeskSettingsController(
             return RedirectToSettings();
         }
 
-        _ = await _genericAttributeService.SaveAttributeAsync(
+        await _genericAttributeService.SaveAttributeAsync(
             await _workContext.GetCurrentCustomerAsync(),
-            KeysGenericAttributesName.ZendeskOAuthState,
+            ZendeskDefaults.OAuthStateAttribute,
             $"{storeScope}|{state}");
         return Redirect(authorizeUrl);
     }
@@ -308,10 +179,10 @@ public partial class ZendeskSettingsController(
         var customer = await _workContext.GetCurrentCustomerAsync();
         var savedState = await _genericAttributeService.GetAttributeAsync<string>(
             customer,
-            KeysGenericAttributesName.ZendeskOAuthState);
-        _ = await _genericAttributeService.SaveAttributeAsync<string>(
+            ZendeskDefaults.OAuthStateAttribute);
+        await _genericAttributeService.SaveAttributeAsync<string>(
             customer,
-            KeysGenericAttributesName.ZendeskOAuthState,
+            ZendeskDefaults.OAuthStateAttribute,
             null);
 
         if (!string.IsNullOrEmpty(error))
@@ -399,28 +270,6 @@ public partial class ZendeskSettingsController(
         return RedirectToSettings();
     }
 
-    [HttpPost, ActionName(nameof(Configure)), FormValueRequired("regeneratekey")]
-    [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
-    public async Task<IActionResult> RegenerateKey()
-    {
-        var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-        var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(storeScope);
-        settings.WebhookSecret = await ZendeskAppPackageService.ReadWebhookSecretAsync(this._customerLinkService);
-        settings.DownloadVersion++;
-        if (storeScope > 0)
-            await _settingService.SaveSettingAsync(settings, storeScope);
-        else
-            await _settingService.SaveSettingAsync(settings);
-        await _settingService.ClearCacheAsync();
-        _notificationService.SuccessNotification(
-            await _localizationService.GetResourceAsync(
-                "FNSMisc.Zendesk.Configure.KeyRegenerated"));
-        _notificationService.WarningNotification(
-            await _localizationService.GetResourceAsync(
-                "FNSMisc.Zendesk.Configure.KeyRegenerated.Warning"));
-        return RedirectToSettings();
-    }
-
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> DownloadApp()
     {
@@ -428,7 +277,7 @@ public partial class ZendeskSettingsController(
         {
             var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
             var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(storeScope);
-            var (bytes, fileName) = await _appPackageService.BuildPackageAsync(await GetWidgetSnippetAsync(storeScope), settings);
+            var (bytes, fileName) = await _appPackageService.BuildPackageAsync(await GetRedirectBaseUrlAsync(storeScope), settings);
             return File(bytes, "application/zip", fileName);
         }
         catch (Exception e)

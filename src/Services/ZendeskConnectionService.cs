@@ -260,7 +260,7 @@ public class ZendeskConnectionService(ISettingService settingService, IStaticCac
     /// </summary>
     public virtual string GetRedirectUrl()
     {
-        return webHelper.GetStoreLocation(null) + "Admin/MelveVo.ZendeskConnect/OAuthCallback";
+        return webHelper.GetStoreLocation(null) + "Admin/ZendeskSettings/OAuthCallback";
     }
 
     /// <summary>
