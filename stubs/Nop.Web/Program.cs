@@ -23,7 +23,7 @@ public static class Program
     public static WebApplication Build(string[] args)
     {
         var root = AppContext.BaseDirectory;
-        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = root });
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = root, ApplicationName = typeof(Program).Assembly.GetName().Name });
         var configuration = builder.Configuration;
         var services = builder.Services;
 
@@ -31,7 +31,7 @@ public static class Program
         Directory.CreateDirectory(Path.GetDirectoryName(dataPath)!);
         var dataSettings = new DataSettings(configuration["Data:ConnectionString"] ?? $"Data Source={dataPath}");
         services.AddNopHost(dataSettings, root);
-        services.AddControllersWithViews()
+        services.AddControllersWithViews(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true)
             .AddNewtonsoftJson()
             .AddRazorRuntimeCompilation(options => options.FileProviders.Add(new PhysicalFileProvider(root)))
             .AddApplicationPart(typeof(ZendeskPlugin).Assembly);
