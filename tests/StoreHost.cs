@@ -51,6 +51,20 @@ public sealed class StoreHost : IAsyncDisposable
         return await Client.PostAsync(url, new FormUrlEncodedContent(form));
     }
 
+    /// <summary>Saves the stand-in's demo account on the configuration page and tests the connection</summary>
+    public async Task ConnectAsync(Dictionary<string, string> more = null)
+    {
+        await LoginAsync(1);
+        var form = new Dictionary<string, string>
+        {
+            ["Enabled"] = "true", ["Subdomain"] = "demo", ["AuthModeId"] = "0", ["AgentEmail"] = "admin@demo.example", ["ApiToken"] = "demo-token",
+            ["RateLimitPerMinute"] = "6000", ["ExternalIdPrefix"] = $"h{Guid.NewGuid():N}"[..9] + "-", ["testconnection"] = ""
+        };
+        foreach (var (key, value) in more ?? [])
+            form[key] = value;
+        await PostAsync("/Admin/ZendeskSettings/Configure", "/Admin/ZendeskSettings/Configure", form);
+    }
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();
