@@ -44,7 +44,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Helpers
                         }
                     }
                 }
-                return viewFile;
+                return "~/" + viewFile;
             });
         }
     }
