@@ -60,7 +60,7 @@ public partial class ZendeskService : IZendeskService
             }
         }
 
-        foreach (var ticketLink in ticketLinks.Where(link => link.ZendeskTicketId > 0))
+        foreach (var ticketLink in ticketLinks.Where(link => link.ZendeskTicketId > 0 && tickets.All(ticket => ticket.Id != link.ZendeskTicketId)))
         {
             tickets.Add(new ZendeskTicket
             {

@@ -55,9 +55,6 @@ public class HostController(IWorkContext workContext, ICustomerService customerS
         return View(new OrderDetailsModel { Id = order.Id });
     }
 
-    [Route("checkout")]
-    public IActionResult Checkout() => View();
-
     [Route("contactus")]
     public async Task<IActionResult> ContactUs(ContactUsModel model)
     {
@@ -150,4 +147,11 @@ public class HostController(IWorkContext workContext, ICustomerService customerS
             await eventPublisher.PublishAsync(new OrderStatusChangedEvent(order, previous));
         return Redirect(Request.Headers.Referer.ToString() is { Length: > 0 } referer ? referer : "/");
     }
+}
+
+/// <summary>The checkout page (its controller name is what the plugin's widget looks for)</summary>
+public class CheckoutController : Controller
+{
+    [Route("checkout")]
+    public IActionResult Index() => View("~/Views/Host/Checkout.cshtml");
 }

@@ -27,6 +27,12 @@ namespace Nop.Data
                 return;
 
             await Repository<Language>(services).InsertAsync(new Language { Name = "English", LanguageCulture = "en-US", Published = true });
+            foreach (var (name, value) in new Dictionary<string, string>
+            {
+                ["admin.common.all"] = "All", ["admin.common.datasuccessfullyprocessed"] = "The data has been processed.",
+                ["admin.gdpr.deletedsuccessfully"] = "Deleted.", ["admin.accessdenied.description"] = "You are not allowed to do this."
+            })
+                await Repository<LocaleStringResource>(services).InsertAsync(new LocaleStringResource { LanguageId = 1, ResourceName = name, ResourceValue = value });
             await Repository<Store>(services).InsertAsync(new Store { Name = "Demo store", Url = storeUrl, DefaultLanguageId = 1 });
             await Repository<Currency>(services).InsertAsync(new Currency { Name = "US Dollar", CurrencyCode = "USD" });
             foreach (var role in new[] { NopCustomerDefaults.AdministratorsRoleName, NopCustomerDefaults.RegisteredRoleName, NopCustomerDefaults.GuestsRoleName })
