@@ -30,6 +30,10 @@ public class HostTests
         Assert.False(await InScopeAsync(host, s => s.GetRequiredService<IZendeskLogService>().SearchAsync().ContinueWith(t => t.Result.Any())));
 
         await host.LoginAsync(1);
+        await InScopeAsync(host, async s => { await s.GetRequiredService<ISettingService>().SetSettingAsync("zendesksettings.version", 100); return 0; });
+        await host.PostAsync("/Admin", "/Admin/Home/Plugin", new() { ["operation"] = "update" });
+        Assert.Equal(101, (await InScopeAsync(host, s => s.GetRequiredService<ISettingService>().LoadSettingAsync<ZendeskSettings>())).Version);
+
         Assert.Equal(HttpStatusCode.Redirect, (await host.PostAsync("/Admin", "/Admin/Home/Plugin", new() { ["operation"] = "uninstall" })).StatusCode);
         Assert.Null(await InScopeAsync(host, s => s.GetRequiredService<ISettingService>().GetSettingAsync("zendesksettings.agentapikey")));
         Assert.Null(await InScopeAsync(host, s => s.GetRequiredService<IScheduleTaskService>().GetTaskByTypeAsync(ZendeskDefaults.TaskType)));
