@@ -57,6 +57,18 @@ public class BackgroundTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Editing_queues_the_customer_again_and_deleting_skips_them()
+    {
+        await _host.LoginAsync(3);
+        await _host.Client.PostAsync("/Host/EditCustomer", new FormUrlEncodedContent(new Dictionary<string, string> { ["id"] = "3", ["email"] = "bob@shop.example", ["firstName"] = "Robert", ["lastName"] = "Smith" }));
+        Assert.Equal(ZendeskSyncStatus.Pending, (await ReadAsync(s => s.GetRequiredService<IZendeskCustomerLinkService>().GetByCustomerIdAsync(3))).Status);
+
+        await _host.Client.PostAsync("/Host/DeleteCustomer", new FormUrlEncodedContent(new Dictionary<string, string> { ["id"] = "3" }));
+        var link = await ReadAsync(s => s.GetRequiredService<IZendeskCustomerLinkService>().GetByCustomerIdAsync(3));
+        Assert.Equal(ZendeskSyncStatus.Skipped, link.Status);
+    }
+
+    [Fact]
     public async Task Contact_form_and_return_request_become_Zendesk_tickets_after_the_run()
     {
         await _host.LoginAsync(0);
