@@ -55,8 +55,6 @@ namespace Nop.Core.Infrastructure
     {
         string MapPath(string path);
 
-        string Combine(params string[] paths);
-
         bool DirectoryExists(string path);
 
         bool FileExists(string filePath);
@@ -79,8 +77,6 @@ namespace Nop.Core.Infrastructure
 
         public string MapPath(string path) =>
             Path.Combine(RootPath, path.TrimStart('~', '/'));
-
-        public string Combine(params string[] paths) => Path.Combine(paths);
 
         public bool DirectoryExists(string path) => Directory.Exists(path);
 
