@@ -4,16 +4,12 @@ using Microsoft.AspNetCore.Mvc;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
-using Nop.Services.Security;
 using Nop.Web.Areas.Admin.Controllers;
-using Nop.Web.Framework.Mvc.Filters;
 
 namespace MelveVo.Plugin.Misc.Zendesk.Controllers;
 
 public partial class ZendeskSettingsController : BaseAdminController
 {
-    [HttpPost]
-    [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> List()
     {
         ZendeskSettings zendeskSettings = await _settingService.LoadSettingAsync<ZendeskSettings>();
