@@ -330,7 +330,6 @@ namespace Nop.Services.Logging
 {
     public interface ILogger
     {
-        Task InformationAsync(string message, Exception exception = null, Customer customer = null);
         Task WarningAsync(string message, Exception exception = null, Customer customer = null);
         Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
     }
@@ -338,8 +337,6 @@ namespace Nop.Services.Logging
     /// <summary>The host's log: written to the program's console log</summary>
     public class DefaultLogger(ILogger<DefaultLogger> logger) : ILogger
     {
-        public Task InformationAsync(string message, Exception exception = null, Customer customer = null) { logger.LogInformation(exception, "{Message}", message); return Task.CompletedTask; }
-
         public Task WarningAsync(string message, Exception exception = null, Customer customer = null) { logger.LogWarning(exception, "{Message}", message); return Task.CompletedTask; }
 
         public Task ErrorAsync(string message, Exception exception = null, Customer customer = null) { logger.LogError(exception, "{Message}", message); return Task.CompletedTask; }
