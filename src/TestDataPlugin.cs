@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Json;
-using MelveVo.Plugin.Misc.Zendesk.Services;
 using Microsoft.Extensions.Configuration;
 using Nop.Core;
 using Nop.Services.Configuration;
@@ -13,7 +12,6 @@ namespace MelveVo.Plugin.Misc.Zendesk;
 /// that only the licence server can accept
 /// </summary>
 public class TestDataPlugin(
-    IZendeskStateService stateService,
     ISettingService settingService,
     IWebHelper webHelper,
     IConfiguration configuration,
@@ -24,8 +22,8 @@ public class TestDataPlugin(
     /// <summary>Length of the trial in days, counted from the install date</summary>
     public const int TrialDays = 30;
 
-    /// <summary>Plugin state (store 0) holding the install date</summary>
-    public const string InstalledOnState = "LicenseInstalledOnUtc";
+    /// <summary>Host setting (store 0) holding the install date; uninstall leaves it in place</summary>
+    public const string InstalledOnSetting = "MelveVo.Misc.Zendesk.License.InstalledOnUtc";
 
     #endregion
 
@@ -42,14 +40,13 @@ public class TestDataPlugin(
 
     private async Task<DateTime> GetInstalledOnAsync()
     {
-        var installedOn = await stateService.GetAsync<DateTime?>(InstalledOnState, 0);
-        if (installedOn is null)
-        {
-            installedOn = DateTime.UtcNow;
-            await stateService.SetAsync(InstalledOnState, 0, installedOn.Value);
-        }
+        var setting = await settingService.GetSettingAsync(InstalledOnSetting);
+        if (setting is not null)
+            return DateTime.Parse(setting.Value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 
-        return installedOn.Value;
+        var installedOn = DateTime.UtcNow;
+        await settingService.SetSettingAsync(InstalledOnSetting, installedOn);
+        return installedOn;
     }
 
     private async Task<DateTime> GetTrialEndAsync()
@@ -138,7 +135,7 @@ public class TestDataPlugin(
     {
         var answer = await AskAsync("renew-trial", await GetSerialNumberAsync());
         if (answer.Success)
-            await stateService.SetAsync(InstalledOnState, 0, DateTime.UtcNow);
+            await settingService.SetSettingAsync(InstalledOnSetting, DateTime.UtcNow);
 
         return answer.Success;
     }

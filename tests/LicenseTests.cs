@@ -1,5 +1,3 @@
-using MelveVo.Plugin.Misc.Zendesk.Domain;
-using MelveVo.Plugin.Misc.Zendesk.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -7,8 +5,8 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
-using Nop.Core.Caching;
 using Nop.Core.Domain.Configuration;
+using Nop.Data.Migrations;
 using Nop.Services.Configuration;
 
 namespace MelveVo.Plugin.Misc.Zendesk.Tests;
@@ -18,13 +16,11 @@ public class LicenseTests : IAsyncLifetime
     private readonly TestDatabase _db = new();
     private readonly WebApplication _server = LicensingStandIn.Program.Build(["--urls", "http://127.0.0.1:0"]);
     private SettingService _settings;
-    private ZendeskStateService _state;
 
     public async Task InitializeAsync()
     {
         await _server.StartAsync();
         _settings = new SettingService(_db.Repository<Setting>());
-        _state = new ZendeskStateService(_db.Repository<ZendeskState>(), _settings, new MemoryCacheManager());
     }
 
     public async Task DisposeAsync()
@@ -41,20 +37,25 @@ public class LicenseTests : IAsyncLifetime
             .Build();
         var httpClientFactory = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
 
-        return new TestDataPlugin(_state, _settings, new WebHelper(new HttpContextAccessor()), configuration, httpClientFactory);
+        return new TestDataPlugin(_settings, new WebHelper(new HttpContextAccessor()), configuration, httpClientFactory);
     }
 
     [Fact]
-    public async Task Fresh_install_runs_the_trial_until_it_expires()
+    public async Task Fresh_install_runs_the_trial_until_it_expires_and_uninstall_does_not_restart_it()
     {
         var status = await NewLicence().GetLicenseStatusAsync();
         Assert.Equal(LicenseStatus.Unregistered, status);
-        Assert.NotNull(await _state.GetAsync<DateTime?>(TestDataPlugin.InstalledOnState, 0));
+        Assert.NotNull(await _settings.GetSettingAsync(TestDataPlugin.InstalledOnSetting));
 
-        await _state.SetAsync(TestDataPlugin.InstalledOnState, 0, DateTime.UtcNow.AddDays(-TestDataPlugin.TrialDays - 1));
+        await _settings.SetSettingAsync(TestDataPlugin.InstalledOnSetting, DateTime.UtcNow.AddDays(-TestDataPlugin.TrialDays - 1));
         var licence = NewLicence();
         Assert.Equal(LicenseStatus.TrialExpired, await licence.GetLicenseStatusAsync());
         Assert.Contains("expired", await licence.GetMessageAboutLicenceAsync());
+
+        //what uninstall removes: the plugin's settings and its tables (the state table among them)
+        await _settings.DeleteSettingAsync<ZendeskSettings>();
+        MigrationManager.ApplyDownMigrations(_db.Settings, typeof(ZendeskPlugin).Assembly);
+        Assert.Equal(LicenseStatus.TrialExpired, await NewLicence().GetLicenseStatusAsync());
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Data;
+using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Events;
 using Nop.Services.Orders;
@@ -139,7 +140,7 @@ public class ZendeskServiceTests : IDisposable
         await _host.ConfigureAsync(settings => settings.SyncCustomers = true);
         var jane = await AddCustomerAsync(_host.ExternalIdPrefix + "jane@shop.example");
         await Service.QueueCustomerAsync(jane, ZendeskSyncSource.Event);
-        await _host.Get<IZendeskStateService>().SetAsync(TestDataPlugin.InstalledOnState, 0, DateTime.UtcNow.AddDays(-TestDataPlugin.TrialDays - 1));
+        await _host.Get<ISettingService>().SetSettingAsync(TestDataPlugin.InstalledOnSetting, DateTime.UtcNow.AddDays(-TestDataPlugin.TrialDays - 1));
 
         var result = await Service.RunAsync();
         Assert.Contains("expired", Assert.Single(result.Errors));
