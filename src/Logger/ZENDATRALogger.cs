@@ -41,7 +41,9 @@ public class ZENDATRALogger
         _fileLock.Wait();
         try
         {
-            File.Delete(GetLogFilePath());
+            var path = GetLogFilePath();
+            if (File.Exists(path))
+                File.Delete(path);
         }
         finally
         {
