@@ -78,8 +78,7 @@ public class AdminPageTests : IAsyncLifetime
         var id = (int)rows[0].Value<JObject>().GetValue("id", StringComparison.OrdinalIgnoreCase);
         Assert.Contains("Connected as Demo Admin", await _host.GetStringAsync($"/Admin/ZendeskLog/View/{id}"));
 
-        await _host.Client.GetAsync("/zendesk/agent/ping");
-        await _host.Client.GetAsync("/zendesk/agent/ping?again=1");
+        await _host.ConnectAsync();
         var all = Rows(await PostJsonAsync(page, "/Admin/ZendeskLog/LogList", new() { ["Start"] = "0", ["Length"] = "50" }));
         var selected = all.Take(2).Select(row => row.Value<JObject>().GetValue("id", StringComparison.OrdinalIgnoreCase).ToString()).ToList();
         await _host.PostAsync(page, "/Admin/ZendeskLog/DeleteSelected", selected.Select((value, index) => (value, index)).ToDictionary(pair => $"selectedIds[{pair.index}]", pair => pair.value));

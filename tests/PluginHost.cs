@@ -57,7 +57,7 @@ public sealed class PluginHost : IDisposable
         _provider = services.BuildServiceProvider();
         EngineContext.Create(_provider);
         _scope = _provider.CreateScope();
-        HostSeeder.SeedAsync(_scope.ServiceProvider, "http://localhost:5080/").GetAwaiter().GetResult();
+        HostSeeder.SeedAsync(_scope.ServiceProvider, "http://127.0.0.1:5080/", "http://localhost:5080/").GetAwaiter().GetResult();
     }
 
     public IServiceProvider Services => _scope.ServiceProvider;

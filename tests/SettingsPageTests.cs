@@ -21,10 +21,10 @@ public class SettingsPageTests : IAsyncLifetime
 
     public async Task DisposeAsync() => await _host.DisposeAsync();
 
-    private async Task<ZendeskSettings> SettingsAsync()
+    private async Task<ZendeskSettings> SettingsAsync(int storeId = 0)
     {
         using var scope = _host.Services.CreateScope();
-        return await scope.ServiceProvider.GetRequiredService<ISettingService>().LoadSettingAsync<ZendeskSettings>();
+        return await scope.ServiceProvider.GetRequiredService<ISettingService>().LoadSettingAsync<ZendeskSettings>(storeId);
     }
 
     [Fact]
@@ -74,6 +74,7 @@ public class SettingsPageTests : IAsyncLifetime
     public async Task Run_now_queue_all_restore_texts_log_file_and_trial()
     {
         Assert.Contains("4 customer(s) queued", await (await _host.PostAsync(Page, "/Admin/ZendeskSettings/QueueAllCustomers", [])).Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.Redirect, (await _host.Client.GetAsync("/Admin/ZendeskSettings/ClearLogFile")).StatusCode);
         await _host.PostAsync(Page, Page, new() { ["Enabled"] = "true", ["Subdomain"] = "demo", ["AuthModeId"] = "0", ["AgentEmail"] = "admin@demo.example", ["SyncCustomers"] = "true", ["showDebugInfo"] = "true", ["RateLimitPerMinute"] = "2500" });
         Assert.Contains("4 customers synchronized", await (await _host.PostAsync(Page, "/Admin/ZendeskSettings/ManualRunTask", [])).Content.ReadAsStringAsync());
 
@@ -89,5 +90,31 @@ public class SettingsPageTests : IAsyncLifetime
 
         await _host.Client.GetAsync("/Admin/ZendeskSettings/ExtendTrial");
         Assert.Contains("notification error", await _host.GetStringAsync(Page));
+    }
+
+    [Fact]
+    public async Task In_a_stores_scope_settings_are_overridden_and_only_its_own_connection_is_removed()
+    {
+        await _host.Client.GetAsync("/Admin/Setting/ChangeStoreScopeConfiguration?storeid=2");
+        Dictionary<string, string> Form(string subdomain, bool overrideForStore) => new()
+        {
+            ["Enabled"] = "true", ["Subdomain"] = subdomain, ["Subdomain_OverrideForStore"] = overrideForStore.ToString(), ["AuthModeId"] = "0",
+            ["AgentEmail"] = "admin@demo.example", ["AgentEmail_OverrideForStore"] = "true", ["ApiToken"] = "demo-token", ["ApiToken_OverrideForStore"] = "true"
+        };
+        await _host.PostAsync(Page, Page, Form("limited", true));
+        Assert.Equal("demo", (await SettingsAsync()).Subdomain);
+        Assert.Contains("name=\"Subdomain\" value=\"limited\"", await _host.GetStringAsync(Page));
+        await _host.PostAsync(Page, Page, Form("limited", false));
+        Assert.Equal("demo", (await SettingsAsync(2)).Subdomain);
+
+        var connect = Form("demo", true);
+        connect["testconnection"] = "";
+        await _host.PostAsync(Page, Page, connect);
+        Assert.Equal("admin@demo.example", (await SettingsAsync(2)).ConnectedUserEmail);
+        await _host.PostAsync(Page, Page, new() { ["disconnect"] = "" });
+        using var scope = _host.Services.CreateScope();
+        Assert.Null(await scope.ServiceProvider.GetRequiredService<ISettingService>().GetSettingAsync(ZendeskDefaults.SettingsPrefix + "subdomain", 2));
+        await _host.Client.GetAsync("/Admin/Setting/ChangeStoreScopeConfiguration?storeid=0");
+        Assert.Contains("Connected as Demo Admin", await _host.GetStringAsync(Page));
     }
 }

@@ -49,7 +49,8 @@ public static class Program
         MigrationManager.ApplyUpMigrations(dataSettings, typeof(HostSchemaMigration).Assembly);
         using (var scope = app.Services.CreateScope())
         {
-            HostSeeder.SeedAsync(scope.ServiceProvider, configuration["Store:Url"] ?? "http://localhost:5080/").GetAwaiter().GetResult();
+            HostSeeder.SeedAsync(scope.ServiceProvider, configuration["Store:Url"] ?? "http://127.0.0.1:5080/",
+                configuration["Store:SecondUrl"] ?? "http://localhost:5080/").GetAwaiter().GetResult();
             scope.ServiceProvider.GetRequiredService<PluginManager>().StartAsync().GetAwaiter().GetResult();
         }
 

@@ -1,8 +1,10 @@
 // Stand-in for the nopCommerce host: the admin pages the plugin hooks into (plugin list, scheduled tasks,
-// menu, system warnings, customer and order pages with their widget zones).
+// menu, system warnings, store scope, customer and order pages with their widget zones).
 using Microsoft.AspNetCore.Mvc;
+using Nop.Core;
 using Nop.Core.Domain.Customers;
 using Nop.Data;
+using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Services.Events;
 using Nop.Services.Orders;
@@ -51,6 +53,16 @@ public class HomeController(IEventPublisher eventPublisher, IScheduleTaskService
         var task = (await taskService.GetAllTasksAsync()).First(t => t.Id == id);
         await taskRunner.ExecuteAsync(task);
         return RedirectToAction(nameof(Index));
+    }
+}
+
+public class SettingController(IWorkContext workContext, IGenericAttributeService genericAttributeService) : BaseAdminController
+{
+    /// <summary>Chooses the store whose settings the admin pages show and save (0 = all stores)</summary>
+    public async Task<IActionResult> ChangeStoreScopeConfiguration(int storeid, string returnUrl = "")
+    {
+        await genericAttributeService.SaveAttributeAsync(await workContext.GetCurrentCustomerAsync(), WebStoreContext.StoreScopeAttribute, storeid);
+        return Redirect(Url.IsLocalUrl(returnUrl) ? returnUrl : "/Admin");
     }
 }
 

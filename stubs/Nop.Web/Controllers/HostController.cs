@@ -19,7 +19,7 @@ using Nop.Web.Models.Order;
 
 namespace NopWebStandIn.Controllers;
 
-public class HostController(IWorkContext workContext, ICustomerService customerService, IOrderService orderService,
+public class HostController(IWorkContext workContext, IStoreContext storeContext, ICustomerService customerService, IOrderService orderService,
     IRepository<Customer> customers, IRepository<Order> orders, IRepository<ReturnRequest> returnRequests,
     IEventPublisher eventPublisher, IServiceProvider services) : Controller
 {
@@ -90,6 +90,8 @@ public class HostController(IWorkContext workContext, ICustomerService customerS
     public async Task<IActionResult> Register(string email, string firstName, string lastName)
     {
         var customer = await HostSeeder.AddCustomerAsync(services, email, firstName, lastName, NopCustomerDefaults.RegisteredRoleName);
+        customer.RegisteredInStoreId = (await storeContext.GetCurrentStoreAsync()).Id;
+        await customers.UpdateAsync(customer, false);
         await eventPublisher.PublishAsync(new CustomerRegisteredEvent(customer));
         return Login(customer.Id);
     }
@@ -127,6 +129,8 @@ public class HostController(IWorkContext workContext, ICustomerService customerS
     {
         var customer = await workContext.GetCurrentCustomerAsync();
         var order = await HostSeeder.AddOrderAsync(services, customer, total, OrderStatus.Pending, PaymentStatus.Pending);
+        order.StoreId = (await storeContext.GetCurrentStoreAsync()).Id;
+        await orders.UpdateAsync(order, false);
         await eventPublisher.PublishAsync(new OrderPlacedEvent(order));
         return RedirectToAction(nameof(OrderDetails), new { orderId = order.Id });
     }

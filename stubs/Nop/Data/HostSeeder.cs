@@ -1,4 +1,4 @@
-// Stand-in for the nopCommerce host: the data a fresh store starts with (one store, an administrator,
+// Stand-in for the nopCommerce host: the data a fresh store starts with (two stores, an administrator,
 // registered customers with orders).
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
@@ -21,7 +21,7 @@ namespace Nop.Data
         private static IRepository<T> Repository<T>(IServiceProvider services) where T : BaseEntity =>
             services.GetRequiredService<IRepository<T>>();
 
-        public static async Task SeedAsync(IServiceProvider services, string storeUrl)
+        public static async Task SeedAsync(IServiceProvider services, string storeUrl, string secondStoreUrl)
         {
             if (await Repository<Store>(services).Table.AnyAsync())
                 return;
@@ -34,6 +34,7 @@ namespace Nop.Data
             })
                 await Repository<LocaleStringResource>(services).InsertAsync(new LocaleStringResource { LanguageId = 1, ResourceName = name, ResourceValue = value });
             await Repository<Store>(services).InsertAsync(new Store { Name = "Demo store", Url = storeUrl, DefaultLanguageId = 1 });
+            await Repository<Store>(services).InsertAsync(new Store { Name = "Second store", Url = secondStoreUrl, DefaultLanguageId = 1, DisplayOrder = 1 });
             await Repository<Currency>(services).InsertAsync(new Currency { Name = "US Dollar", CurrencyCode = "USD" });
             foreach (var role in new[] { NopCustomerDefaults.AdministratorsRoleName, NopCustomerDefaults.RegisteredRoleName, NopCustomerDefaults.GuestsRoleName })
                 await Repository<CustomerRole>(services).InsertAsync(new CustomerRole { Name = role, SystemName = role });

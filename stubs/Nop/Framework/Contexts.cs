@@ -12,6 +12,7 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Stores;
 using Nop.Data;
+using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Services.Localization;
 using Nop.Services.Stores;
@@ -55,15 +56,33 @@ namespace Nop.Core
         Task<int> GetActiveStoreScopeConfigurationAsync();
     }
 
-    /// <summary>The current store is the first store; the admin works on all stores (scope 0)</summary>
-    public class WebStoreContext(IStoreService storeService) : IStoreContext
+    /// <summary>The current store is the one whose URL host is the request's host, else the first store; the admin's
+    /// store scope is the store id kept as the administrator's generic attribute (0 = all stores, or fewer than two stores)</summary>
+    public class WebStoreContext(IStoreService storeService, IHttpContextAccessor httpContextAccessor, IWorkContext workContext,
+        IGenericAttributeService genericAttributeService) : IStoreContext
     {
+        public const string StoreScopeAttribute = "AdminAreaStoreScopeConfiguration";
+
         private Store _store;
 
-        public async Task<Store> GetCurrentStoreAsync() =>
-            _store ??= (await storeService.GetAllStoresAsync()).FirstOrDefault() ?? new Store { Name = "Store" };
+        public async Task<Store> GetCurrentStoreAsync()
+        {
+            if (_store != null)
+                return _store;
+            var stores = await storeService.GetAllStoresAsync();
+            var host = httpContextAccessor.HttpContext?.Request.Host.Host;
+            return _store = stores.FirstOrDefault(store => Uri.TryCreate(store.Url, UriKind.Absolute, out var url) && string.Equals(url.Host, host, StringComparison.OrdinalIgnoreCase))
+                ?? stores.FirstOrDefault() ?? new Store { Name = "Store" };
+        }
 
-        public Task<int> GetActiveStoreScopeConfigurationAsync() => Task.FromResult(0);
+        public async Task<int> GetActiveStoreScopeConfigurationAsync()
+        {
+            var stores = await storeService.GetAllStoresAsync();
+            if (stores.Count < 2)
+                return 0;
+            var storeId = await genericAttributeService.GetAttributeAsync<int>(await workContext.GetCurrentCustomerAsync(), StoreScopeAttribute);
+            return stores.Any(store => store.Id == storeId) ? storeId : 0;
+        }
     }
 }
 
