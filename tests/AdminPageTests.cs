@@ -54,7 +54,9 @@ public class AdminPageTests : IAsyncLifetime
         var rows = Rows(await PostJsonAsync("/Admin/ZendeskTicket/List", "/Admin/ZendeskTicket/TicketList", new() { ["OrderId"] = "1", ["Start"] = "0", ["Length"] = "10" }));
         var row = (JObject)Assert.Single(rows);
         Assert.Equal(ticketId, (long)row.GetValue("zendeskTicketId", StringComparison.OrdinalIgnoreCase));
-        Assert.Contains("Order 1", await _host.GetStringAsync("/Admin/ZendeskTicket/OrderCard?orderId=1"));
+        var card = await _host.GetStringAsync("/Admin/ZendeskTicket/OrderCard?orderId=1");
+        Assert.Contains("Order 1", card);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(card, $">#{ticketId}<"));
         Assert.Contains("OrderCard", await _host.GetStringAsync("/Admin/Order/Edit/1"));
 
         var linkId = (int)row.GetValue("id", StringComparison.OrdinalIgnoreCase);
@@ -66,7 +68,8 @@ public class AdminPageTests : IAsyncLifetime
             await links.UpdateAsync(link);
         }
 
-        Assert.True((bool)(await PostJsonAsync("/Admin/ZendeskTicket/List", "/Admin/ZendeskTicket/Retry", new() { ["id"] = linkId.ToString() }))["success"]);
+        var retried = await PostJsonAsync("/Admin/ZendeskTicket/List", "/Admin/ZendeskTicket/Retry", new() { ["id"] = linkId.ToString() });
+        Assert.Equal((true, "The ticket is queued for another attempt."), ((bool)retried["success"], (string)retried["message"]));
         Assert.Equal("Pending", (string)Rows(await PostJsonAsync("/Admin/ZendeskTicket/List", "/Admin/ZendeskTicket/TicketList", new() { ["Start"] = "0", ["Length"] = "10" }))[0].Value<JObject>().GetValue("status", StringComparison.OrdinalIgnoreCase));
     }
 

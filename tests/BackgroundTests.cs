@@ -54,6 +54,14 @@ public class BackgroundTests : IAsyncLifetime
         await _host.Client.PostAsync("/Host/DeleteCustomer", new FormUrlEncodedContent(new Dictionary<string, string> { ["id"] = link.CustomerId.ToString(), ["gdpr"] = "true" }));
         Assert.Null(await ReadAsync(s => s.GetRequiredService<IZendeskCustomerLinkService>().GetByIdAsync(link.Id)));
         Assert.True((await client.GetUserAsync(await ConnectionAsync(), link.ZendeskUserId)).IsNotFound);
+
+        // a queued customer whose Zendesk lookup fails: the failure is logged
+        await _host.Client.PostAsync("/Host/Register", new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = "x" + email, ["firstName"] = "Other", ["lastName"] = "Customer" }));
+        var queued = (await ReadAsync(s => s.GetRequiredService<IZendeskCustomerLinkService>().SearchAsync(email: "x" + email))).Single();
+        await ReadAsync(async s => { await s.GetRequiredService<ISettingService>().SetSettingAsync("zendesksettings.apitoken", "wrong-token"); return 0; });
+        await _host.Client.PostAsync("/Host/DeleteCustomer", new FormUrlEncodedContent(new Dictionary<string, string> { ["id"] = queued.CustomerId.ToString(), ["gdpr"] = "true" }));
+        var logged = await ReadAsync(s => s.GetRequiredService<IZendeskLogService>().SearchAsync(customerId: queued.CustomerId, logTypeId: (int)ZendeskLogType.Gdpr));
+        Assert.Contains("401", Assert.Single(logged).Message);
     }
 
     [Fact]

@@ -31,11 +31,16 @@ public class ZendeskServiceTests : IDisposable
     {
         await _host.ConfigureAsync(settings => { settings.SyncCustomers = true; settings.MaxSyncAttempts = 3; });
         var jane = await AddCustomerAsync(_host.ExternalIdPrefix + "jane@shop.example");
+        var rejected = await AddCustomerAsync(_host.ExternalIdPrefix + "rejected-email");
         await Service.QueueCustomerAsync(jane, ZendeskSyncSource.Event);
+        await Service.QueueCustomerAsync(rejected, ZendeskSyncSource.Event);
         var result = await Service.RunAsync();
         var links = _host.Get<IZendeskCustomerLinkService>();
         var link = await links.GetByCustomerIdAsync(jane.Id);
         Assert.Equal((1, 0, ZendeskSyncStatus.Synced), (result.UsersSynced, result.JobsSubmitted, link.Status));
+        // a record Zendesk rejects alone is tried again later
+        var retried = await links.GetByCustomerIdAsync(rejected.Id);
+        Assert.Equal((ZendeskSyncStatus.Failed, 1, true), (retried.Status, retried.Attempts, retried.NextAttemptOnUtc > DateTime.UtcNow));
         var found = await _host.Get<ZendeskHttpClient>().SearchUsersByExternalIdAsync(await ConnectionAsync(), link.ExternalId);
         Assert.Equal(link.ZendeskUserId, found.Data.Users.Single().Id);
 

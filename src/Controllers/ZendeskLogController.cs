@@ -148,7 +148,9 @@ public class ZendeskLogController : BaseAdminController
         var stores = (await _storeService.GetAllStoresAsync())
             .ToDictionary(store => store.Id, store => store.Name);
 
-        var settings = await _settingService.LoadSettingAsync<ZendeskSettings>();
+        var settings = new Dictionary<int, ZendeskSettings>();
+        foreach (var storeId in logItems.Select(item => item.StoreId).Distinct())
+            settings[storeId] = await _settingService.LoadSettingAsync<ZendeskSettings>(storeId);
 
         var model = await new MelveVo.Plugin.Misc.Zendesk.Models.ZendeskLogListModel().PrepareToGridAsync(searchModel, logItems, () =>
         {
@@ -165,7 +167,7 @@ public class ZendeskLogController : BaseAdminController
                     OrderId = logItem.OrderId,
                     CustomOrderNumber = orders.GetValueOrDefault(logItem.OrderId)?.CustomOrderNumber ?? (logItem.OrderId > 0 ? logItem.OrderId.ToString() : null),
                     ZendeskTicketId = logItem.ZendeskTicketId,
-                    ZendeskTicketUrl = _zendeskService.GetTicketUrl(settings, logItem.ZendeskTicketId),
+                    ZendeskTicketUrl = _zendeskService.GetTicketUrl(settings[logItem.StoreId], logItem.ZendeskTicketId),
                     Message = logItem.Message,
                     CreatedOn = await _dateTimeHelper.ConvertToUserTimeAsync(logItem.CreatedOnUtc, DateTimeKind.Utc)
                 });

@@ -181,7 +181,7 @@ public partial class ZendeskSettingsController : BaseAdminController
             await _settingService.SaveSettingAsync(settings, setting => setting.AccountRateLimit, clearScope, false);
 
             // Stored OAuth tokens no longer match a changed binding.
-            if (oauthBindingChanged || newAuthMode == ZendeskAuthMode.OAuth)
+            if (oauthBindingChanged)
                 await _connectionService.ClearTokensAsync(clearScope);
 
             await _connectionService.ClearCacheAsync();

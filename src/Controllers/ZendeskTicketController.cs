@@ -151,7 +151,7 @@ public class ZendeskTicketController : BaseAdminController
         {
             success = string.IsNullOrEmpty(error),
             message = string.IsNullOrEmpty(error)
-                ? await _localizationService.GetResourceAsync("Plugins.MelveVo.Zendesk.Tickets.Retry.Invalid")
+                ? await _localizationService.GetResourceAsync("Plugins.MelveVo.Zendesk.Tickets.Retry.Success")
                 : error
         });
     }
@@ -198,7 +198,7 @@ public class ZendeskTicketController : BaseAdminController
             return Json(new
             {
                 success = false,
-                message = "MelveVo.Plugin.Misc.Zendesk.Admin.Customer.NoEmail"
+                message = await _localizationService.GetResourceAsync("MelveVo.Plugin.Misc.Zendesk.Admin.Customer.NoEmail")
             });
 
         //Ensure the ticket is created in the related order's store, with relation to the order

@@ -125,5 +125,11 @@ public class SchemaMigration : Migration
     {
         if (Schema.Table(_logTableName).Exists())
             Delete.Table(_logTableName);
+
+        if (Schema.Table(_ticketLinkTableName).Exists())
+            Delete.Table(_ticketLinkTableName);
+
+        if (Schema.Table(_customerLinkTableName).Exists())
+            Delete.Table(_customerLinkTableName);
     }
 }

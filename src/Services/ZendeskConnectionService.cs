@@ -70,9 +70,9 @@ public class ZendeskConnectionService(ISettingService settingService, IStaticCac
     protected virtual async Task<(string accessToken, string refreshToken, DateTime? accessTokenExpiresOnUtc, DateTime? refreshTokenExpiresOnUtc)> GetTokensAsync(int storeId, bool fromDatabase = false)
     {
         var accessToken = await stateService.GetAsync<string>(ZendeskDefaults.StateOAuthAccessToken, storeId, fromDatabase: fromDatabase);
-        var refreshToken = await stateService.GetAsync<string>(ZendeskDefaults.StateOAuthRefreshToken, storeId);
-        var accessTokenExpiresOnUtc = await stateService.GetAsync<DateTime?>(ZendeskDefaults.StateOAuthAccessTokenExpiresOnUtc, storeId);
-        var refreshTokenExpiresOnUtc = await stateService.GetAsync<DateTime?>(ZendeskDefaults.StateOAuthRefreshTokenExpiresOnUtc, storeId);
+        var refreshToken = await stateService.GetAsync<string>(ZendeskDefaults.StateOAuthRefreshToken, storeId, fromDatabase: fromDatabase);
+        var accessTokenExpiresOnUtc = await stateService.GetAsync<DateTime?>(ZendeskDefaults.StateOAuthAccessTokenExpiresOnUtc, storeId, fromDatabase: fromDatabase);
+        var refreshTokenExpiresOnUtc = await stateService.GetAsync<DateTime?>(ZendeskDefaults.StateOAuthRefreshTokenExpiresOnUtc, storeId, fromDatabase: fromDatabase);
 
         return (accessToken, refreshToken, accessTokenExpiresOnUtc, refreshTokenExpiresOnUtc);
     }

@@ -63,6 +63,15 @@ public partial class ZendeskService : IZendeskService
                 if (zendeskUserId <= 0 && !string.IsNullOrWhiteSpace(customerLink.ExternalId))
                 {
                     var lookupResponse = await _zendeskHttpClient.SearchUsersByExternalIdAsync(connection, customerLink.ExternalId);
+                    if (!lookupResponse.IsSuccess)
+                    {
+                        //log the failure and stop
+                        await _logService.LogAsync(settings, customerLink.StoreId, ZendeskLogType.Gdpr, ZendeskLogLevel.Warning,
+                            $"Looking up Zendesk user for customer ID {customerId} failed: {lookupResponse.Error}", lookupResponse.FormatDetails(), customerId);
+
+                        return;
+                    }
+
                     zendeskUserId = lookupResponse.Data?.Users?.FirstOrDefault()?.Id ?? 0;
                 }
 

@@ -151,7 +151,7 @@ public partial class ZendeskService : IZendeskService
             (error?.Contains(ZendeskErrorCodes.RecordInvalid, StringComparison.InvariantCultureIgnoreCase) ?? false))
         {
             message += " (this may have been temporary – e.g. a photo still propagating on Zendesk's side)";
-            retryable = false;
+            retryable = true;
         }
 
         link.Attempts++;

@@ -160,8 +160,16 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
                         runResult.Processed++;
 
                         var settings = group.GetSettings(link.StoreId);
-                        var outcome = await SyncCustomerSingleAsync(link, customers.GetValueOrDefault(link.CustomerId), settings, connection,
-                            stores.GetValueOrDefault(link.StoreId) ?? defaultStore);
+                        SendOutcome outcome;
+                        try
+                        {
+                            outcome = await SyncCustomerSingleAsync(link, customers.GetValueOrDefault(link.CustomerId), settings, connection,
+                                stores.GetValueOrDefault(link.StoreId) ?? defaultStore);
+                        }
+                        catch (Exception exception)
+                        {
+                            outcome = await FailCustomerAsync(link, settings, exception.Message, details: exception.ToString());
+                        }
                         CountOutcome(runResult, outcome);
 
                         if (outcome.Succeeded)

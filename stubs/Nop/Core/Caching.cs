@@ -32,9 +32,7 @@ namespace Nop.Core.Caching
 
         public CacheKey PrepareKeyForDefaultCache(CacheKey cacheKey, params object[] cacheKeyParameters)
         {
-            var key = cacheKeyParameters.Length == 0 ? cacheKey.Key
-                : cacheKey.Key.Contains("{0}") ? string.Format(cacheKey.Key, cacheKeyParameters)
-                : cacheKey.Key + "." + string.Join(".", cacheKeyParameters);
+            var key = string.Format(cacheKey.Key, cacheKeyParameters);
             return new CacheKey(key, cacheKey.Prefixes.ToArray()) { CacheTime = cacheKey.CacheTime };
         }
 
