@@ -180,10 +180,10 @@ public static class ZendeskDefaults
 	public const string StatusClosed = "closed";
 
 	/// <summary>The resource key naming the customer as a comment's author</summary>
-	public const string CustomerYouResourceKey = "Plugins.MelveVo.Zendesk.Comment.You";
+	public const string CommentYouResourceKey = "Plugins.MelveVo.Zendesk.Comment.You";
 
 	/// <summary>The resource key naming an agent as a comment's author</summary>
-	public const string CustomerAgentResourceKey = "Plugins.MelveVo.Zendesk.Comment.Agent";
+	public const string CommentAgentResourceKey = "Plugins.MelveVo.Zendesk.Comment.Agent";
 
 	/// <summary>The route name of the ticket list</summary>
 	public const string TicketsRouteName = "MelveVo.Zendesk.Tickets";
@@ -283,7 +283,7 @@ public static class ZendeskDefaults
 	public static class Messages
 	{
 		/// <summary>Zendesk answered an import request without a job</summary>
-		public const string GettingJobError = "Zendesk did not return an import job for the customers.";
+		public const string NoImportJobError = "Zendesk did not return an import job for the customers.";
 	}
 
 	#endregion

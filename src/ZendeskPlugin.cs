@@ -86,7 +86,7 @@ namespace MelveVo.Plugin.Misc.Zendesk
                 ConnectedUserName = string.Empty,
                 ConnectedUserEmail = string.Empty,
                 ConnectedUserRole = string.Empty,
-                RateLimitPerMinute = 150,
+                RateLimitPerMinute = ZendeskDefaults.DefaultRateLimitPerMinute,
                 SyncCustomers = true,
                 SyncOnlyCustomersWithOrders = false,
                 ExternalIdPrefix = ZendeskDefaults.DefaultExternalIdPrefix,
@@ -125,7 +125,7 @@ namespace MelveVo.Plugin.Misc.Zendesk
                 LogRetentionDays = 30,
                 showDebugInfo = false,
                 SerialNumber = string.Empty,
-                Version = 101
+                Version = PluginLog.ReleaseVersion
             });
 
             if (!_widgetSettings.ActiveWidgetSystemNames.Contains(PluginDescriptor.SystemName))
@@ -138,7 +138,7 @@ namespace MelveVo.Plugin.Misc.Zendesk
                 await _scheduleTaskService.InsertTaskAsync(new ScheduleTask
                 {
                     Name = ZendeskDefaults.TaskName,
-                    Seconds = 300,
+                    Seconds = ZendeskDefaults.TaskSeconds,
                     Type = ZendeskDefaults.TaskType,
                     Enabled = true,
                     StopOnError = false
@@ -163,13 +163,13 @@ namespace MelveVo.Plugin.Misc.Zendesk
 
             await _settingService.DeleteSettingAsync<ZendeskSettings>();
 
-            var oldTokenKeys = ZendeskDefaults.StateNamesFromSettings
+            var stateSettingKeys = ZendeskDefaults.StateNamesFromSettings
                 .Select(name =>
                     $"{ZendeskDefaults.SettingsPrefix}{name}")
                 .ToList();
 
             var settings = (await _settingService.GetAllSettingsAsync())
-                .Where(setting => oldTokenKeys.Contains(
+                .Where(setting => stateSettingKeys.Contains(
                     setting.Name,
                     StringComparer.InvariantCultureIgnoreCase))
                 .ToList();
@@ -188,13 +188,13 @@ namespace MelveVo.Plugin.Misc.Zendesk
         {
             var settingService = EngineContext.Current.Resolve<ISettingService>();
             var settings = await settingService.LoadSettingAsync<ZendeskSettings>();
-            var update = settings.Version < 101;
+            var update = settings.Version < PluginLog.ReleaseVersion;
 
             await InstallLocaleResources.UpdateAsync(update);
 
             if (update)
             {
-                settings.Version = 101;
+                settings.Version = PluginLog.ReleaseVersion;
                 await settingService.SaveSettingAsync(settings, settings => settings.Version);
                 await settingService.ClearCacheAsync();
             }

@@ -6,13 +6,12 @@ namespace MelveVo.Plugin.Misc.Zendesk;
 public partial class ZendeskPlugin
 {
     public const string LogTicketFailed = "Zendesk ticket not created (subject | requester | attempts): ";
-    public const string ResourceLineSeparator = " | ";
-    public const string ResourceAbandonedSuffix = ", abandoned";
-    public const string ResourceErrorDetailSeparator = ". Error: ";
+    public const string LogTicketAbandonedSuffix = ", abandoned";
+    public const string LogErrorDetailSeparator = ". Error: ";
     public const string LogTicketCreated = "Zendesk ticket #";
     public const string LogAttributeSeparator = " | ";
     public const string LogTicketCreatedSuffix = " created.";
-    public const string ResourceFoundAfterTimeoutSuffix = " (found after a timeout)";
+    public const string LogTicketFoundAfterTimeoutSuffix = " (found after a timeout)";
     public const string OrderNoteTicketCreated = "ticket #";
     public const string OrderNoteSourceSeparator = " created (source: ";
     public const string OrderNoteSuffix = ").";

@@ -53,7 +53,7 @@ public class ZendeskTask : IScheduleTask
         }
         catch (Exception exception)
         {
-            await _logger.ErrorAsync(Catalog.ScheduleTaskErrorSyncingCustomers, exception);
+            await _logger.ErrorAsync(ZendeskTaskMessages.ScheduleTaskErrorSyncingCustomers, exception);
             return;
         }
 
@@ -63,7 +63,7 @@ public class ZendeskTask : IScheduleTask
         }
         catch (Exception exception)
         {
-            await _logger.ErrorAsync(Catalog.ScheduleTaskErrorSyncingCustomers, exception);
+            await _logger.ErrorAsync(ZendeskTaskMessages.ScheduleTaskErrorSyncingCustomers, exception);
         }
 
         try
@@ -72,7 +72,7 @@ public class ZendeskTask : IScheduleTask
         }
         catch (Exception exception)
         {
-            await _logger.ErrorAsync(Catalog.ScheduleTaskErrorTrimmingLog, exception);
+            await _logger.ErrorAsync(ZendeskTaskMessages.ScheduleTaskErrorTrimmingLog, exception);
         }
     }
 

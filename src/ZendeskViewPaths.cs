@@ -5,9 +5,9 @@ namespace MelveVo.Plugin.Misc.Zendesk;
 /// <summary>
 /// Paths of the plugin's admin views
 /// </summary>
-public static class EmbeddedResourcesPaths
+public static class ZendeskViewPaths
 {
-    public static string WIDGETS_FOLDER_PATH_V1 => $"~/{PluginLog.Folder}/Views/";
+    public static string VIEWS_FOLDER_PATH => $"~/{PluginLog.Folder}/Views/";
     public const string ADMIN_CUSTOMER_SYNC_LIST_VIEW_NAME = "CustomerSync/List.cshtml";
     public const string ADMIN_CUSTOMER_CARD_WIDGET_VIEW_NAME = "CustomerSync/_CustomerCard.cshtml";
 }
@@ -17,9 +17,9 @@ public static class EmbeddedResourcesPaths
 /// </summary>
 public static class ZendeskTemplates
 {
-    public static string CustomerCardTemplate => EmbeddedResourcesPaths.WIDGETS_FOLDER_PATH_V1 + "Widgets/CustomerCard.cshtml";
-    public static string OrderCardTemplate => EmbeddedResourcesPaths.WIDGETS_FOLDER_PATH_V1 + "Widgets/OrderCard.cshtml";
-    public static string ButtonTemplate => EmbeddedResourcesPaths.WIDGETS_FOLDER_PATH_V1 + "Widgets/CustomerListButton.cshtml";
+    public static string CustomerCardTemplate => ZendeskViewPaths.VIEWS_FOLDER_PATH + "Widgets/CustomerCard.cshtml";
+    public static string OrderCardTemplate => ZendeskViewPaths.VIEWS_FOLDER_PATH + "Widgets/OrderCard.cshtml";
+    public static string ButtonTemplate => ZendeskViewPaths.VIEWS_FOLDER_PATH + "Widgets/CustomerListButton.cshtml";
 }
 
 /// <summary>

@@ -26,7 +26,7 @@ public class HostTests
         Assert.True(settings.AgentApiKey.Length > 40);
         Assert.NotNull(await InScopeAsync(host, s => s.GetRequiredService<IScheduleTaskService>().GetTaskByTypeAsync(ZendeskDefaults.TaskType)));
         Assert.Contains(PluginLog.SystemName, (await InScopeAsync(host, s => s.GetRequiredService<ISettingService>().LoadSettingAsync<WidgetSettings>())).ActiveWidgetSystemNames);
-        Assert.Equal("Support agent", await InScopeAsync(host, s => s.GetRequiredService<ILocalizationService>().GetResourceAsync(ZendeskDefaults.CustomerAgentResourceKey)));
+        Assert.Equal("Support agent", await InScopeAsync(host, s => s.GetRequiredService<ILocalizationService>().GetResourceAsync(ZendeskDefaults.CommentAgentResourceKey)));
         Assert.False(await InScopeAsync(host, s => s.GetRequiredService<IZendeskLogService>().SearchAsync().ContinueWith(t => t.Result.Any())));
 
         await host.LoginAsync(1);
@@ -37,7 +37,7 @@ public class HostTests
         Assert.Equal(HttpStatusCode.Redirect, (await host.PostAsync("/Admin", "/Admin/Home/Plugin", new() { ["operation"] = "uninstall" })).StatusCode);
         Assert.Null(await InScopeAsync(host, s => s.GetRequiredService<ISettingService>().GetSettingAsync("zendesksettings.agentapikey")));
         Assert.Null(await InScopeAsync(host, s => s.GetRequiredService<IScheduleTaskService>().GetTaskByTypeAsync(ZendeskDefaults.TaskType)));
-        Assert.Equal(ZendeskDefaults.CustomerAgentResourceKey, await InScopeAsync(host, s => s.GetRequiredService<ILocalizationService>().GetResourceAsync(ZendeskDefaults.CustomerAgentResourceKey)));
+        Assert.Equal(ZendeskDefaults.CommentAgentResourceKey, await InScopeAsync(host, s => s.GetRequiredService<ILocalizationService>().GetResourceAsync(ZendeskDefaults.CommentAgentResourceKey)));
         Assert.DoesNotContain(PluginLog.SystemName, (await InScopeAsync(host, s => s.GetRequiredService<ISettingService>().LoadSettingAsync<WidgetSettings>())).ActiveWidgetSystemNames);
     }
 

@@ -61,7 +61,7 @@ public class SettingsPageTests : IAsyncLifetime
         var fieldId = (await SettingsAsync()).OrderNumberTicketFieldId;
 
         var key = (await SettingsAsync()).AgentApiKey;
-        await _host.PostAsync(Page, "/Admin/ZendeskSettings/List", []);
+        await _host.PostAsync(Page, "/Admin/ZendeskSettings/RegenerateAgentApiKey", []);
         Assert.NotEqual(key, (await SettingsAsync()).AgentApiKey);
 
         var download = await _host.Client.GetAsync("/Admin/ZendeskSettings/DownloadApp");

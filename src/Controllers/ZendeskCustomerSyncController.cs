@@ -68,7 +68,7 @@ public class ZendeskCustomerSyncController : BaseAdminController
         var model = new ZendeskCustomerSyncSearchModel();
         await PrepareSearchModelAsync(model);
 
-        return View($"{EmbeddedResourcesPaths.WIDGETS_FOLDER_PATH_V1}{EmbeddedResourcesPaths.ADMIN_CUSTOMER_SYNC_LIST_VIEW_NAME}", model);
+        return View($"{ZendeskViewPaths.VIEWS_FOLDER_PATH}{ZendeskViewPaths.ADMIN_CUSTOMER_SYNC_LIST_VIEW_NAME}", model);
     }
 
     [HttpPost]
@@ -166,12 +166,12 @@ public class ZendeskCustomerSyncController : BaseAdminController
             foreach (var link in ticketLinks.Where(link => link.Status != ZendeskTicketLinkStatus.Created))
                 model.QueuedTickets.Add(await _modelFactory.PrepareTicketLinkModelAsync(link, null, null, settings));
         }
-        catch (System.Exception exception)
+        catch (Exception exception)
         {
             model.Error = string.Format(await _localizationService.GetResourceAsync("MelveVo.ZendeskIntegration.CustomerCard.Tickets.Error"), exception.Message);
         }
 
-        return PartialView($"{EmbeddedResourcesPaths.WIDGETS_FOLDER_PATH_V1}{EmbeddedResourcesPaths.ADMIN_CUSTOMER_CARD_WIDGET_VIEW_NAME}", model);
+        return PartialView($"{ZendeskViewPaths.VIEWS_FOLDER_PATH}{ZendeskViewPaths.ADMIN_CUSTOMER_CARD_WIDGET_VIEW_NAME}", model);
     }
 
     private async Task<int> GetStoreIdAsync(Customer customer)

@@ -70,7 +70,7 @@ public class ZendeskLogController : BaseAdminController
         return $"~/{PluginLog.Folder}/Views/{viewName}.cshtml";
     }
 
-    private async Task PrepareLogSearchModelAsync(MelveVo.Plugin.Misc.Zendesk.Models.ZendeskLogSearchModel searchModel)
+    private async Task PrepareLogSearchModelAsync(ZendeskLogSearchModel searchModel)
     {
         searchModel.SetGridPageSize();
 
@@ -99,7 +99,7 @@ public class ZendeskLogController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> List(int? customerId = null, int? orderId = null)
     {
-        MelveVo.Plugin.Misc.Zendesk.Models.ZendeskLogSearchModel model = new()
+        ZendeskLogSearchModel model = new()
         {
             CustomerId = customerId > 0 ? customerId : null,
             OrderId = orderId > 0 ? orderId : null
@@ -112,7 +112,7 @@ public class ZendeskLogController : BaseAdminController
 
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
-    public async Task<IActionResult> LogList(MelveVo.Plugin.Misc.Zendesk.Models.ZendeskLogSearchModel searchModel)
+    public async Task<IActionResult> LogList(ZendeskLogSearchModel searchModel)
     {
         TimeZoneInfo timeZone = await _dateTimeHelper.GetCurrentTimeZoneAsync();
         var createdFromValue = searchModel.CreatedFrom.HasValue
@@ -148,13 +148,13 @@ public class ZendeskLogController : BaseAdminController
         var stores = (await _storeService.GetAllStoresAsync())
             .ToDictionary(store => store.Id, store => store.Name);
 
-        var settings = new Dictionary<int, ZendeskSettings>();
+        var settingsByStore = new Dictionary<int, ZendeskSettings>();
         foreach (var storeId in logItems.Select(item => item.StoreId).Distinct())
-            settings[storeId] = await _settingService.LoadSettingAsync<ZendeskSettings>(storeId);
+            settingsByStore[storeId] = await _settingService.LoadSettingAsync<ZendeskSettings>(storeId);
 
-        var model = await new MelveVo.Plugin.Misc.Zendesk.Models.ZendeskLogListModel().PrepareToGridAsync(searchModel, logItems, () =>
+        var model = await new ZendeskLogListModel().PrepareToGridAsync(searchModel, logItems, () =>
         {
-            var models = logItems.SelectAwait(async logItem => new MelveVo.Plugin.Misc.Zendesk.Models.ZendeskLogModel
+            return logItems.SelectAwait(async logItem => new ZendeskLogModel
                 {
                     Id = logItem.Id,
                     StoreName = stores.GetValueOrDefault(logItem.StoreId),
@@ -167,12 +167,10 @@ public class ZendeskLogController : BaseAdminController
                     OrderId = logItem.OrderId,
                     CustomOrderNumber = orders.GetValueOrDefault(logItem.OrderId)?.CustomOrderNumber ?? (logItem.OrderId > 0 ? logItem.OrderId.ToString() : null),
                     ZendeskTicketId = logItem.ZendeskTicketId,
-                    ZendeskTicketUrl = _zendeskService.GetTicketUrl(settings[logItem.StoreId], logItem.ZendeskTicketId),
+                    ZendeskTicketUrl = _zendeskService.GetTicketUrl(settingsByStore[logItem.StoreId], logItem.ZendeskTicketId),
                     Message = logItem.Message,
                     CreatedOn = await _dateTimeHelper.ConvertToUserTimeAsync(logItem.CreatedOnUtc, DateTimeKind.Utc)
                 });
-
-            return models;
         });
 
         return Json(model);
@@ -199,7 +197,7 @@ public class ZendeskLogController : BaseAdminController
 
         var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(logItem.StoreId);
 
-        var model = new MelveVo.Plugin.Misc.Zendesk.Models.ZendeskLogModel
+        var model = new ZendeskLogModel
         {
             Id = logItem.Id,
             StoreName = store?.Name,

@@ -10,16 +10,16 @@ namespace MelveVo.Plugin.Misc.Zendesk.Controllers;
 
 public partial class ZendeskSettingsController : BaseAdminController
 {
-    public async Task<IActionResult> List()
+    public async Task<IActionResult> RegenerateAgentApiKey()
     {
         ZendeskSettings zendeskSettings = await _settingService.LoadSettingAsync<ZendeskSettings>();
 
         zendeskSettings.AgentApiKey = ZendeskDefaults.GenerateStoreKey();
-        await _settingService.SaveSettingAsync(zendeskSettings, model => model.AgentApiKey);
+        await _settingService.SaveSettingAsync(zendeskSettings, settings => settings.AgentApiKey);
 
         await _settingService.ClearCacheAsync();
 
         _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Admin.Common.DataSuccessfullyProcessed"), true);
-        return RedirectToConfigure();
+        return RedirectToSettings();
     }
 }

@@ -22,12 +22,12 @@ namespace MelveVo.Plugin.Misc.Zendesk.Controllers
     public partial class ZendeskSettingsController : BaseAdminController
     {
         [NonAction]
-        public async Task<ConfigurationModel> Configure(int storeScope)
+        public async Task<ConfigurationModel> PrepareConfigurationModelAsync(int storeScope)
         {
             ZendeskSettings settings = await _settingService.LoadSettingAsync<ZendeskSettings>(storeScope);
             ZendeskSettings settingsGlobal = storeScope <= 0 ? settings : await _settingService.LoadSettingAsync<ZendeskSettings>(0);
             bool isConnected = await _connectionService.IsConnectedAsync(settings, storeScope);
-            string storeUrl = await GetRedirectBaseUrlAsync(storeScope);
+            string storeUrl = await GetCurrentStoreBaseUrlAsync(storeScope);
             ConfigurationModel model = new()
             {
                 ActiveStoreScopeConfiguration = storeScope,

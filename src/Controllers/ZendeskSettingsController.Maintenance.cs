@@ -164,8 +164,6 @@ public partial class ZendeskSettingsController : BaseAdminController
         return url.EndsWith('/') ? url : url + "/";
     }
 
-    private Task<string> GetRedirectBaseUrlAsync(int storeScope) => GetCurrentStoreBaseUrlAsync(storeScope);
-
     private async Task<IList<string>> GetSetupWarningsAsync(ZendeskSettings settings, bool isConnected)
     {
         async Task<string> textAsync(string name) =>

@@ -124,7 +124,7 @@ public partial class ZendeskSettingsController : BaseAdminController
 
         #region Agent interface / Logging
 
-        settings.AgentOrdersToShow = Math.Clamp(model.AgentOrdersToShow, 1, 25);
+        settings.AgentOrdersToShow = Math.Clamp(model.AgentOrdersToShow, 1, ZendeskDefaults.MaxAgentOrders);
         settings.AgentShowInternalOrderNotes = model.AgentShowInternalOrderNotes;
         settings.AgentAllowOrderNotes = model.AgentAllowOrderNotes;
         settings.LogMode = ParseEnum(model.LogModeId, IntegrationLogMode.All);
@@ -228,7 +228,7 @@ public partial class ZendeskSettingsController : BaseAdminController
         await _settingService.ClearCacheAsync();
 
         // The cached settings dictionary is removed as well so the next read is fresh.
-        await _staticCacheManager.RemoveAsync(Nop.Services.Configuration.NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+        await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
         #endregion
 

@@ -9,7 +9,7 @@ public partial class ZendeskSettingsController : BaseAdminController
     [NonAction]
     public async Task TestConnectionAsync(int storeScope)
     {
-        (ZendeskUser? user, string errors) = await _connectionService.TestConnectionAsync(storeScope);
+        (ZendeskUser? user, string error) = await _connectionService.TestConnectionAsync(storeScope);
 
         if (user is not null)
         {
@@ -20,7 +20,7 @@ public partial class ZendeskSettingsController : BaseAdminController
         else
         {
             _notificationService.ErrorNotification(
-                string.Format(await _localizationService.GetResourceAsync(ZendeskSettingsDefaults.PluginLocalesPrefix + "Admin.Configuration.TestConnection.Error"), errors), true
+                string.Format(await _localizationService.GetResourceAsync(ZendeskSettingsDefaults.PluginLocalesPrefix + "Admin.Configuration.TestConnection.Error"), error), true
             );
         }
     }

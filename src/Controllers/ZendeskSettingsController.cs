@@ -75,12 +75,9 @@ public partial class ZendeskSettingsController(
         "ZendeskSettings",
         new { area = AreaNames.ADMIN });
 
-    private IActionResult RedirectToConfigure() => RedirectToSettings();
-
     private static async Task<IList<SelectListItem>> ToSelectListAsync<T>(T enumValue) where T : struct, Enum
     {
-        var items = await enumValue.ToSelectListAsync();
-        return items;
+        return await enumValue.ToSelectListAsync();
     }
 
     private static Task<IList<SelectListItem>> PrepareEnumSelectListAsync<T>(T value) where T : struct, Enum => ToSelectListAsync(value);
@@ -112,7 +109,7 @@ public partial class ZendeskSettingsController(
     public async Task<IActionResult> Configure()
     {
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-        var model = await Configure(storeScope);
+        var model = await PrepareConfigurationModelAsync(storeScope);
         await RefreshRegistrationAsync();
         return View($"~/{PluginLog.Folder}/Views/Configure.cshtml", model);
     }
@@ -125,7 +122,7 @@ public partial class ZendeskSettingsController(
             return await Configure();
 
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-        var credentialsChanged = await SaveSettingsAsync(model, storeScope);
+        _ = await SaveSettingsAsync(model, storeScope);
 
         await _dataPlugin.RefreshRegisterAsync();
         _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("FNSMisc.Zendesk.Admin.Configuration.Saved"));
@@ -277,7 +274,7 @@ public partial class ZendeskSettingsController(
         {
             var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
             var settings = await _settingService.LoadSettingAsync<ZendeskSettings>(storeScope);
-            var (bytes, fileName) = await _appPackageService.BuildPackageAsync(await GetRedirectBaseUrlAsync(storeScope), settings);
+            var (bytes, fileName) = await _appPackageService.BuildPackageAsync(await GetCurrentStoreBaseUrlAsync(storeScope), settings);
             return File(bytes, "application/zip", fileName);
         }
         catch (Exception e)

@@ -11,7 +11,7 @@ public class ZendeskLogBuilder : NopEntityBuilder<ZendeskLog>
 
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
-        table.WithColumn(ZendeskNames.LogColumn).AsString(4000).Nullable();
+        table.WithColumn(ZendeskNames.LogMessageColumn).AsString(4000).Nullable();
     }
 
     #endregion

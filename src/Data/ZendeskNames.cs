@@ -7,13 +7,13 @@ public static class ZendeskNames
 {
     public const string CustomerLinkTable = "Customer";
     public const string TicketLinkTable = "Ticket";
-    public const string LogColumn = nameof(Domain.ZendeskLog.Message);
+    public const string LogMessageColumn = nameof(Domain.ZendeskLog.Message);
     public const string StateNameColumn = nameof(Domain.ZendeskState.Name);
     public const string StateValueColumn = nameof(Domain.ZendeskState.Value);
-    public const string TicketLinkColumn1 = nameof(Domain.ZendeskTicketLink.RequesterEmail);
-    public const string TicketLinkColumn2 = nameof(Domain.ZendeskTicketLink.RequesterName);
-    public const string TicketLinkColumn3 = nameof(Domain.ZendeskTicketLink.Subject);
-    public const string TicketLinkColumn4 = nameof(Domain.ZendeskTicketLink.TicketStatus);
-    public const string TicketLinkColumn5 = nameof(Domain.ZendeskTicketLink.IdempotencyKey);
-    public const string TicketLinkColumn6 = nameof(Domain.ZendeskTicketLink.ExternalId);
+    public const string RequesterEmailColumn = nameof(Domain.ZendeskTicketLink.RequesterEmail);
+    public const string RequesterNameColumn = nameof(Domain.ZendeskTicketLink.RequesterName);
+    public const string SubjectColumn = nameof(Domain.ZendeskTicketLink.Subject);
+    public const string TicketStatusColumn = nameof(Domain.ZendeskTicketLink.TicketStatus);
+    public const string IdempotencyKeyColumn = nameof(Domain.ZendeskTicketLink.IdempotencyKey);
+    public const string ExternalIdColumn = nameof(Domain.ZendeskTicketLink.ExternalId);
 }

@@ -12,12 +12,12 @@ public class ZendeskTicketLinkBuilder : NopEntityBuilder<ZendeskTicketLink>
     public override void MapEntity(CreateTableExpressionBuilder table)
     {
         table
-            .WithColumn(ZendeskNames.TicketLinkColumn1).AsString(255).Nullable()
-            .WithColumn(ZendeskNames.TicketLinkColumn2).AsString(400).Nullable()
-            .WithColumn(ZendeskNames.TicketLinkColumn3).AsString(500).Nullable()
-            .WithColumn(ZendeskNames.TicketLinkColumn4).AsString(50).Nullable()
-            .WithColumn(ZendeskNames.TicketLinkColumn5).AsString(64).Nullable()
-            .WithColumn(ZendeskNames.TicketLinkColumn6).AsString(255).Nullable();
+            .WithColumn(ZendeskNames.RequesterEmailColumn).AsString(255).Nullable()
+            .WithColumn(ZendeskNames.RequesterNameColumn).AsString(400).Nullable()
+            .WithColumn(ZendeskNames.SubjectColumn).AsString(500).Nullable()
+            .WithColumn(ZendeskNames.TicketStatusColumn).AsString(50).Nullable()
+            .WithColumn(ZendeskNames.IdempotencyKeyColumn).AsString(64).Nullable()
+            .WithColumn(ZendeskNames.ExternalIdColumn).AsString(255).Nullable();
     }
 
     #endregion

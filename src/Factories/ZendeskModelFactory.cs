@@ -198,8 +198,8 @@ namespace MelveVo.Plugin.Misc.Zendesk.Factories
             long customerUserId,
             ZendeskSettings settings)
         {
-            var youText = await _localizationService.GetResourceAsync(ZendeskDefaults.CustomerYouResourceKey);
-            var agentText = await _localizationService.GetResourceAsync(ZendeskDefaults.CustomerAgentResourceKey);
+            var youText = await _localizationService.GetResourceAsync(ZendeskDefaults.CommentYouResourceKey);
+            var agentText = await _localizationService.GetResourceAsync(ZendeskDefaults.CommentAgentResourceKey);
 
             var usersById = (users ?? new List<ZendeskUser>())
                 .Where(user => user.Id.HasValue)

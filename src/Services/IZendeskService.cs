@@ -151,7 +151,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
         /// <param name="linkId">Ticket link identifier</param>
         /// <returns>A task that represents the asynchronous operation</returns>
         Task<string> RetryTicketAsync(int linkId);
-        Task<(IList<ZendeskTicket> ticket, string Error)> GetCustomerTicketsAsync(Customer customer, int take);
+        Task<(IList<ZendeskTicket> Tickets, string Error)> GetCustomerTicketsAsync(Customer customer, int take);
         Task<(ZendeskTicket ticket, IList<ZendeskComment> comments, IList<ZendeskUser> users, long userId, string Error)> GetCustomerTicketAsync(Customer customer, long ticketId);
         Task<(string Error, bool IsClosedError)> ReplyAsync(Customer customer, long ticketId, string text);
         Task<(IList<ZendeskTicket> Tickets, string Error)> GetOrderTicketsAsync(Order order);

@@ -110,7 +110,7 @@ public class ZendeskAgentDataService
         var store = await _storeService.GetStoreByIdAsync(order.StoreId);
         var total = order.OrderTotal * (order.CurrencyRate > decimal.Zero ? order.CurrencyRate : decimal.One);
 
-        var model = new T
+        return new T
         {
             Id = order.Id,
             Number = order.CustomOrderNumber,
@@ -124,8 +124,6 @@ public class ZendeskAgentDataService
             Currency = order.CustomerCurrencyCode,
             AdminUrl = GetAdminUrl(storeUrl, $"Order/Edit/{order.Id}")
         };
-
-        return model;
     }
 
     #endregion
@@ -139,7 +137,7 @@ public class ZendeskAgentDataService
         int take, ZendeskSettings settings, string storeUrl, int languageId)
     {
         var response = new AgentCustomerResponse();
-        take = Math.Clamp(take > 0 ? take : settings.AgentOrdersToShow, 1, 25);
+        take = Math.Clamp(take > 0 ? take : settings.AgentOrdersToShow, 1, ZendeskDefaults.MaxAgentOrders);
         email = email?.Trim();
 
         Customer customer = null;
@@ -161,7 +159,7 @@ public class ZendeskAgentDataService
                 customer = await _customerService.GetCustomerByEmailAsync(email);
         }
 
-        if (customer is not null && (customer.Deleted || await _customerService.IsRegisteredAsync(customer, true) == false))
+        if (customer is not null && (customer.Deleted || !await _customerService.IsRegisteredAsync(customer, true)))
             customer = null;
 
         IList<Order> orders;

@@ -39,7 +39,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
 
                 if (name == "agentOrdersToShow")
                 {
-                    parameter["value"] = Math.Clamp(settings.AgentOrdersToShow, 1, 25);
+                    parameter["value"] = Math.Clamp(settings.AgentOrdersToShow, 1, ZendeskDefaults.MaxAgentOrders);
                     continue;
                 }
 

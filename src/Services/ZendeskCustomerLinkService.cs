@@ -93,7 +93,7 @@ public class ZendeskCustomerLinkService : IZendeskCustomerLinkService
             // Another caller may have inserted the link for the same customer first — reuse that row instead of failing.
             existing = await GetByCustomerIdAsync(customer.Id);
             if (existing == null)
-                throw new Nop.Core.NopException($"Could not create a Zendesk sync link for customer {customer.Id}");
+                throw new NopException($"Could not create a Zendesk sync link for customer {customer.Id}");
 
             link = existing;
         }

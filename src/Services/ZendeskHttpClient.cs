@@ -57,7 +57,7 @@ public class ZendeskHttpClient
     protected static async Task WaitForSlotAsync(ZendeskConnection connection)
     {
         var slot = _slots.GetOrAdd(connection.AccountKey, _ => new SlotState());
-        var rate = connection.RateLimitPerMinute > 0 ? connection.RateLimitPerMinute : 150;
+        var rate = connection.RateLimitPerMinute > 0 ? connection.RateLimitPerMinute : ZendeskDefaults.DefaultRateLimitPerMinute;
         var interval = TimeSpan.FromMilliseconds(60000d / Math.Clamp(rate, 1, 6000));
         TimeSpan wait;
         lock (slot.LockObject)
@@ -219,15 +219,15 @@ public class ZendeskHttpClient
                 var details = error?.Details?
                     .Properties()
                     .SelectMany(property => property.Value is JArray array
-                        ? array.OfType<JObject>().Select(item => (Path: item.Value<string>("description"), Code: item.Value<string>("error")))
-                        : new[] { (Path: property.Value?.ToString(), Code: (string)null) })
-                    .Where(detail => !string.IsNullOrWhiteSpace(detail.Path))
+                        ? array.OfType<JObject>().Select(item => (Description: item.Value<string>("description"), Code: item.Value<string>("error")))
+                        : new[] { (Description: property.Value?.ToString(), Code: (string)null) })
+                    .Where(detail => !string.IsNullOrWhiteSpace(detail.Description))
                     .ToList();
 
                 if (details != null && details.Any())
                 {
                     var joinedDetails = string.Join("; ", details
-                        .Select(detail => string.IsNullOrWhiteSpace(detail.Code) ? detail.Path : detail.Path + " (" + detail.Code + ")")
+                        .Select(detail => string.IsNullOrWhiteSpace(detail.Code) ? detail.Description : detail.Description + " (" + detail.Code + ")")
                         .Distinct());
 
                     return (status + ": " + (string.IsNullOrWhiteSpace(topCode) ? string.Empty : topCode + " - ") + joinedDetails,
@@ -275,8 +275,8 @@ public class ZendeskHttpClient
         var url = connection?.ApiUrl + path + BuildQuery(query);
         var json = body == null ? null : JsonConvert.SerializeObject(body, SerializerSettings);
         var isIdempotent = method == HttpMethod.Get || method == HttpMethod.Delete || !string.IsNullOrEmpty(idempotencyKey);
-        var maxAttempts = method == HttpMethod.Get || method == HttpMethod.Delete ? 3 : 2;
-        var timeout = TimeSpan.FromSeconds(timeoutSeconds > 0 ? timeoutSeconds : 30);
+        var maxAttempts = method == HttpMethod.Get || method == HttpMethod.Delete ? ZendeskDefaults.MaxAttemptsPerRequest : 2;
+        var timeout = TimeSpan.FromSeconds(timeoutSeconds > 0 ? timeoutSeconds : ZendeskDefaults.RequestTimeoutSeconds);
         var refreshed = false;
 
         for (var attempt = 1;; attempt++)
@@ -404,7 +404,7 @@ public class ZendeskHttpClient
 
             response?.Dispose();
 
-            if (!retry || (attempt >= maxAttempts && !(result.StatusCode == 429 && attempt < 3)) || delay > ZendeskDefaults.MaxRetryDelay)
+            if (!retry || (attempt >= maxAttempts && !(result.StatusCode == 429 && attempt < ZendeskDefaults.MaxAttemptsPerRequest)) || delay > ZendeskDefaults.MaxRetryDelay)
             {
                 if (result.StatusCode == 429)
                 {
@@ -435,7 +435,7 @@ public class ZendeskHttpClient
         using var request = new HttpRequestMessage(HttpMethod.Post, url);
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-        using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+        using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(ZendeskDefaults.InlineTimeoutSeconds));
         var stopwatch = Stopwatch.StartNew();
 
         try
@@ -466,7 +466,7 @@ public class ZendeskHttpClient
         catch (OperationCanceledException)
         {
             stopwatch.Stop();
-            result.Error = $"The fixed Zendesk OAuth broker did not answer within {15} seconds.";
+            result.Error = $"The fixed Zendesk OAuth broker did not answer within {ZendeskDefaults.InlineTimeoutSeconds} seconds.";
             result.IsTimeout = true;
         }
         catch (HttpRequestException exception)

@@ -35,7 +35,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
                 return null;
 
             var connection = group.Connection;
-            var customers = (await _customerService.GetCustomersByIdsAsync(due.Select(def => def.CustomerId).Distinct().ToArray())).ToDictionary(customer => customer.Id);
+            var customers = (await _customerService.GetCustomersByIdsAsync(due.Select(link => link.CustomerId).Distinct().ToArray())).ToDictionary(customer => customer.Id);
             var stores = (await _storeService.GetAllStoresAsync()).ToDictionary(store => store.Id);
             var defaultStore = stores.Values.FirstOrDefault();
             var single = new List<ZendeskCustomerLink>();
@@ -71,7 +71,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
                     && !string.IsNullOrEmpty(link.Email)
                     && !string.Equals(link.Email, customer.Email.Trim(), StringComparison.InvariantCultureIgnoreCase);
 
-                if (due.Count < 5 || requiresEmailChange)
+                if (due.Count < ZendeskDefaults.MinBulkSize || requiresEmailChange)
                 {
                     single.Add(link);
 
@@ -107,7 +107,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
                     return outcome.Error;
             }
 
-            foreach (var chunk in bulk.Chunk(100))
+            foreach (var chunk in bulk.Chunk(ZendeskDefaults.BulkJobSize))
             {
                 var response = await _zendeskHttpClient.CreateOrUpdateManyUsersAsync(connection, chunk.Select(item => item.User).ToList());
                 var jobId = response.Data?.JobStatus?.Id;
@@ -186,7 +186,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
                 {
                     runResult.Processed++;
                     runResult.Failed++;
-                    await FailCustomerAsync(link, group.GetSettings(link.StoreId), response.Error ?? ZendeskDefaults.Messages.GettingJobError, response.ErrorCode, response.FormatDetails());
+                    await FailCustomerAsync(link, group.GetSettings(link.StoreId), response.Error ?? ZendeskDefaults.Messages.NoImportJobError, response.ErrorCode, response.FormatDetails());
                 }
             }
 

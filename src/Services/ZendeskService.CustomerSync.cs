@@ -55,7 +55,7 @@ public partial class ZendeskService : IZendeskService
 
         var company = string.IsNullOrWhiteSpace(customer.Company) ? billingAddress?.Company : customer.Company;
 
-        var redirectAddress = !string.IsNullOrWhiteSpace(customer.StreetAddress)
+        var postalAddress = !string.IsNullOrWhiteSpace(customer.StreetAddress)
             ? string.Join(", ", new[] { customer.StreetAddress, $"{customer.ZipPostalCode} {customer.City}".Trim() }
                 .Where(part => !string.IsNullOrWhiteSpace(part)))
             : billingAddress == null
@@ -66,7 +66,7 @@ public partial class ZendeskService : IZendeskService
         var detailParts = new[]
         {
             company,
-            redirectAddress,
+            postalAddress,
             user.Phone == null && !string.IsNullOrWhiteSpace(phone) ? $"Tel.: {phone.Trim()}" : null
         }.Where(part => !string.IsNullOrWhiteSpace(part)).ToList();
 

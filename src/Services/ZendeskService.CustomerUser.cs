@@ -38,7 +38,7 @@ public partial class ZendeskService : IZendeskService
         if (cachedUserId.HasValue)
             return (cachedUserId.Value, null);
 
-        var searchResponse = await _zendeskHttpClient.SearchUsersByEmailAsync(connection, normalizedEmail, 15);
+        var searchResponse = await _zendeskHttpClient.SearchUsersByEmailAsync(connection, normalizedEmail, ZendeskDefaults.InlineTimeoutSeconds);
 
         if (!searchResponse.IsSuccess)
             return (0, searchResponse.Error);

@@ -18,8 +18,8 @@ public partial class ZendeskService : IZendeskService
             }
             if (existing.Primary != true)
             {
-                var primary = await _zendeskHttpClient.MakeIdentityPrimaryAsync(connection, link.ZendeskUserId, existing.Id.Value);
-                await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.CustomerSync, primary.IsSuccess ? ZendeskLogLevel.Success : ZendeskLogLevel.Error, primary.IsSuccess ? $"Identity primary updated: email=[{email}] task=[identity primary] zendeskUserId=[{link.ZendeskUserId}]" : $"Identity primary update failed: email=[{email}] task=[identity primary] zendeskUserId=[{link.ZendeskUserId}] error=[{primary.Error}]", primary.FormatDetails(), customerId: link.CustomerId);
+                var primaryResponse = await _zendeskHttpClient.MakeIdentityPrimaryAsync(connection, link.ZendeskUserId, existing.Id.Value);
+                await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.CustomerSync, primaryResponse.IsSuccess ? ZendeskLogLevel.Success : ZendeskLogLevel.Error, primaryResponse.IsSuccess ? $"Identity primary updated: email=[{email}] task=[identity primary] zendeskUserId=[{link.ZendeskUserId}]" : $"Identity primary update failed: email=[{email}] task=[identity primary] zendeskUserId=[{link.ZendeskUserId}] error=[{primaryResponse.Error}]", primaryResponse.FormatDetails(), customerId: link.CustomerId);
             }
         }
         catch (Exception ex)

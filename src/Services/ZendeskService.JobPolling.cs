@@ -107,9 +107,7 @@ public partial class ZendeskService : IZendeskService
                     link.LastError = null;
                     link.NextAttemptOnUtc = null;
                     link.SyncedOnUtc = DateTime.UtcNow;
-                    link.Status = link.LastSource == ZendeskSyncSource.Task
-                        ? ZendeskSyncStatus.Synced
-                        : ZendeskSyncStatus.Synced;
+                    link.Status = ZendeskSyncStatus.Synced;
                     await _customerLinkService.UpdateAsync(link);
 
                     continue;

@@ -72,7 +72,7 @@ namespace MelveVo.Plugin.Misc.Zendesk.Services
 
             var tickets = await GetRequestedTicketsAsync(connection, userId, take);
 
-            return (userId, tickets.Item1, tickets.Item2);
+            return (userId, tickets.Tickets, tickets.Error);
         }
 
         #endregion

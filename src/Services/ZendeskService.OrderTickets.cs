@@ -40,7 +40,7 @@ public partial class ZendeskService : IZendeskService
                     liveConnection,
                     $"type:ticket {GetOrderTag(order.CustomOrderNumber)}",
                     25,
-                    15);
+                    ZendeskDefaults.InlineTimeoutSeconds);
 
                 if (search.IsSuccess)
                 {

@@ -24,26 +24,26 @@ public partial class ZendeskService : IZendeskService
         if (existing == null)
             return (error ?? "Ticket was not found.", false);
 
-        if (string.Equals(existing.Status, "closed", StringComparison.InvariantCultureIgnoreCase))
+        if (string.Equals(existing.Status, ZendeskDefaults.StatusClosed, StringComparison.InvariantCultureIgnoreCase))
             return (null, true);
 
         var storeId = await GetCustomerStoreIdAsync(customer);
 
-        var (settings, connection, connectionId) = await GetLiveConnectionAsync(storeId);
+        var (settings, connection, connectionError) = await GetLiveConnectionAsync(storeId);
         if (connection == null)
-            return (connectionId, false);
+            return (connectionError, false);
 
-        var isSolved = string.Equals(existing.Status, "solved", StringComparison.InvariantCultureIgnoreCase)
+        var reopen = string.Equals(existing.Status, "solved", StringComparison.InvariantCultureIgnoreCase)
             || string.Equals(existing.Status, "hold", StringComparison.InvariantCultureIgnoreCase);
         var updateRequest = new ZendeskTicket
         {
             Comment = new ZendeskComment
             {
-                Body = CommonHelper.EnsureMaximumLength(text.Trim(), 20000),
+                Body = CommonHelper.EnsureMaximumLength(text.Trim(), ZendeskDefaults.MaxMessageLength),
                 Public = true,
                 AuthorId = authorId
             },
-            Status = isSolved ? "open" : null
+            Status = reopen ? "open" : null
         };
         var response = await _zendeskHttpClient.UpdateTicketAsync(connection, ticketId, updateRequest);
 

@@ -58,7 +58,7 @@ public partial class ZendeskService : IZendeskService
             link.LastSource = ZendeskSyncSource.Admin;
 
             var store = await _storeService.GetStoreByIdAsync(storeId);
-            var outcome = await SyncCustomerSingleAsync(link, customer, settings, connection, store, 15);
+            var outcome = await SyncCustomerSingleAsync(link, customer, settings, connection, store, ZendeskDefaults.InlineTimeoutSeconds);
 
             return (link, outcome.Succeeded ? null : (outcome.Error ?? "Unknown error."));
         }

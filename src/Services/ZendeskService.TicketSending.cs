@@ -39,15 +39,11 @@ public partial class ZendeskService : IZendeskService
 
         if (link.ReturnRequestId > 0)
         {
-            var subject = default(string);
-            var body = default(string);
             var returnRequest = await _returnRequestService.GetReturnRequestByIdAsync(link.ReturnRequestId);
 
             if (returnRequest is not null)
             {
-                (subject, body, order) = await BuildReturnRequestTextAsync(returnRequest);
-                link.Subject = subject;
-                link.Body = body;
+                (link.Subject, link.Body, order) = await BuildReturnRequestTextAsync(returnRequest);
             }
         }
 

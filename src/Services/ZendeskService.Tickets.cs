@@ -33,13 +33,13 @@ public partial class ZendeskService : IZendeskService
         tags.Add(GetSourceTag(link.Source));
         if (order is not null)
             tags.Add(GetOrderTag(order.CustomOrderNumber));
-        tags.Add(ZendeskConstants.THE_TAG_THAT_DEFINES_TS_CREATED_FROM__NE + link.StoreId);
+        tags.Add(ZendeskDefaults.StoreTagPrefix + link.StoreId);
         var ticket = new ZendeskTicket
         {
-            Subject = string.IsNullOrWhiteSpace(link.Subject) ? ZendeskConstants.NEW_MESSAGE_FROM_ASTR : link.Subject.Trim(),
+            Subject = string.IsNullOrWhiteSpace(link.Subject) ? ZendeskConstants.NEW_MESSAGE_FROM_STORE : link.Subject.Trim(),
             Comment = new ZendeskComment
             {
-                Body = string.IsNullOrWhiteSpace(link.Body) ? link.Subject ?? ZendeskConstants.NEW_MESSAGE_FROM_ASTR : link.Body,
+                Body = string.IsNullOrWhiteSpace(link.Body) ? link.Subject ?? ZendeskConstants.NEW_MESSAGE_FROM_STORE : link.Body,
                 Public = link.IsPublic,
                 AuthorId = openerId
             },
@@ -63,7 +63,7 @@ public partial class ZendeskService : IZendeskService
         var order = await _orderService.GetOrderByIdAsync(returnRequest.OrderId)
             ?? await _orderService.GetOrderByIdAsync((await _orderService.GetOrderItemByIdAsync(returnRequest.OrderItemId))?.OrderId ?? 0);
         var customer = await _customerService.GetCustomerByIdAsync(returnRequest.CustomerId);
-        var subject = ZendeskConstants.NEW_RETURN_REQUEST_FROM_NOTHING + ((await _customerService.GetCustomerFullNameAsync(customer)) ?? string.Empty);
+        var subject = ZendeskConstants.NEW_RETURN_REQUEST_FROM + ((await _customerService.GetCustomerFullNameAsync(customer)) ?? string.Empty);
         var body = string.Join("\n", new[]
         {
             subject,
@@ -73,7 +73,7 @@ public partial class ZendeskService : IZendeskService
             ZendeskConstants.QUANTITY_c + returnRequest.Quantity + ZendeskConstants.END_REFERENCE__NOTHING,
             ZendeskConstants.REASON_FOR_RETURNING_c + returnRequest.ReasonForReturn,
             ZendeskConstants.REQUESTED_ACTION_c + returnRequest.RequestedAction,
-            ZendeskConstants.CUSTOMER_COMMENTS_c + (string.IsNullOrWhiteSpace(returnRequest.CustomerComments) ? ZendeskConstants.NONE_NOTHING : returnRequest.CustomerComments)
+            ZendeskConstants.CUSTOMER_COMMENTS_c + (string.IsNullOrWhiteSpace(returnRequest.CustomerComments) ? ZendeskConstants.NONE : returnRequest.CustomerComments)
         });
         return (subject, body, order);
     }
@@ -103,16 +103,13 @@ public partial class ZendeskService : IZendeskService
 
         var defaultAddress = await _customerService.GetCustomerAddressAsync(customer.Id, customer.BillingAddressId ?? 0);
         defaultAddress ??= await _customerService.GetAddressesByCustomerIdAsync(customer.Id).ContinueWith(task => task.Result.FirstOrDefault());
-        var user = new ZendeskUserWrapper
+        var user = new ZendeskUser
         {
-            User = new ZendeskUser
-            {
-                Name = await _customerService.GetCustomerFullNameAsync(customer),
-                Email = customer.Email,
-                Phone = defaultAddress?.PhoneNumber,
-            }
+            Name = await _customerService.GetCustomerFullNameAsync(customer),
+            Email = customer.Email,
+            Phone = defaultAddress?.PhoneNumber,
         };
-        var created = await _zendeskHttpClient.CreateOrUpdateUserAsync(connection, user.User);
+        var created = await _zendeskHttpClient.CreateOrUpdateUserAsync(connection, user);
         if (!created.IsSuccess)
             return (0, created.Error);
         return created.Data?.User?.Id > 0
@@ -140,7 +137,7 @@ public partial class ZendeskService : IZendeskService
         if (cached != null)
             return (cached.Take(take).ToList(), null);
 
-        var result = await _zendeskHttpClient.GetRequestedTicketsAsync(connection, userId, 100, 15);
+        var result = await _zendeskHttpClient.GetRequestedTicketsAsync(connection, userId, 100, ZendeskDefaults.InlineTimeoutSeconds);
         if (!result.IsSuccess)
             return ([], result.Error);
 
@@ -157,8 +154,8 @@ public partial class ZendeskService : IZendeskService
         link.Status = ZendeskTicketLinkStatus.Pending;
         link.RequesterEmail = CommonHelper.EnsureMaximumLength(link.RequesterEmail?.Trim(), 255);
         link.RequesterName = CommonHelper.EnsureMaximumLength(link.RequesterName?.Trim(), 400);
-        link.Subject = CommonHelper.EnsureMaximumLength(link.Subject?.Trim(), 500);
-        link.Body = CommonHelper.EnsureMaximumLength(link.Body, 20000);
+        link.Subject = CommonHelper.EnsureMaximumLength(link.Subject?.Trim(), ZendeskDefaults.MaxSubjectLength);
+        link.Body = CommonHelper.EnsureMaximumLength(link.Body, ZendeskDefaults.MaxMessageLength);
 
         await _ticketLinkService.InsertAsync(link, settings.ExternalIdPrefix);
         return link;
@@ -206,7 +203,7 @@ public partial class ZendeskService : IZendeskService
         SendOutcome outcome;
         try
         {
-            outcome = await SendTicketAsync(link, settings, connection, 15);
+            outcome = await SendTicketAsync(link, settings, connection, ZendeskDefaults.InlineTimeoutSeconds);
         }
         catch (Exception ex)
         {
@@ -221,7 +218,7 @@ public partial class ZendeskService : IZendeskService
         if (link is null)
             return ZendeskConstants.TICKET_WAITING_LINK_WAS_NOT_FOUND_ERR;
         if (link.Status == ZendeskTicketLinkStatus.Created)
-            return ZendeskConstants.TICKET_WAITING_ALREADY_LINKED_TO__NEXT + link.ZendeskTicketId + ZendeskConstants.KEEPING_ZD_RETRIES_None;
+            return ZendeskConstants.TICKET_WAITING_ALREADY_LINKED_TO + link.ZendeskTicketId + ZendeskConstants.NOTHING_TO_RETRY;
         if (link.Status == ZendeskTicketLinkStatus.Abandoned)
             link.Attempts = Math.Min(link.Attempts, 1);
         link.Status = ZendeskTicketLinkStatus.Pending;
@@ -230,7 +227,7 @@ public partial class ZendeskService : IZendeskService
         return null;
     }
 
-    public virtual async Task<(IList<ZendeskTicket> ticket, string Error)> GetCustomerTicketsAsync(Customer customer, int take)
+    public virtual async Task<(IList<ZendeskTicket> Tickets, string Error)> GetCustomerTicketsAsync(Customer customer, int take)
     {
         var storeId = await GetCustomerStoreIdAsync(customer);
         var (_, connection, error) = await GetLiveConnectionAsync(storeId);
@@ -259,7 +256,7 @@ public partial class ZendeskService : IZendeskService
         var ticket = await _staticCacheManager.GetAsync<ZendeskTicket>(ticketKey);
         if (ticket is null)
         {
-            var result = await _zendeskHttpClient.GetTicketAsync(connection, ticketId, 15);
+            var result = await _zendeskHttpClient.GetTicketAsync(connection, ticketId, ZendeskDefaults.InlineTimeoutSeconds);
             if (!result.IsSuccess)
                 return (null, new List<ZendeskComment>(), new List<ZendeskUser>(), userId, result.IsNotFound ? null : result.Error);
             ticket = result.Data?.Ticket;
@@ -274,7 +271,7 @@ public partial class ZendeskService : IZendeskService
         var comments = await _staticCacheManager.GetAsync<ZendeskCommentsWrapper>(commentsKey);
         if (comments is null)
         {
-            var commentsResult = await _zendeskHttpClient.GetTicketCommentsAsync(connection, ticketId, 15);
+            var commentsResult = await _zendeskHttpClient.GetTicketCommentsAsync(connection, ticketId, ZendeskDefaults.InlineTimeoutSeconds);
             if (!commentsResult.IsSuccess)
                 return (ticket, new List<ZendeskComment>(), new List<ZendeskUser>(), userId, commentsResult.Error);
             comments = commentsResult.Data ?? new ZendeskCommentsWrapper();

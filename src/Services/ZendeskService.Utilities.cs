@@ -31,7 +31,7 @@ public partial class ZendeskService : IZendeskService
             return 0;
 
         var registeredRole = await _customerService.GetCustomerRoleBySystemNameAsync(
-            Nop.Core.Domain.Customers.NopCustomerDefaults.RegisteredRoleName);
+            NopCustomerDefaults.RegisteredRoleName);
         if (registeredRole is null)
             return 0;
 
@@ -45,7 +45,7 @@ public partial class ZendeskService : IZendeskService
         while (true)
         {
             var customers = await _customerService.GetAllCustomersAsync(createdFromUtc: createdFromUtc,
-                customerRoleIds: [registeredRole.Id], pageIndex: pageIndex, pageSize: 500);
+                customerRoleIds: [registeredRole.Id], pageIndex: pageIndex, pageSize: ZendeskDefaults.QueueAllPageSize);
             var page = customers
                 .Where(customer =>
                 {
@@ -109,7 +109,7 @@ public partial class ZendeskService : IZendeskService
     protected virtual CacheKey PrepareLiveCacheKey(CacheKey cacheKey, params object[] parameters)
     {
         var preparedCacheKey = _staticCacheManager.PrepareKeyForDefaultCache(cacheKey, parameters);
-        preparedCacheKey.CacheTime = 1;
+        preparedCacheKey.CacheTime = ZendeskDefaults.LiveCacheMinutes;
         return preparedCacheKey;
     }
 
@@ -133,7 +133,7 @@ public partial class ZendeskService : IZendeskService
         await _ticketLinkService.UpdateAsync(link);
 
         await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.Ticket, ZendeskLogLevel.Error,
-            $"{ZendeskPlugin.LogTicketFailed}{link.Subject}{ZendeskPlugin.ResourceLineSeparator}{link.RequesterEmail}{ZendeskPlugin.ResourceLineSeparator}{link.Attempts}{(abandoned ? ZendeskPlugin.ResourceAbandonedSuffix : string.Empty)}{ZendeskPlugin.ResourceErrorDetailSeparator}{error}",
+            $"{ZendeskPlugin.LogTicketFailed}{link.Subject}{ZendeskPlugin.LogAttributeSeparator}{link.RequesterEmail}{ZendeskPlugin.LogAttributeSeparator}{link.Attempts}{(abandoned ? ZendeskPlugin.LogTicketAbandonedSuffix : string.Empty)}{ZendeskPlugin.LogErrorDetailSeparator}{error}",
             details, link.CustomerId, link.OrderId, 0);
 
         return SendOutcome.Fail(error, false);
@@ -153,7 +153,7 @@ public partial class ZendeskService : IZendeskService
         await _ticketLinkService.UpdateAsync(link);
 
         await _logService.LogAsync(settings, link.StoreId, ZendeskLogType.Ticket, ZendeskLogLevel.Success,
-            $"{ZendeskPlugin.LogTicketCreated}{link.ZendeskTicketId}{ZendeskPlugin.LogAttributeSeparator}{link.Subject}{ZendeskPlugin.LogAttributeSeparator}{link.RequesterEmail}{ZendeskPlugin.LogAttributeSeparator}{link.Source}{ZendeskPlugin.LogTicketCreatedSuffix}{(foundAfterTimeout ? ZendeskPlugin.ResourceFoundAfterTimeoutSuffix : string.Empty)}",
+            $"{ZendeskPlugin.LogTicketCreated}{link.ZendeskTicketId}{ZendeskPlugin.LogAttributeSeparator}{link.Subject}{ZendeskPlugin.LogAttributeSeparator}{link.RequesterEmail}{ZendeskPlugin.LogAttributeSeparator}{link.Source}{ZendeskPlugin.LogTicketCreatedSuffix}{(foundAfterTimeout ? ZendeskPlugin.LogTicketFoundAfterTimeoutSuffix : string.Empty)}",
             details, link.CustomerId, link.OrderId, link.ZendeskTicketId);
 
         if (link.OrderId > 0)

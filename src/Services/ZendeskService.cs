@@ -255,10 +255,10 @@ public partial class ZendeskService : IZendeskService
             if (!syncStoreIds.Any())
                 return;
 
-            var completionCursor = await PollJobsAsync(group, syncStoreIds, runResult);
-            if (!string.IsNullOrEmpty(completionCursor))
+            var pollError = await PollJobsAsync(group, syncStoreIds, runResult);
+            if (!string.IsNullOrEmpty(pollError))
             {
-                runResult.Errors.Add(group.Name + ": " + completionCursor);
+                runResult.Errors.Add(group.Name + ": " + pollError);
                 return;
             }
 

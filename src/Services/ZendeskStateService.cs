@@ -21,11 +21,11 @@ public class ZendeskStateService(
     ISettingService settingService,
     IStaticCacheManager staticCacheManager) : IZendeskStateService
 {
-    #region Constants
+    #region Fields
 
     private static readonly SemaphoreSlim _copyLock = new(initialCount: 1, maxCount: 1);
 
-    #endregion Constants
+    #endregion Fields
 
     #region Utilities
 
@@ -35,7 +35,7 @@ public class ZendeskStateService(
         {
             null => null,
             string stringValue => stringValue,
-            DateTime dateTimeValue => dateTimeValue.ToString(@"O", CultureInfo.InvariantCulture),
+            DateTime dateTimeValue => dateTimeValue.ToString("O", CultureInfo.InvariantCulture),
             _ => TypeDescriptor.GetConverter(value.GetType()).ConvertToInvariantString(value)
         };
     }

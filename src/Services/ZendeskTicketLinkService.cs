@@ -202,8 +202,8 @@ public class ZendeskTicketLinkService : IZendeskTicketLinkService
     /// </returns>
     public virtual async Task<IList<ZendeskTicketLink>> GetDueAsync(int[] storeIds, DateTime utcNow, int batchSize)
     {
-        var pendingId = 10;
-        var failedId = 30;
+        var pendingId = (int)ZendeskTicketLinkStatus.Pending;
+        var failedId = (int)ZendeskTicketLinkStatus.Failed;
 
         return await _linkRepository.Table
             .Where(link => storeIds.Contains(link.StoreId))
